@@ -783,6 +783,7 @@ namespace RALRAREX.Editor
             _textBoxReplacePattern.Size = new Size(217, 21);
             _textBoxReplacePattern.TabIndex = 21;
             _textBoxReplacePattern.TextUpdate += new EventHandler(OnTextBoxReplacePattern_TextUpdate);
+            _textBoxReplacePattern.SelectionChangeCommitted += new EventHandler(OnTextBoxReplacePattern_TextUpdate);
             //
             // EmDialogReplace
             //

@@ -11,7 +11,7 @@ namespace RALRAREX.Editor
         {
             if (_activeView != null)
             {
-                this.CommandPromptRegisterStorePosition(_activeView, null);
+                CommandPromptRegisterStorePosition(_activeView, null);
             }
         }
 
@@ -19,7 +19,7 @@ namespace RALRAREX.Editor
         {
             if (_activeView != null)
             {
-                this.CommandPromptRegisterReturnToPosition(_activeView, null);
+                CommandPromptRegisterReturnToPosition(_activeView, null);
             }
         }
 
@@ -27,7 +27,7 @@ namespace RALRAREX.Editor
         {
             if (_activeView != null)
             {
-                this.CommandPromptRegisterIncrement(_activeView, null);
+                CommandPromptRegisterIncrement(_activeView, null);
             }
         }
 
@@ -35,7 +35,7 @@ namespace RALRAREX.Editor
         {
             if (_activeView != null)
             {
-                this.CommandPromptRegisterDecrement(_activeView, null);
+                CommandPromptRegisterDecrement(_activeView, null);
             }
         }
 
@@ -52,8 +52,8 @@ namespace RALRAREX.Editor
                 }
                 else
                 {
-                    this.InitMacroSelectorWindow();
-                    _macroSelectorWindow.Prepare(_activeView, recordRequested: true);
+                    InitMacroSelectorWindow();
+                    _macroSelectorWindow.Prepare(_activeView, recordMode: true);
                     _macroSelectorWindow.Show(this.Handle);
                 }
             }
@@ -63,15 +63,15 @@ namespace RALRAREX.Editor
         {
             if (_activeView != null)
             {
-                this.InitMacroSelectorWindow();
-                _macroSelectorWindow.Prepare(_activeView, recordRequested: false);
+                InitMacroSelectorWindow();
+                _macroSelectorWindow.Prepare(_activeView, recordMode: false);
                 _macroSelectorWindow.Show(this.Handle);
             }
         }
 
         private void OnEvent_ConfigureTools(object sender, EventArgs e)
         {
-            this.CommandConfigureExTools(this, null);
+            CommandConfigureExTools(this, null);
         }
 
         private void OnEvent_Tools_DropDown(object sender, EventArgs e)
@@ -320,7 +320,7 @@ namespace RALRAREX.Editor
             try
             {
                 // The status message is posted only if switching the mode did not throw.
-                this.SetViewMode(_activeView, e.ClickedItem.Tag.ToString());
+                SetViewMode(_activeView, e.ClickedItem.Tag.ToString());
                 _activeView.SetOperationStatusMessage(string.Format("{0} mode active", e.ClickedItem.Text));
             }
             catch (Exception ex)
@@ -341,7 +341,7 @@ namespace RALRAREX.Editor
         {
             if (_activeView != null)
             {
-                this.CommandWidenView(_activeView, null);
+                CommandWidenView(_activeView, null);
             }
         }
 
@@ -438,62 +438,62 @@ namespace RALRAREX.Editor
 
         private void OnEvent_WindowNew(object sender, EventArgs e)
         {
-            this.CommandNewWindow(this, null);
+            CommandNewWindow(this, null);
         }
 
         private void OnEvent_WindowClose(object sender, EventArgs e)
         {
-            this.CommandCloseWindow(this, null);
+            CommandCloseWindow(this, null);
         }
 
         private void OnEvent_WindowUngroup(object sender, EventArgs e)
         {
-            this.CommandUngroupWindow(this, null);
+            CommandUngroupWindow(this, null);
         }
 
         private void OnEvent_WindowRegroup(object sender, EventArgs e)
         {
-            this.CommandRegroupWindow(this, null);
+            CommandRegroupWindow(this, null);
         }
 
         private void OnEvent_WindowLeftTab(object sender, EventArgs e)
         {
-            this.CommandLeftTabWindow(this, null);
+            CommandLeftTabWindow(this, null);
         }
 
         private void OnEvent_WindowRightTab(object sender, EventArgs e)
         {
-            this.CommandRightTabWindow(this, null);
+            CommandRightTabWindow(this, null);
         }
 
         private void OnEvent_WindowSeekTab(object sender, EventArgs e)
         {
-            this.CommandSeekTabWindow(this, null);
+            CommandSeekTabWindow(this, null);
         }
 
         private void OnEvent_WindowShiftTabLeft(object sender, EventArgs e)
         {
-            this.CommandShiftTabLeft(this, null);
+            CommandShiftTabLeft(this, null);
         }
 
         private void OnEvent_WindowShiftTabRight(object sender, EventArgs e)
         {
-            this.CommandShiftTabRight(this, null);
+            CommandShiftTabRight(this, null);
         }
 
         private void OnEvent_WindowSeekWindow(object sender, EventArgs e)
         {
-            this.CommandSeekWindow(this, null);
+            CommandSeekWindow(this, null);
         }
 
         private void OnEvent_WindowReopenWorkspace(object sender, EventArgs e)
         {
-            this.CommandReopenWorkspace(this, null);
+            CommandReopenWorkspace(this, null);
         }
 
         private void OnEvent_WindowControlWindows(object sender, EventArgs e)
         {
-            this.CommandControlWindows(this, null);
+            CommandControlWindows(this, null);
         }
 
         private void OnEvent_HelpAbout(object sender, EventArgs e)
@@ -526,7 +526,7 @@ namespace RALRAREX.Editor
                 
                 // opened is true when the key binding file is already loaded. In that case the
                 // window already showing it is activated instead of opening a second view.
-                file = this.OpenTextFile(keyBindingFilePath, System.Text.Encoding.UTF8, RawDataFile.OpenMode.NewFile, out opened);
+                file = OpenTextFile(keyBindingFilePath, System.Text.Encoding.UTF8, RawDataFile.OpenMode.NewFile, out opened);
                 if (opened)
                 {
                     foreach (int index in _openViews.ItemIndexes)
@@ -569,17 +569,17 @@ namespace RALRAREX.Editor
                     !_activeView.HasPostedTasks &&
                     _activeView.TextFile != null && _activeView.TextFile.IsNewFile && !_activeView.TextFile.Modified)
                 {
-                    this.CloseTextView(_activeView, forceClose: false);
+                    this.CloseTextView(_activeView, interactive: false);
                 }
-                view = this.OpenTextView(file, keepParent: (_activeView != null && _upUseWindows));
+                view = this.OpenTextView(file, newWindow: (_activeView != null && _upUseWindows));
                 if (!opened)
                 {
                     form = (FormEditor)view.FindForm();
                     try
                     {
-                        // The second argument is true only when the file was not freshly seeded.
+                        // A freshly seeded file starts an empty log, as a new file does in OpenTextView.
                         // Errors here are reported by the form that owns the new view.
-                        form.AttachLogFile(view, !newFile);
+                        form.AttachLogFile(view, newFile);
                     }
                     catch (Exception ex)
                     {
@@ -714,12 +714,12 @@ namespace RALRAREX.Editor
             if (!(_dialogPanel is EmDialogConvertEncoding))
             {
                 EmDialogConvertEncoding dialog = new EmDialogConvertEncoding();
-                if (_activeView != null && _activeView.TextFile != null)
-                {
-                    // Prefills the source encoding with the active file's WebName.
-                    dialog.SourceEncoding = _activeView.TextFile.Encoding.WebName;
-                }
                 this.SetEmeddedDialog(dialog);
+            }
+            if (_activeView != null && _activeView.TextFile != null)
+            {
+                // Prefills the source encoding with the active file's WebName on every open.
+                ((EmDialogConvertEncoding)_dialogPanel).SourceEncoding = _activeView.TextFile.Encoding.WebName;
             }
             _dialogPanel.ActiveControl = null;
             _dialogPanel.Focus();

@@ -228,7 +228,7 @@ namespace RALRAREX.Editor
 				if (form._dialogFileOpen.ShowDialog(form) != DialogResult.OK)
 					return;
 
-				form.OpenTextView(form._dialogFileOpen.FileName, null, RawDataFile.OpenMode.TemporaryFile, _upUseWindows, false);
+				form.OpenTextView(form._dialogFileOpen.FileName, null, RawDataFile.OpenMode.ExistingFile, _upUseWindows, false);
 			}
 			catch (Exception ex)
 			{

@@ -621,7 +621,7 @@ namespace RALRAREX.Editor
                                     {
                                         try
                                         {
-                                            form.AttachLogFile(view, !fileList[fileIndex].Item4);
+                                            form.AttachLogFile(view, fileList[fileIndex].Item4);
                                         }
                                         catch (Exception ex)
                                         {
@@ -714,10 +714,9 @@ namespace RALRAREX.Editor
 
         static int FileTimeComparison(STuple<DateTime, string> x, STuple<DateTime, string> y)
         {
-            // This sorts by last write time, descending. On equal times the fallback compares the
-            // same times again, so it also returns 0 and ties keep no defined order.
+            // This sorts by last write time, descending. On equal times the names decide.
             int result = y.Item1.CompareTo(x.Item1);
-            return result == 0 ? x.Item1.CompareTo(y.Item1) : result;
+            return result == 0 ? string.CompareOrdinal(x.Item2, y.Item2) : result;
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace RALRAREX.Editor
 
     private static Matcher CreateModeSectors(string name, object userKey, Stream res, Stream app, Stream usr)
     {
-      var grammar = new Grammar(GrammarMode.AnyCase | GrammarMode.Backslash | GrammarMode.Slash);     // Create master grammar
+      var grammar = new Grammar(GrammarMode.IgnoreCase | GrammarMode.Backslash | GrammarMode.Slash);     // Create master grammar
 
       // User rules are added first, then app, then built-in, so on equal matches the user's rule
       // can come first.
@@ -145,7 +145,7 @@ namespace RALRAREX.Editor
       if (app != null) ParseModeSelector(app, grammar);
       if (res != null) ParseModeSelector(res, grammar);
 
-      var matcher = Matcher.Build(grammar, Encoding.UTF8, MatcherMode.None);
+      var matcher = Matcher.Build(grammar, Encoding.UTF8, MatcherMode.Default);
 
       return matcher;
     }
@@ -190,7 +190,22 @@ namespace RALRAREX.Editor
 
     public static void SetDefaultViewMode(TextFileView view)
     {
-      SetViewMode(view, GetDefaultViewMode(view.TextFile.FilePath, DEFAULT_MODE_NAME));
+      // A mode file that does not load is reported on the view, which then opens without a mode.
+      // The report waits until the open is done and the view shown, so it is not cleared.
+      try
+      {
+        SetViewMode(view, GetDefaultViewMode(view.TextFile.FilePath, DEFAULT_MODE_NAME));
+      }
+      catch (Exception ex)
+      {
+        EventHandler report = null;
+        report = (sender, e) =>
+        {
+          Application.Idle -= report;
+          view.SetOperationErrorMessage("View mode not applied: " + ex.Message, ex);
+        };
+        Application.Idle += report;
+      }
     }
 
     //----------------------------------------------------
@@ -474,7 +489,7 @@ namespace RALRAREX.Editor
 
           // Boolean.Parse throws on any value other than "true" or "false".
           if ((str = reader.GetAttribute("caseSensitive")) != null)
-            gCur.Mode = (GrammarMode)(Boolean.Parse(str) ? gCur.Mode & ~GrammarMode.AnyCase : gCur.Mode | GrammarMode.AnyCase);
+            gCur.Mode = (GrammarMode)(Boolean.Parse(str) ? gCur.Mode & ~GrammarMode.IgnoreCase : gCur.Mode | GrammarMode.IgnoreCase);
           
           var mdepth = edepth + 1;
   

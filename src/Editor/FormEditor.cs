@@ -5,7 +5,6 @@ using System.Windows.Forms;
 
 using RALRAREX.WinAPI;
 using RALRAREX.Common;
-using RALRAREX.Editor.View;
 
 
 namespace RALRAREX.Editor
@@ -320,12 +319,12 @@ namespace RALRAREX.Editor
                     break;
                 }
             }
+            // keep log file, if a persitent undo is intended
+            bool truncateLogFile = true;
+
             // release file reference if we're the last view of the data ...
             if (releaseFile)
             {
-                // keep log file, if a persitent undo is intended
-                bool truncateLogFile = true;
-
                 // prevent (unsaved) changes to be lost ...
                 if (textFile.Modified || (textFile.IsLogFileAttached && textFile.IsLogFileUseful))
                 {
@@ -536,6 +535,7 @@ namespace RALRAREX.Editor
 
             // initialize view
             view.TextFile = textFile;
+            UpdateBookmarks(textFile);
             view.Dock = DockStyle.Fill;
             view.Visible = false;
 

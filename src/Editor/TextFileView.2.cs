@@ -675,10 +675,9 @@ namespace RALRAREX.Editor
 					long removeLimited = _textFileEndPosition;
 					if (removePosition >= removeLimited) return true;
 					FileBuffer fileBuffer = new FileBuffer(4096);
-					// Reading starts up to one character block before the caret, never inside the
-					// preamble, so a line break whose bytes straddle the caret position is still
-					// recognised.
-					fileBuffer.Position = Math.Max(removePosition - textFile.CharBlockLength, textFile.PreambleLength);
+					// Reading starts at the caret, so the first line break found is the one that ends
+					// the caret's line.
+					fileBuffer.Position = removePosition;
 					RALRAREX.Common.BitmapScanner lineBreakScanner = textFile.GetLineBreakScanner();
 					while (fileBuffer.Position < removeLimited)
 					{

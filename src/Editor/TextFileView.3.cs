@@ -52,13 +52,13 @@ namespace RALRAREX.Editor
 				if (recorder.RecentCommand != null)
 				{
 					// Consecutive insert-text commands merge into one recorded command while the
-					// combined text stays within 65535 characters; e.g. 65000 + 600 merges, 65000
-					// + 600 + 1 more would not.
+					// combined text stays within 65535 characters; e.g. 65000 + 535 merges, 65000
+					// + 536 would not.
 					if (recorder.RecentCommand.Name == Name && _text.Length + ((CommandInsertText)recorder.RecentCommand)._text.Length <= 65535)
 					{
 						// The merged command stays pending and is not written yet, so further
 						// typing can keep extending it.
-						recorder.RecentCommand = new CommandInsertRawText(((CommandInsertText)recorder.RecentCommand)._text + _text);
+						recorder.RecentCommand = new CommandInsertText(((CommandInsertText)recorder.RecentCommand)._text + _text);
 						return;
 					}
 					// A pending command that cannot merge is written out before this one replaces
@@ -245,6 +245,12 @@ namespace RALRAREX.Editor
 			public CommandSearchDuplicateLineBackward(CompareKeysDefinition keyColumns) : base(keyColumns)
 			{
 			}
+			public CommandSearchDuplicateLineBackward() : base((CompareKeysDefinition)null)
+			{
+			}
+			public CommandSearchDuplicateLineBackward(IEnumerator<string[]> it) : base(it)
+			{
+			}
 			public override bool Execute(TextFileView view)
 			{
 				view.FinishCaretSelectionMode();
@@ -255,6 +261,12 @@ namespace RALRAREX.Editor
 		private class CommandSearchDuplicateLineForward : ColumnBasedCommand
 		{
 			public CommandSearchDuplicateLineForward(CompareKeysDefinition keyColumns) : base(keyColumns)
+			{
+			}
+			public CommandSearchDuplicateLineForward() : base((CompareKeysDefinition)null)
+			{
+			}
+			public CommandSearchDuplicateLineForward(IEnumerator<string[]> it) : base(it)
 			{
 			}
 			public override bool Execute(TextFileView view)
@@ -269,6 +281,12 @@ namespace RALRAREX.Editor
 			public CommandRemoveDuplicateLine(CompareKeysDefinition keyColumns) : base(keyColumns)
 			{
 			}
+			public CommandRemoveDuplicateLine() : base((CompareKeysDefinition)null)
+			{
+			}
+			public CommandRemoveDuplicateLine(IEnumerator<string[]> it) : base(it)
+			{
+			}
 			public override bool Execute(TextFileView view)
 			{
 				view.FinishCaretSelectionMode();
@@ -281,6 +299,12 @@ namespace RALRAREX.Editor
 			public CommandRemoveAllDuplicateLinesForward(CompareKeysDefinition keyColumns) : base(keyColumns)
 			{
 			}
+			public CommandRemoveAllDuplicateLinesForward() : base((CompareKeysDefinition)null)
+			{
+			}
+			public CommandRemoveAllDuplicateLinesForward(IEnumerator<string[]> it) : base(it)
+			{
+			}
 			public override bool Execute(TextFileView view)
 			{
 				view.FinishCaretSelectionMode();
@@ -291,6 +315,12 @@ namespace RALRAREX.Editor
 		private class CommandRemoveAllDuplicateLinesBackward : ColumnBasedCommand
 		{
 			public CommandRemoveAllDuplicateLinesBackward(CompareKeysDefinition keyColumns) : base(keyColumns)
+			{
+			}
+			public CommandRemoveAllDuplicateLinesBackward() : base((CompareKeysDefinition)null)
+			{
+			}
+			public CommandRemoveAllDuplicateLinesBackward(IEnumerator<string[]> it) : base(it)
 			{
 			}
 			public override bool Execute(TextFileView view)
@@ -310,13 +340,13 @@ namespace RALRAREX.Editor
 				_unique = unique;
 			}
 			/// <summary>
-			/// The direction field is not read here, so _direction keeps its default value on
-			/// replay.
+			/// Fields are read in the order Write emits them: direction, key columns, "T" for unique.
 			/// </summary>
-			public CommandSortLines(IEnumerator<string[]> it) : base(it)
+			public CommandSortLines(IEnumerator<string[]> it) : base(it.Current.Length > 2 && it.Current[2].Length > 0 ? new CompareKeysDefinition(it.Current[2]) : null)
 			{
-				if (it.Current.Length > 2)
-					_unique = it.Current[2] == "T";
+				_direction = (ActionDirection)Enum.Parse(typeof(ActionDirection), it.Current[1]);
+				if (it.Current.Length > 3)
+					_unique = it.Current[3] == "T";
 			}
 			internal override void Write(TextWriter writer)
 			{

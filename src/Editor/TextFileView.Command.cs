@@ -622,10 +622,9 @@ namespace RALRAREX.Editor
                 }
                 if (IsWholeWords)
                 {
-                    // Word boundaries wrap the escaped or raw pattern; in regexp mode a pattern
-                    // with top-level alternation gets the boundaries only on its outer
-                    // alternatives.
-                    pattern = @"\b" + pattern + @"\b";
+                    // Word boundaries wrap the escaped or raw pattern as one group, so every
+                    // alternative of a regexp gets them.
+                    pattern = @"\b(?:" + pattern + @")\b";
                 }
                 // Multiline is always on, so ^ and $ match at each line rather than only at the
                 // ends of the text.
@@ -692,9 +691,13 @@ namespace RALRAREX.Editor
             }
 
             /// <summary>
-            /// Write emits an empty field for a null pattern; a line with only the name restores
-            /// null, which clears the replace pattern on replay.
+            /// Write emits only the name for a null pattern; such a line restores null, which
+            /// clears the replace pattern on replay.
             /// </summary>
+            public CommandSetReplacePattern()
+            {
+            }
+
             public CommandSetReplacePattern(IEnumerator<string[]> it)
             {
                 if (1 < it.Current.Length)
@@ -732,9 +735,9 @@ namespace RALRAREX.Editor
             internal override void Write(TextWriter writer)
             {
                 WriteName(writer);
-                writer.Write('\t');
                 if (_pattern != null)
                 {
+                    writer.Write('\t');
                     CSVFormat.WriteValue(writer, '\t', '\"', '\n', _pattern);
                 }
                 writer.Write('\n');
@@ -951,9 +954,8 @@ namespace RALRAREX.Editor
                                 ((CommandIncrementRegister)recorder.RecentCommand)._value);
                         return;
                     }
-                    recorder.RecentCommand.Write(recorder.Writer);
                 }
-                recorder.RecentCommand = this;
+                base.Record(recorder);
             }
 
             internal override void Write(TextWriter writer)
@@ -1043,7 +1045,7 @@ namespace RALRAREX.Editor
             public override bool Execute(TextFileView view)
             {
                 view.FinishCaretSelectionMode();
-                return view.DeleteText(_repeat, view.ShowControlCharacters);
+                return view.DeleteText(-_repeat, view.ShowControlCharacters);
             }
         }
 

@@ -389,7 +389,7 @@ namespace RALRAREX.Editor
                 if (0 <= p)
                 {
                     position -= p;
-                    p = 0;
+                    p = iter.Length - m.TextLength;
                     iter.PickUp();
                     yield return STuple.New(position, m);
 

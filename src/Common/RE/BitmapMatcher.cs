@@ -127,6 +127,13 @@ namespace RALRAREX.Common.RE
 			{
 				if (_posponed != 0ul)
 					return null;
+				// The handler is called once, when the match is first given out.
+				if (_firstMatch != null && _firstMatch.Handler != null)
+				{
+					var handler = _firstMatch.Handler;
+					_firstMatch.Handler = null;
+					handler(_firstMatch);
+				}
 				return _firstMatch;
 			}
 		}
@@ -219,6 +226,7 @@ namespace RALRAREX.Common.RE
 						int matchStart = MathM.NumBitsSet(matches ^ end);
 						int ordMatch = MathM.NumBitsSet(end & _terminal);
 						LinkedMatch match = new LinkedMatch(_position + i - start - matchStart, matchStart, _matchesDef[ordMatch].Item1, _matchesDef[ordMatch].Item3);
+						match.Handler = _matchesDef[ordMatch].Item2;
 						matches = _masks[255 + matchStart];
 						// Clears states that started inside the match, so overlapping matches
 						// starting within it are not reported.
@@ -268,6 +276,7 @@ namespace RALRAREX.Common.RE
 		{
 			public LinkedMatch Prev;
 			public LinkedMatch Next;
+			public Action<Match> Handler;
 
 			public LinkedMatch(long position, long length, object tag, FixedCaptureDefinition[] captureDef)
 				: base(position, length, tag, captureDef)

@@ -6,6 +6,8 @@ namespace RALRAREX.Common.RE {
     /// queried cost nothing extra.
     /// </summary>
     internal class FixedCaptureMatch : Match {
+        // Stands for the null tag, which a Dictionary cannot hold as a key.
+        private static readonly object NullTag = new object();
         private readonly FixedCaptureDefinition[] _captureDef;
         private Dictionary<object, IReadOnlyList<Capture>> _captures;
         public FixedCaptureMatch(long position, long length, object tag, FixedCaptureDefinition[] captureDef)
@@ -39,12 +41,12 @@ namespace RALRAREX.Common.RE {
                         while (--index >= 0 && object.Equals(itemTag, this._captureDef[index].Tag));
 
                         this._captures.Add(
-                            itemTag, items.ToArray());
+                            itemTag ?? NullTag, items.ToArray());
                     }
                 }
                 IReadOnlyList<Capture> result;
                 // Unknown tags give the shared empty list rather than an exception.
-                if (!this._captures.TryGetValue(tag, out result))
+                if (!this._captures.TryGetValue(tag ?? NullTag, out result))
                     return EMPTY;
                 return result;
             }

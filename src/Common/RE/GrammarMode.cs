@@ -14,6 +14,10 @@ namespace RALRAREX.Common.RE {
         NoCapture = 16,
         NoRegExp = 32,
         Lexer = 64,
-        ASCII = 128
+        ASCII = 128,
+        Unicode = 256,
+        Escape = 512,
+        Backslash = 1024,
+        Slash = 2048
     }
 }

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace RALRAREX.Common
+{
+    /// <summary>
+    /// 2-item value tuple with public mutable fields, compared item by item like the 5-item version.
+    /// </summary>
+    [Serializable]
+    public struct STuple<T1, T2> : IEquatable<STuple<T1, T2>>, IComparable<STuple<T1, T2>>, IComparable
+    {
+        public T1 Item1;
+        public T2 Item2;
+
+        public STuple(T1 item1, T2 item2)
+        {
+            Item1 = item1;
+            Item2 = item2;
+        }
+
+        public void Unpack(out T1 t1, out T2 t2)
+        {
+            t1 = Item1;
+            t2 = Item2;
+        }
+
+        public bool Equals(STuple<T1, T2> other)
+            => EqualityComparer<T1>.Default.Equals(Item1, other.Item1)
+            && EqualityComparer<T2>.Default.Equals(Item2, other.Item2);
+
+        public int CompareTo(STuple<T1, T2> other)
+        {
+            int comp;
+            comp = Comparer<T1>.Default.Compare(Item1, other.Item1);
+            if (comp != 0)
+                return comp;
+            return Comparer<T2>.Default.Compare(Item2, other.Item2);
+        }
+
+        public override int GetHashCode()
+            => STuple.HashCodes(EqualityComparer<T1>.Default.GetHashCode(Item1), EqualityComparer<T2>.Default.GetHashCode(Item2));
+
+        public override bool Equals(object obj) => obj is STuple<T1, T2> && Equals((STuple<T1, T2>)obj);
+
+        public int CompareTo(object obj)
+        {
+            if (obj == null)
+                return 1;
+            return CompareTo((STuple<T1, T2>)obj);
+        }
+
+        public override string ToString()
+            => new StringBuilder().Append('<').Append(Item1).Append(';').Append(Item2).Append('>').ToString();
+
+        public static bool operator ==(STuple<T1, T2> x, STuple<T1, T2> y) => x.Equals(y);
+        public static bool operator !=(STuple<T1, T2> x, STuple<T1, T2> y) => !x.Equals(y);
+    }
+}

@@ -1,0 +1,2 @@
+// Tests create forms and controls on the test thread: run them one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+
+using RALRAREX.Common;
+using RALRAREX.Common.RE;
+using Xunit;
+
+namespace RALRAREX.Editor.Tests
+{
+    public class ModeTests : IDisposable
+    {
+        private const string KEYWORD = "0000FF", STRING = "A31515", COMMENT = "008000", NUMBER = "098658";
+
+        private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "ModeTests." + Guid.NewGuid().ToString("N"));
+        private readonly string _savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+        public ModeTests()
+        {
+            // The user's data folder (AppContext.LocalUserDataPath) is moved into a temporary folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedDataHome);
+            if (Directory.Exists(_dataHome))
+                Directory.Delete(_dataHome, true);
+        }
+
+        // The mode as FormEditor.SetViewMode loads it.
+        private static ViewMode LoadMode(ModeLoader loader, string name)
+        {
+            var create = (Func<string, object, Stream, Stream, Stream, ViewMode>)Delegate.CreateDelegate(
+                typeof(Func<string, object, Stream, Stream, Stream, ViewMode>),
+                typeof(FormEditor).GetMethod("CreateViewMode", BindingFlags.NonPublic | BindingFlags.Static));
+            return loader.Load(TimeSpan.Zero, name + ".xml", null, create);
+        }
+
+        private static string FirstTag(Matcher matcher, string path)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(path);
+            return matcher.Scan(data, 0, data.Length).Select(m => m.Tag as string).FirstOrDefault(t => t != null);
+        }
+
+        private static string Styled(ViewMode mode, Matcher lexer, string text, ref object state)
+        {
+            return string.Join("|", mode.StyleLine(lexer, text, ref state).Select(
+                r => text.Substring(r.Item1, r.Item2) + (r.Item3 == null ? "" : ":" + (r.Item3.FontColor.ToArgb() & 0xFFFFFF).ToString("X6"))));
+        }
+
+        [Fact]
+        public void FilePathSelectsTheShippedModeOrTheFallback()
+        {
+            FormEditor.InitializeSharedState();
+            Assert.Equal("Source.CSharp", FormEditor.GetDefaultViewMode(@"C:\work\Program.CS", "none"));
+            Assert.Equal("Text", FormEditor.GetDefaultViewMode("/work/readme.txt", "none"));
+            Assert.Equal("none", FormEditor.GetDefaultViewMode("/work/image.png", "none"));
+        }
+
+        [Fact]
+        public void GlobMatchesEitherSeparatorAndTheFirstRuleWins()
+        {
+            var grammar = new Grammar(GrammarMode.IgnoreCase | GrammarMode.Backslash | GrammarMode.Slash);
+            grammar.Add(PathUtil.ConvertGlobToRegExp("src/*.cs")).Tag = "src";
+            grammar.Add(PathUtil.ConvertGlobToRegExp("*.cs")).Tag = "cs";
+            var matcher = Matcher.Build(grammar, Encoding.UTF8, MatcherMode.Default);
+            Assert.Equal("src", FirstTag(matcher, @"C:\w\SRC\a.cs"));
+            Assert.Equal("src", FirstTag(matcher, "/w/src/a.cs"));
+            Assert.Equal("cs", FirstTag(matcher, "/w/src/sub/a.cs"));
+            Assert.Null(FirstTag(matcher, "/w/a.cs.bak"));
+
+            grammar = new Grammar(GrammarMode.IgnoreCase | GrammarMode.Backslash | GrammarMode.Slash);
+            grammar.Add(PathUtil.ConvertGlobToRegExp("*.cs")).Tag = "cs";
+            grammar.Add(PathUtil.ConvertGlobToRegExp("src/*.cs")).Tag = "src";
+            Assert.Equal("cs", FirstTag(Matcher.Build(grammar, Encoding.UTF8, MatcherMode.Default), "/w/src/a.cs"));
+        }
+
+        [Fact]
+        public void CSharpLexerEntersAndLeavesACommentAcrossLines()
+        {
+            var mode = LoadMode(new ModeLoader(), "Source.CSharp");
+            Assert.Equal(4, mode.TabWidth);
+            var lexer = mode.MatcherFactory.New();
+            object state = null;
+            Assert.Equal("int:" + KEYWORD + "| x = |42:" + NUMBER + "|; |\"a // b\":" + STRING + "| |/* note\r\n:" + COMMENT,
+                Styled(mode, lexer, "int x = 42; \"a // b\" /* note\r\n", ref state));
+            Assert.Equal("if (x) */:" + COMMENT + "| |return:" + KEYWORD + "|; |// end:" + COMMENT + "|\r\n",
+                Styled(mode, lexer, "if (x) */ return; // end\r\n", ref state));
+            Assert.Equal("x\r\n", Styled(mode, lexer, "x\r\n", ref state));
+        }
+
+        [Fact]
+        public void UserModeFileOverridesTheShippedOne()
+        {
+            var loader = new ModeLoader();
+            Directory.CreateDirectory(loader.UserBasePath);
+            File.WriteAllText(Path.Combine(loader.UserBasePath, "Source.CSharp.xml"),
+                "<mode tabWidth='2'><categories><category name='Keyword' color='Red'/></categories></mode>");
+            var mode = LoadMode(loader, "Source.CSharp");
+            Assert.Equal(2, mode.TabWidth);
+            object state = null;
+            Assert.Equal("int:FF0000", Styled(mode, mode.MatcherFactory.New(), "int", ref state));
+        }
+
+        [Fact]
+        public void MalformedPatternIsReportedWithThePattern()
+        {
+            var grammar = new Grammar(GrammarMode.Lexer);
+            grammar.Add("ok");
+            grammar.Add("(unclosed");
+            var ex = Assert.Throws<RegExpException>(() => Matcher.BuildFactory(grammar, Encoding.UTF8, MatcherMode.NoOptimization));
+            Assert.Contains("(unclosed", ex.Message);
+        }
+
+        [Theory]
+        [InlineData("HorspoolMatcher", "needle")]
+        [InlineData("BitmapMatcher", "needle pin")]
+        public void FixedPatternSplitAcrossTwoChunksIsFoundAndHandled(string kind, string patterns)
+        {
+            var grammar = new Grammar(GrammarMode.IgnoreCase);
+            var handled = new List<long>();
+            foreach (string word in patterns.Split(' '))
+                grammar.Add(word).Callback(m => handled.Add(m.Position)).Tag = word;
+            var matcher = Matcher.Build(grammar, Encoding.UTF8, MatcherMode.Default);
+            Assert.Equal(kind, matcher.GetType().Name);
+
+            byte[] first = Encoding.UTF8.GetBytes("xxxxNee"), second = Encoding.UTF8.GetBytes("dLExx");
+            matcher.Reset();
+            int used = matcher.ScanChunk(first, 0, first.Length, false);
+            byte[] rest = first.Skip(used).Concat(second).ToArray();
+            matcher.ScanChunk(rest, 0, rest.Length, true);
+            Assert.True(matcher.HasMatch);
+            Assert.Equal(4, matcher.Match.Position);
+            Assert.Equal("needle", matcher.Match.Tag);
+            Assert.Equal(new long[] { 4 }, handled);
+        }
+
+        [Fact]
+        public void NullTagCapturesAreTheWholeMatchGroup()
+        {
+            var match = new FixedCaptureMatch(10, 5, "t", new[] { new FixedCaptureDefinition("x", 1, 2), new FixedCaptureDefinition(null, 0, 5) });
+            Assert.Equal(10, match[null].Single().Position);
+            Assert.Equal(11, match["x"].Single().Position);
+            Assert.Empty(match["other"]);
+        }
+    }
+}
