@@ -14,6 +14,8 @@ namespace RALRAREX.Editor
     {
         private const int DEFAULT_CAPACITY = 4096;
         private const long MEMORY_BUDGET = 64L << 20;
+        // lines picked up within that many last uses count as in use by live iterators
+        private const long RECENT = 1024;
 
         internal sealed class Node
         {
@@ -68,7 +70,12 @@ namespace RALRAREX.Editor
             nodes.Sort((a, b) => a.Stamp.CompareTo(b.Stamp));
             int evict = Math.Max(_count - Capacity, _count / 4);
             for (int i = 0; i < evict; i++)
-                Evict(nodes[i]);
+            {
+                // the gap of an evicted line joins the next segment: keep it when that one is in use
+                Node next = nodes[i].Next;
+                if (next == null || next.Stamp < _clock - RECENT)
+                    Evict(nodes[i]);
+            }
         }
 
         private void Evict(Node n)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Windows.Forms;
 using RALRAREX.Common;
 
 namespace RALRAREX.Editor
@@ -21,7 +20,7 @@ namespace RALRAREX.Editor
 
         public ModeLoader()
         {
-            AppBasePath = Path.Combine(Application.StartupPath, MODE_DIRECTORY);
+            AppBasePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MODE_DIRECTORY);
             UserBasePath = Path.Combine(AppContext.LocalUserDataPath, MODE_DIRECTORY);
         }
 

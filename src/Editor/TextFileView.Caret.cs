@@ -836,13 +836,17 @@ namespace RALRAREX.Editor
             ViewTopFilePosition = top;
         }
 
-        /// <summary>The caret's byte position, twice: in the file now and in the saved file (the same here).</summary>
+        /// <summary>The caret's byte position in the file now and the same place in the saved file.</summary>
         public STuple<long, long> SafeGetCaretFilePosition()
         {
-            long position;
-            lock (_sentinel)
+            long position = -1, saved = -1;
+            WithLocks(() =>
+            {
                 position = CaretFilePosition;
-            return STuple.New(position, position);
+                saved = _textFile.GetSavedFilePosition(position);
+                return true;
+            });
+            return STuple.New(position, saved);
         }
         #endregion
     }

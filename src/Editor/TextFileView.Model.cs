@@ -290,9 +290,18 @@ namespace RALRAREX.Editor
         protected override void OnDragDrop(DragEventArgs e)
         {
             base.OnDragDrop(e);
+            bool shift = (e.KeyState & 4) != 0;
             var data = e.Data as System.Runtime.InteropServices.ComTypes.IDataObject;
             if (data != null)
-                PostInsertClipboard(data, (e.KeyState & 4) != 0);
+                PostInsertClipboard(data, shift);
+            else if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                // a data object without the COM interface (e.g. under Mono): files by content or by name
+                var paths = (string[])e.Data.GetData(DataFormats.FileDrop);
+                Post(shift ? CmdInsertFiles(paths) : CmdInsertText(string.Join(NewLine, paths)));
+            }
+            else if (e.Data.GetDataPresent(DataFormats.UnicodeText))
+                Post(CmdInsertText((string)e.Data.GetData(DataFormats.UnicodeText)));
         }
         #endregion
     }

@@ -117,7 +117,7 @@ namespace RALRAREX.Editor
         private bool ScanForward(TextFile textFile, long from, string title, Func<TextWindow, int, int, long> scan)
         {
             var monitor = new TaskProgressMonitor(this, title);
-            long first = from;
+            long total = Math.Max(1, _textFileEndPosition - from), scanned = 0;
             while (true)
             {
                 long to = _textFileEndPosition;
@@ -137,11 +137,12 @@ namespace RALRAREX.Editor
                     if (before < text.Length && char.IsLowSurrogate(text[before]))
                         before++;
                 }
+                scanned += window.ByteOf(Math.Min(before, text.Length)) - from;
                 long next = scan(window, fromChar, before);
                 if (next < 0 || window.AtEnd)
                     return true;
                 from = next;
-                if (monitor.Report(() => title, () => (float)(from - first) / Math.Max(1, _textFileEndPosition - first)))
+                if (monitor.Report(() => title, () => (float)scanned / total))
                 {
                     SetOperationErrorMessage(title + " aborted.");
                     return false;

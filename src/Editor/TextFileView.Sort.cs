@@ -28,7 +28,7 @@ namespace RALRAREX.Editor
         /// <summary>The text, without its line break, of the line starting at a position.</summary>
         private string LineTextAt(TextFile textFile, long position)
         {
-            for (int length = 4096; ; length *= 2)
+            for (int length = 256; ; length *= 2)
             {
                 TextWindow window = ReadWindow(textFile, position, Math.Min(_textFileEndPosition, position + length), _textFileEndPosition);
                 int brk = window.Text.IndexOfAny(new[] { '\n', '\r' });
@@ -39,11 +39,12 @@ namespace RALRAREX.Editor
 
         /// <summary>
         /// Keys of the lines seen so far, by hash, each with the position of the first line that has
-        /// it; a hash hit is checked against the key of that line, read back from the file.
+        /// it; a hash hit is checked against the key of that line, read back from the file once.
         /// </summary>
         private sealed class LineKeySet
         {
             private readonly Dictionary<long, long> _positions = new Dictionary<long, long>();
+            private readonly Dictionary<long, string> _keysRead = new Dictionary<long, string>();
             private readonly TextFileView _view;
             private readonly TextFile _textFile;
             private readonly CompareKeysDefinition _keys;
@@ -67,7 +68,10 @@ namespace RALRAREX.Editor
                 long first;
                 for (; _positions.TryGetValue(hash, out first); hash++)
                 {
-                    if (first != position && KeyOf(_view.LineTextAt(_textFile, first)) == key)
+                    string firstKey;
+                    if (!_keysRead.TryGetValue(hash, out firstKey))
+                        _keysRead[hash] = firstKey = KeyOf(_view.LineTextAt(_textFile, first));
+                    if (firstKey == key)
                         return true;
                 }
                 _positions[hash] = position;
@@ -85,29 +89,47 @@ namespace RALRAREX.Editor
 
         /// <summary>
         /// Goes through the lines of the view from its start and hands each duplicate line (one whose
-        /// key an earlier line has) starting in [from, to) to <paramref name="duplicate"/>(start, next
-        /// line start), which returns the bytes it removed, or -1 to stop.
+        /// key an earlier line has) starting in [from, to), or each run of them when
+        /// <paramref name="joinRuns"/>, to <paramref name="duplicate"/>(start, end, lines), which returns
+        /// the bytes it removed, or -1 to stop.
         /// </summary>
-        private bool ScanDuplicateLines(TextFile textFile, CompareKeysDefinition keyColumns, long from, long to, string title, Func<long, long, long> duplicate)
+        private bool ScanDuplicateLines(TextFile textFile, CompareKeysDefinition keyColumns, long from, long to, string title, bool joinRuns, Func<long, long, int, long> duplicate)
         {
             var keys = new LineKeySet(this, textFile, keyColumns);
             return ScanForward(textFile, _textFileStartPosition, title, (window, fromChar, before) =>
             {
-                long removed = 0, p = 0;
+                long removed = 0, runStart = -1, runEnd = -1;
+                int lines = 0;
+                Func<bool> flush = () =>
+                {
+                    long n = runStart < 0 ? 0 : duplicate(runStart, runEnd, lines);
+                    runStart = -1;
+                    lines = 0;
+                    removed += Math.Max(0, n);
+                    return n >= 0;
+                };
                 foreach (STuple<int, int, int> line in LinesOf(window, fromChar, before))
                 {
-                    p = window.ByteOf(line.Item1) - removed;
+                    long p = window.ByteOf(line.Item1) - removed;
                     if (p >= to)
-                        return -1;
-                    if (keys.IsDuplicate(window.Text.Substring(line.Item1, line.Item2 - line.Item1), p) && p >= from)
                     {
-                        long n = duplicate(p, window.ByteOf(line.Item3) - removed);
-                        if (n < 0)
-                            return -1;
-                        removed += n;
+                        flush();
+                        return -1;
                     }
+                    // a line that stays is kept at the position it has once the run before it is gone
+                    if (keys.IsDuplicate(window.Text.Substring(line.Item1, line.Item2 - line.Item1), runStart >= 0 ? runStart : p) && p >= from)
+                    {
+                        if (runStart < 0)
+                            runStart = p;
+                        runEnd = window.ByteOf(line.Item3) - removed;
+                        lines++;
+                        if (!joinRuns && !flush())
+                            return -1;
+                    }
+                    else if (!flush())
+                        return -1;
                 }
-                return window.ByteOf(Math.Min(before, window.Text.Length)) - removed;
+                return flush() ? window.ByteOf(Math.Min(before, window.Text.Length)) - removed : -1;
             });
         }
 
@@ -133,7 +155,7 @@ namespace RALRAREX.Editor
                 {
                     long from = DuplicateSearchStart(textFile, forward);
                     long start = -1, end = -1;
-                    if (!ScanDuplicateLines(textFile, keyColumns, forward ? from : _textFileStartPosition, forward ? long.MaxValue : from, "Searching duplicate lines", (p0, p1) =>
+                    if (!ScanDuplicateLines(textFile, keyColumns, forward ? from : _textFileStartPosition, forward ? long.MaxValue : from, "Searching duplicate lines", false, (p0, p1, n) =>
                     {
                         start = p0;
                         end = p1;
@@ -157,7 +179,7 @@ namespace RALRAREX.Editor
                     long line = _caretAtSearchMatch && _selectionStartPos >= 0 && _selectionEndPos >= 0
                         ? Math.Min(_selectionStartPos, _selectionEndPos) : DuplicateSearchStart(textFile, true);
                     bool found = false;
-                    if (!ScanDuplicateLines(textFile, keyColumns, line, line + 1, "Removing duplicate line", (p0, p1) =>
+                    if (!ScanDuplicateLines(textFile, keyColumns, line, line + 1, "Removing duplicate line", false, (p0, p1, n) =>
                     {
                         textFile.Remove(p0, p1 - p0);
                         found = true;
@@ -197,13 +219,13 @@ namespace RALRAREX.Editor
                     if (!EnsureTextFileCanBeModified(textFile)) return false;
                     long line = LineStartOf(textFile, _caretLineFilePosition + _caretLineBytePosition, _textFileStartPosition);
                     long count = 0;
-                    bool done = ScanDuplicateLines(textFile, keyColumns, forward ? line : _textFileStartPosition, forward ? long.MaxValue : line, "Removing duplicate lines", (p0, p1) =>
+                    bool done = ScanDuplicateLines(textFile, keyColumns, forward ? line : _textFileStartPosition, forward ? long.MaxValue : line, "Removing duplicate lines", true, (p0, p1, n) =>
                     {
                         // A last line without a line break takes the break of the line before it.
                         if (p1 == _textFileEndPosition && p0 > _textFileStartPosition && !IsLineBreakBefore(textFile, p1))
                             p0 = LineBreakStart(textFile, p0);
                         textFile.Remove(p0, p1 - p0);
-                        count++;
+                        count += n;
                         return p1 - p0;
                     });
                     InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET);

@@ -244,7 +244,7 @@ namespace RALRAREX.Editor
                 ResetCaretLineModel();
                 _caretAtSearchMatch = false;
                 if (_selectionStartPos >= 0)
-                    _selectionStartPos = ShiftPosition(_selectionStartPos, position, stripLength, editLength, _selectionStartPos == _selectionEndPos);
+                    _selectionStartPos = ShiftPosition(_selectionStartPos, position, stripLength, editLength, false);
                 if (_selectionEndPos >= 0)
                     _selectionEndPos = ShiftPosition(_selectionEndPos, position, stripLength, editLength, true);
                 for (int r = 0; r < _positionRegister.Length; r++)
@@ -429,10 +429,10 @@ namespace RALRAREX.Editor
             return null;
         }
 
-        /// <summary>Typed characters are text for the view, not menu mnemonics.</summary>
+        /// <summary>Typed characters are text for the view; only Alt+letter stays a menu mnemonic.</summary>
         protected override bool IsInputChar(char charCode)
         {
-            return true;
+            return (ModifierKeys & Keys.Alt) == 0;
         }
 
         protected override void OnKeyPress(KeyPressEventArgs e)

@@ -241,7 +241,7 @@ namespace RALRAREX.Editor
                 return;
             SizeF cell = CellSize;
             int rows = Math.Max(1, (int)((ClientSize.Height - (_hScroll.Visible ? _hScroll.Height : 0)) / cell.Height));
-            int columns = Math.Max(1, (int)((ClientSize.Width - _vScroll.Width - GutterWidth(_shownModel)) / cell.Width));
+            int columns = Math.Max(1, (int)((ClientSize.Width - _vScroll.Width - GutterWidth(_shownModel)) / cell.Width) - 1);
             ViewModel model;
             try
             {

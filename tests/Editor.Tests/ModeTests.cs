@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 
 using RALRAREX.Common;
 using RALRAREX.Common.RE;
@@ -16,17 +17,9 @@ namespace RALRAREX.Editor.Tests
         private const string KEYWORD = "0000FF", STRING = "A31515", COMMENT = "008000", NUMBER = "098658";
 
         private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "ModeTests." + Guid.NewGuid().ToString("N"));
-        private readonly string _savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-        public ModeTests()
-        {
-            // The user's data folder (AppContext.LocalUserDataPath) is moved into a temporary folder.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedDataHome);
             if (Directory.Exists(_dataHome))
                 Directory.Delete(_dataHome, true);
         }
@@ -38,6 +31,11 @@ namespace RALRAREX.Editor.Tests
                 typeof(Func<string, object, Stream, Stream, Stream, ViewMode>),
                 typeof(FormEditor).GetMethod("CreateViewMode", BindingFlags.NonPublic | BindingFlags.Static));
             return loader.Load(TimeSpan.Zero, name + ".xml", null, create);
+        }
+
+        private static IEnumerable<ToolStripMenuItem> MenuItems(ToolStripItemCollection items)
+        {
+            return items.OfType<ToolStripMenuItem>().SelectMany(i => new[] { i }.Concat(MenuItems(i.DropDownItems)));
         }
 
         private static string FirstTag(Matcher matcher, string path)
@@ -59,6 +57,33 @@ namespace RALRAREX.Editor.Tests
             Assert.Equal("Source.CSharp", FormEditor.GetDefaultViewMode(@"C:\work\Program.CS", "none"));
             Assert.Equal("Text", FormEditor.GetDefaultViewMode("/work/readme.txt", "none"));
             Assert.Equal("none", FormEditor.GetDefaultViewMode("/work/image.png", "none"));
+        }
+
+        [Fact]
+        public void CSharpFileOpensInItsModeAndViewModesSwitchesIt()
+        {
+            Directory.CreateDirectory(_dataHome);
+            string path = Path.Combine(_dataHome, "Program.cs");
+            File.WriteAllText(path, "class A { }\n");
+            FormEditor form = Program.Start(new[] { path });
+            try
+            {
+                TextFileView view = form.ActiveView;
+                Assert.Equal("Source.CSharp", view.ViewModeName);
+                Assert.Equal(4, view.TabWidth);
+                ToolStripMenuItem text = MenuItems(form.Controls.OfType<MenuStrip>().Single().Items).Single(i => "Text".Equals(i.Tag));
+                text.PerformClick();
+                Assert.Equal("Text", view.ViewModeName);
+                Assert.Equal(8, view.TabWidth);
+            }
+            finally
+            {
+                foreach (Form f in Application.OpenForms.OfType<FormEditor>().ToList())
+                {
+                    f.Close();
+                    f.Dispose();
+                }
+            }
         }
 
         [Fact]
@@ -96,7 +121,18 @@ namespace RALRAREX.Editor.Tests
         [Fact]
         public void UserModeFileOverridesTheShippedOne()
         {
-            var loader = new ModeLoader();
+            // The user's data folder (AppContext.LocalUserDataPath) is moved into a temporary folder.
+            string savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+            ModeLoader loader;
+            try
+            {
+                loader = new ModeLoader();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", savedDataHome);
+            }
             Directory.CreateDirectory(loader.UserBasePath);
             File.WriteAllText(Path.Combine(loader.UserBasePath, "Source.CSharp.xml"),
                 "<mode tabWidth='2'><categories><category name='Keyword' color='Red'/></categories></mode>");

@@ -58,7 +58,21 @@ namespace RALRAREX.Editor.Tests
         [Fact]
         public void ShowsTheFileAndMovesTheCaretByLettersLinesAndEnds()
         {
-            TextFileView view = Open("abc\r\ndef\nxyz");
+            File.WriteAllText(_path, "abc\r\ndef\nxyz");
+            FormEditor form = Program.Start(new[] { _path });
+            try
+            {
+                ShowsAndMoves(form.ActiveView);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        private static void ShowsAndMoves(TextFileView view)
+        {
+            Pump(view);
             Assert.StartsWith("abc", view.ShownModel.Rows[0].Text);
             Assert.Equal(3, view.ShownModel.Rows.Count);
             Assert.Equal(1, view.CaretPosition.Line);
@@ -194,16 +208,20 @@ namespace RALRAREX.Editor.Tests
         public void EditsMoveTheCachedLinesAndTheCaretOfAnotherView()
         {
             TextFileView view = Open("abc\ndef\nghi\n");
-            var second = new TextFileView { Dock = DockStyle.Fill, TextFile = _file };
-            _form.Controls.Add(second);
-            second.SynchronizeView(view);
-            Pump(second, TextFileView.CmdMoveLineDown, TextFileView.CmdMoveLineDown);
-            Assert.Equal(8, second.CaretPosition.Position);
+            using (var other = new Form())
+            {
+                var second = new TextFileView { Dock = DockStyle.Fill, TextFile = _file };
+                other.Controls.Add(second);
+                other.Show();
+                second.SynchronizeView(view);
+                Pump(second, TextFileView.CmdMoveLineDown, TextFileView.CmdMoveLineDown);
+                Assert.Equal(8, second.CaretPosition.Position);
 
-            Pump(view, TextFileView.CmdInsertText("12\n"));
-            Pump(second);
-            Assert.Equal(11, second.CaretPosition.Position);
-            Assert.Equal(4, second.CaretPosition.Line);
+                Pump(view, TextFileView.CmdInsertText("12\n"));
+                Pump(second);
+                Assert.Equal(11, second.CaretPosition.Position);
+                Assert.Equal(4, second.CaretPosition.Line);
+            }
             Assert.StartsWith("12", view.ShownModel.Rows[0].Text);
             Assert.StartsWith("abc", view.ShownModel.Rows[1].Text);
             Assert.Equal(2, view.ShownModel.Rows[1].LineNumber == 0 ? 2 : view.ShownModel.Rows[1].LineNumber);
@@ -247,6 +265,15 @@ namespace RALRAREX.Editor.Tests
 
             it = cache.Locate(8, false, out offset);
             Assert.Equal(it.Length - it.Current.TextLength, offset); // "ef" now starts at 8
+
+            // past its capacity the cache forgets the oldest lines; the others keep their positions
+            for (int i = 0; i < 6000; i++)
+                cache.Store(i * 3L, new LineModel("ab\n", 3, i + 1, 0));
+            it = cache.Locate(5999 * 3, false, out offset);
+            Assert.Equal(6000, it.Current.LineNumber);
+            Assert.Equal(it.Length - 3, offset);
+            it = cache.Locate(0, false, out offset);
+            Assert.True(it.Length - it.Current.TextLength > 0); // the first lines became gap
         }
     }
 }

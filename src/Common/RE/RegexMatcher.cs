@@ -10,7 +10,8 @@ namespace RALRAREX.Common.RE
     /// The expressions of a grammar are tried as alternatives of one expression, so at one position
     /// the earliest added expression wins. The input is decoded with the grammar's encoding when the
     /// final chunk arrives; match positions and lengths are in bytes. A match whose action has a
-    /// <see cref="Grammar.MatchAction.Successor"/> switches the scan to that grammar.
+    /// <see cref="Grammar.MatchAction.Successor"/> switches the scan to that grammar. How much a
+    /// match takes is up to the expression's own quantifiers.
     /// </summary>
     sealed class RegexMatcher : Matcher
     {
