@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using RALRAREX.WinForms;
 using Xunit;
@@ -277,31 +278,38 @@ namespace RALRAREX.Editor.Tests
         public void InputDialogRefusesInputNotMatchingThePattern()
         {
             bool refused = false;
-            using (Timer timer = new Timer { Interval = 50 })
+            string result = null;
+            // On a thread of its own, since closing the last editor window in an earlier test ends the
+            // message loops of the test thread.
+            Thread thread = new Thread(() =>
             {
-                timer.Tick += (s, e) =>
+                using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
                 {
-                    Form dialog = Application.OpenForms.OfType<FormInputDialog>().FirstOrDefault();
-                    if (dialog == null)
+                    timer.Tick += (s, e) =>
                     {
-                        return;
-                    }
-                    timer.Stop();
-                    TextBox input = dialog.Controls.OfType<TextBox>().Single();
-                    input.Text = "abc";
-                    ((Button)dialog.AcceptButton).PerformClick();
-                    refused = dialog.Visible && !((Button)dialog.AcceptButton).Enabled;
-                    input.Text = "12";
-                    ((Button)dialog.AcceptButton).PerformClick();
-                };
-                timer.Start();
-                // the last editor window closed by a test before leaves a quit message behind
-                Application.DoEvents();
-                string result = FormInputDialog.QueryUserInput(null, SystemIcons.Question, "Tabulation", "Enter tabulation width",
-                    null, HorizontalAlignment.Right, new Regex(@"\d+"), "8", null);
-                Assert.True(refused);
-                Assert.Equal("12", result);
-            }
+                        Form dialog = Application.OpenForms.OfType<FormInputDialog>().FirstOrDefault();
+                        if (dialog == null)
+                        {
+                            return;
+                        }
+                        timer.Stop();
+                        TextBox input = dialog.Controls.OfType<TextBox>().Single();
+                        input.Text = "abc";
+                        ((Button)dialog.AcceptButton).PerformClick();
+                        refused = dialog.Visible && !((Button)dialog.AcceptButton).Enabled;
+                        input.Text = "12";
+                        ((Button)dialog.AcceptButton).PerformClick();
+                    };
+                    timer.Start();
+                    result = FormInputDialog.QueryUserInput(null, SystemIcons.Question, "Tabulation", "Enter tabulation width",
+                        null, HorizontalAlignment.Right, new Regex(@"\d+"), "8", null);
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            Assert.True(refused);
+            Assert.Equal("12", result);
         }
 
         #endregion
