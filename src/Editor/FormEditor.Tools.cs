@@ -35,7 +35,12 @@ namespace RALRAREX.Editor
                 case ExternalToolMode.StreamProcessor:
                     if (_activeView != null)
                     {
-                        _activeView.Post(TextFileView.CmdApplyExternalFilter(tool.ExecutablePath, arguments, directory));
+                        // Without a selection the tool filters the whole file.
+                        TextFileView.Command filter = TextFileView.CmdApplyExternalFilter(tool.ExecutablePath, arguments, directory);
+                        if (_activeView.HasSelection)
+                            _activeView.Post(filter);
+                        else
+                            _activeView.Post(TextFileView.CmdSelectAll, filter);
                     }
                     break;
                 case ExternalToolMode.InPlaceFileProcessor:

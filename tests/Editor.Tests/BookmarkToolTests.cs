@@ -267,13 +267,11 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
-        public void AStreamToolFiltersTheSelection()
+        public void AStreamToolWithoutASelectionFiltersTheWholeFile()
         {
             string path = MakeFile("a.txt", "c\nb\na\n");
             WithEditor(path, (form, store) =>
             {
-                form.ActiveView.Post(TextFileView.CmdSelectAll);
-                Pump(form);
                 Invoke(form, "ExecuteTool", new ExternalToolConfiguration("sort", "sort", "", null, ExternalToolMode.StreamProcessor, '\0'));
                 Pump(form);
                 Assert.Equal("a\nb\nc\n", Content(form.ActiveView.TextFile));
