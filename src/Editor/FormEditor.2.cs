@@ -627,7 +627,6 @@ namespace RALRAREX.Editor
             {
                 _dialogPanel = null;
                 this.Controls.Remove(dialog);
-                _activeView?.Select();
                 // ダイアログが単なるパネルなので Ｄｉｓｐｏｓｅ は呼び出し側で面倒をみる必用がある
                 //   (エディタが Ｄｉｓｐｏｓｅ する)
             }
