@@ -627,6 +627,8 @@ namespace RALRAREX.Editor
             {
                 _dialogPanel = null;
                 this.Controls.Remove(dialog);
+                // Keyboard focus goes back to the view; Mono already names it ActiveControl, so only Focus moves it.
+                _activeView?.Focus();
                 // ダイアログが単なるパネルなので Ｄｉｓｐｏｓｅ は呼び出し側で面倒をみる必用がある
                 //   (エディタが Ｄｉｓｐｏｓｅ する)
             }
