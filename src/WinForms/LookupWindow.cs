@@ -364,6 +364,7 @@ namespace RALRAREX.WinForms
                     }
                     break;
                 case Keys.Enter:
+                case Keys.Control | Keys.Enter:
                     CommitCurrent();
                     break;
                 case Keys.Escape:
