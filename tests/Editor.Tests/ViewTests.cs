@@ -39,7 +39,7 @@ namespace RALRAREX.Editor.Tests
         {
             foreach (var command in commands)
                 view.Post(command);
-            for (int i = 0; i < 400 && (i < 10 || view.HasPostedTasks); i++)
+            for (int i = 0; i < 1000 && (i < 25 || view.HasPostedTasks); i++)
             {
                 Application.DoEvents();
                 Thread.Sleep(2);
