@@ -559,6 +559,33 @@ namespace RALRAREX.Editor
 			return true;
 		}
 
+		/// <summary>
+		/// Moves the caret by the given number of letters (negative: backwards) across lines and returns
+		/// the letters left over when the text bounds were reached. Callers hold the file and view locks.
+		/// </summary>
+		private int SeekCaretByLetters(int remaining, bool considerControl)
+		{
+			// Analyze text data to pick up the remaining position for the removing end
+			while (LoadCaretLineModel() && remaining != 0)
+			{
+				// A StartColumn of ushort.MaxValue is treated as no column offset;
+				// otherwise the offset is added so tab stops are measured from the true
+				// line start and removed again after the seek.
+				int preColumnsSpan = _caretLineModel.StartColumn != ushort.MaxValue ? _caretLineModel.StartColumn : 0;
+				_caretLineColumnPosition += preColumnsSpan;
+				remaining = TextUtils.SeekRelativeLetterPosition(remaining, _caretLineModel.Text, _textFileEncoding, _tabWidth, considerControl, ref _caretLineBytePosition, ref _caretLineCharPosition, ref _caretLineColumnPosition);
+				_caretLineColumnPosition -= preColumnsSpan;
+				// Going backwards past the line start moves the file position back by one
+				// byte and extends the byte offset to match, so the absolute caret stays
+				// put while the next model is loaded from the earlier position.
+				if (remaining < 0 && _textFileStartPosition < _caretLineFilePosition) { _caretLineFilePosition -= 1; _caretLineBytePosition += 1; }
+				else if (remaining >= 0 && _caretLineBytePosition > 0 && _caretLineBytePosition == _caretLineModel.TextLength && (_caretLineFilePosition + _caretLineBytePosition < _textFileEndPosition || TextUtils.IsClosedLine(_caretLineModel.Text))) { _caretLineFilePosition += _caretLineBytePosition; _caretLineBytePosition = 0; }
+				else break;
+				ResetCaretLineModel();
+			}
+			return remaining;
+		}
+
 		public bool DeleteText(int removeLiterals, bool considerControl)
 		{
 			TextFile textFile = _textFile;
@@ -570,25 +597,7 @@ namespace RALRAREX.Editor
 				{
 					if (!EnsureTextFileCanBeModified(textFile)) return false;
 					long removePosition = _caretLineFilePosition + _caretLineBytePosition;
-					int remaining = removeLiterals;
-					// Analyze text data to pick up the remaining position for the removing end
-					while (LoadCaretLineModel() && remaining != 0)
-					{
-						// A StartColumn of ushort.MaxValue is treated as no column offset;
-						// otherwise the offset is added so tab stops are measured from the true
-						// line start and removed again after the seek.
-						int preColumnsSpan = _caretLineModel.StartColumn != ushort.MaxValue ? _caretLineModel.StartColumn : 0;
-						_caretLineColumnPosition += preColumnsSpan;
-						remaining = TextUtils.SeekRelativeLetterPosition(remaining, _caretLineModel.Text, _textFileEncoding, _tabWidth, considerControl, ref _caretLineBytePosition, ref _caretLineCharPosition, ref _caretLineColumnPosition);
-						_caretLineColumnPosition -= preColumnsSpan;
-						// Going backwards past the line start moves the file position back by one
-						// byte and extends the byte offset to match, so the absolute caret stays
-						// put while the next model is loaded from the earlier position.
-						if (remaining < 0 && _textFileStartPosition < _caretLineFilePosition) { _caretLineFilePosition -= 1; _caretLineBytePosition += 1; }
-						else if (remaining >= 0 && _caretLineBytePosition > 0 && _caretLineBytePosition == _caretLineModel.TextLength && (_caretLineFilePosition + _caretLineBytePosition < _textFileEndPosition || TextUtils.IsClosedLine(_caretLineModel.Text))) { _caretLineFilePosition += _caretLineBytePosition; _caretLineBytePosition = 0; }
-						else break;
-						ResetCaretLineModel();
-					}
+					int remaining = SeekCaretByLetters(removeLiterals, considerControl);
 					_caretAtSearchMatch = false;
 					// A backward delete leaves the caret before removePosition, so the length is
 					// negative here; the view relies on Remove handling a range given from its far

@@ -145,18 +145,7 @@ namespace RALRAREX.Editor
         {
             return WithLocks(() =>
             {
-                int remaining = repeat;
-                while (LoadCaretLineModel() && remaining != 0)
-                {
-                    int preColumnsSpan = _caretLineModel.StartColumn != ushort.MaxValue ? _caretLineModel.StartColumn : 0;
-                    _caretLineColumnPosition += preColumnsSpan;
-                    remaining = TextUtils.SeekRelativeLetterPosition(remaining, _caretLineModel.Text, _textFileEncoding, _tabWidth, considerControl, ref _caretLineBytePosition, ref _caretLineCharPosition, ref _caretLineColumnPosition);
-                    _caretLineColumnPosition -= preColumnsSpan;
-                    if (remaining < 0 && _textFileStartPosition < _caretLineFilePosition) { _caretLineFilePosition -= 1; _caretLineBytePosition += 1; }
-                    else if (remaining >= 0 && _caretLineBytePosition > 0 && _caretLineBytePosition == _caretLineModel.TextLength && (CaretFilePosition < _textFileEndPosition || TextUtils.IsClosedLine(_caretLineModel.Text))) { _caretLineFilePosition += _caretLineBytePosition; _caretLineBytePosition = 0; }
-                    else break;
-                    ResetCaretLineModel();
-                }
+                int remaining = SeekCaretByLetters(repeat, considerControl);
                 LoadCaretLineModel();
                 _caretLineColumnDesiredPosition = _caretLineColumnPosition;
                 CaretMoved();
