@@ -52,8 +52,5 @@ namespace RALRAREX.Common
 
         public override string ToString()
             => new StringBuilder().Append('<').Append(Item1).Append(';').Append(Item2).Append('>').ToString();
-
-        public static bool operator ==(STuple<T1, T2> x, STuple<T1, T2> y) => x.Equals(y);
-        public static bool operator !=(STuple<T1, T2> x, STuple<T1, T2> y) => !x.Equals(y);
     }
 }

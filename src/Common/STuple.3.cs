@@ -52,8 +52,5 @@ namespace RALRAREX.Common
 
         public override string ToString()
             => new StringBuilder().Append('<').Append(Item1).Append(';').Append(Item2).Append(';').Append(Item3).Append('>').ToString();
-
-        public static bool operator ==(STuple<T1, T2, T3> x, STuple<T1, T2, T3> y) => x.Equals(y);
-        public static bool operator !=(STuple<T1, T2, T3> x, STuple<T1, T2, T3> y) => !x.Equals(y);
     }
 }

@@ -33,15 +33,7 @@ namespace RALRAREX.Editor
             switch (tool.Mode)
             {
                 case ExternalToolMode.StreamProcessor:
-                    if (_activeView != null)
-                    {
-                        // Without a selection the tool filters the whole file.
-                        TextFileView.Command filter = TextFileView.CmdApplyExternalFilter(tool.ExecutablePath, arguments, directory);
-                        if (_activeView.HasSelection)
-                            _activeView.Post(filter);
-                        else
-                            _activeView.Post(TextFileView.CmdSelectAll, filter);
-                    }
+                    _activeView?.Post(TextFileView.CmdApplyExternalFilter(tool.ExecutablePath, arguments, directory));
                     break;
                 case ExternalToolMode.InPlaceFileProcessor:
                     ExecuteInPlaceTool(tool, arguments, directory);

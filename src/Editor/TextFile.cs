@@ -169,7 +169,7 @@ namespace RALRAREX.Editor
             return IsUnit(buffer, unit, _lf) || (IsUnit(buffer, unit, _cr) && !IsUnit(buffer, position, _lf));
         }
 
-        private bool IsUnit(FileBuffer buffer, long position, byte[] unit)
+        internal bool IsUnit(FileBuffer buffer, long position, byte[] unit)
         {
             if (position + unit.Length > Size)
             {

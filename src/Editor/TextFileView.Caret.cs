@@ -750,51 +750,30 @@ namespace RALRAREX.Editor
         /// <summary>Calls onBreak with the position after each line break in [from, to) until it returns false.</summary>
         private void ScanLineBreaks(long from, long to, IProgressMonitor monitor, Func<long, bool> onBreak)
         {
-            Encoding encoding = _textFileEncoding;
-            byte[] lf = encoding.GetBytes("\n"), cr = encoding.GetBytes("\r");
-            int unit = Math.Max(1, _textFile.CharBlockLength);
-            long size = _textFile.Size;
+            BitmapScanner scanner = _textFile.GetLineBreakScanner();
             byte[] data = new byte[1 << 16];
             long p = from;
             while (p < to)
             {
                 if (monitor != null && monitor.Report(null, () => (float)(p - from) / Math.Max(1, to - from)))
                     return;
-                int n = _textFile.Read(p, (int)Math.Min(data.Length, size - p), data, 0);
+                int n = _textFile.Read(p, (int)Math.Min(data.Length, to - p), data, 0);
                 if (n <= 0)
                     return;
-                int limit = (int)Math.Min(n, to - p);
-                int i = 0;
-                for (; i + unit <= limit; i += unit)
+                for (int i = 0; i < n; )
                 {
-                    if (IsBytesAt(data, i, lf))
+                    i = scanner.Scan(data, i, n - i);
+                    for (bool match = scanner.HasMatch; match; match = scanner.NextMatch())
                     {
-                        if (!onBreak(p + i + lf.Length))
-                            return;
-                    }
-                    else if (IsBytesAt(data, i, cr))
-                    {
-                        int j = i + cr.Length;
-                        if (j + lf.Length > n && p + j + lf.Length <= size && i > 0)
-                            break; // read again from the CR to see what follows it
-                        if (j + lf.Length <= n && IsBytesAt(data, j, lf))
-                            i += lf.Length;
-                        if (!onBreak(p + i + cr.Length))
+                        if (!onBreak(p + i - scanner.MatchOffset + scanner.MatchLength))
                             return;
                     }
                 }
-                p += Math.Max(i, unit);
+                p += n;
             }
-        }
-
-        private static bool IsBytesAt(byte[] data, int index, byte[] bytes)
-        {
-            for (int k = 0; k < bytes.Length; k++)
-            {
-                if (data[index + k] != bytes[k])
-                    return false;
-            }
-            return true;
+            scanner.Finish();
+            if (scanner.HasMatch)
+                onBreak(p - scanner.MatchOffset + scanner.MatchLength);
         }
         #endregion
 

@@ -94,7 +94,7 @@ namespace RALRAREX.Editor
                     else if (c == '\r')
                     {
                         closed = true;
-                        if (p + lf.Length <= forcedEnd && IsBytesAt(fileBuffer, p, lf))
+                        if (p + lf.Length <= forcedEnd && _textFile.IsUnit(fileBuffer, p, lf))
                         {
                             text.Append('\n');
                             p += lf.Length;
@@ -139,16 +139,6 @@ namespace RALRAREX.Editor
                     return 0;
             }
             return fileBuffer.Data[position - fileBuffer.Position];
-        }
-
-        private bool IsBytesAt(FileBuffer fileBuffer, long position, byte[] bytes)
-        {
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                if (ReadByte(fileBuffer, position + i) != bytes[i])
-                    return false;
-            }
-            return true;
         }
 
         /// <summary>

@@ -466,11 +466,10 @@ namespace RALRAREX.Editor
                         var runs = new List<long>();
                         string text = window.Text;
                         int end = Math.Min(before, text.Length);
-                        for (int start = fromChar; start < end; )
+                        foreach (var line in LinesOf(window, fromChar, before))
                         {
-                            int brk = text.IndexOfAny(new[] { '\n', '\r' }, start, end - start);
-                            int next = brk < 0 ? end : (text[brk] == '\r' && brk + 1 < text.Length && text[brk + 1] == '\n') ? brk + 2 : brk + 1;
-                            if (pattern.IsMatch(text.Substring(start, (brk < 0 ? end : brk) - start)) != inverse)
+                            int start = line.Item1, next = line.Item3;
+                            if (pattern.IsMatch(text.Substring(start, line.Item2 - start)) != inverse)
                             {
                                 count++;
                                 long p0 = window.ByteOf(start);
@@ -479,13 +478,12 @@ namespace RALRAREX.Editor
                                 else
                                 {
                                     // A last line without a line break takes the break of the kept line before it.
-                                    if (brk < 0 && window.AtEnd && start > fromChar)
+                                    if (line.Item2 == next && window.AtEnd && start > fromChar)
                                         p0 = window.ByteOf(start - (start >= 2 && text[start - 2] == '\r' && text[start - 1] == '\n' ? 2 : 1));
                                     runs.Add(p0);
                                     runs.Add(window.ByteOf(next));
                                 }
                             }
-                            start = next;
                         }
                         long delta = 0;
                         for (int i = runs.Count - 2; i >= 0; i -= 2)

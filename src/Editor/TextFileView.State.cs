@@ -193,12 +193,6 @@ namespace RALRAREX.Editor
             }
         }
 
-        /// <summary>True when some text is selected.</summary>
-        internal bool HasSelection
-        {
-            get { return _selectionStartPos >= 0 && _selectionEndPos >= 0 && _selectionStartPos != _selectionEndPos; }
-        }
-
         /// <summary>True when the view shows only a part of the file.</summary>
         public bool IsNorrowed
         {

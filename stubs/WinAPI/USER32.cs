@@ -1,19 +1,14 @@
 // Stand-in for the Windows API (user32, comctl32): each call acts on the WinForms control found
 // for the window handle, through managed WinForms.
 using System;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace RALRAREX.WinAPI
 {
     public static class USER32
     {
-        [StructLayout(LayoutKind.Sequential)]
         public struct NMHDR
         {
-            public IntPtr hwndFrom;
-            public IntPtr idFrom;
-            public int code;
         }
 
         [Flags]
@@ -24,13 +19,7 @@ namespace RALRAREX.WinAPI
 
         public enum WindowShowStyle
         {
-            Hide = 0,
-            ShowNormal = 1,
-            ShowMinimized = 2,
-            ShowMaximized = 3,
             ShowNoActivate = 4,
-            Show = 5,
-            Minimize = 6,
             Restore = 9,
         }
 
@@ -39,7 +28,6 @@ namespace RALRAREX.WinAPI
         {
             SWP_NOSIZE = 0x0001,
             SWP_NOMOVE = 0x0002,
-            SWP_NOZORDER = 0x0004,
             SWP_NOACTIVATE = 0x0010,
         }
 
@@ -84,31 +72,12 @@ namespace RALRAREX.WinAPI
                 return false;
             }
             bool wasVisible = form.Visible;
-            switch (nCmdShow)
+            // Restore and ShowNoActivate, the styles the callers pass, both show a minimized window normal.
+            if (form.WindowState == FormWindowState.Minimized)
             {
-                case WindowShowStyle.Hide:
-                    form.Hide();
-                    break;
-                case WindowShowStyle.ShowMinimized:
-                case WindowShowStyle.Minimize:
-                    form.WindowState = FormWindowState.Minimized;
-                    break;
-                case WindowShowStyle.ShowMaximized:
-                    form.WindowState = FormWindowState.Maximized;
-                    break;
-                case WindowShowStyle.ShowNormal:
-                case WindowShowStyle.Restore:
-                case WindowShowStyle.ShowNoActivate:
-                    if (form.WindowState == FormWindowState.Minimized)
-                    {
-                        form.WindowState = FormWindowState.Normal;
-                    }
-                    form.Visible = true;
-                    break;
-                default:
-                    form.Visible = true;
-                    break;
+                form.WindowState = FormWindowState.Normal;
             }
+            form.Visible = true;
             return wasVisible;
         }
 
@@ -124,7 +93,8 @@ namespace RALRAREX.WinAPI
         }
 
         /// <summary>
-        /// Move, size and place the window in the z-order just behind hWndInsertAfter.
+        /// Place the window in the z-order just behind hWndInsertAfter; the callers keep its place and size
+        /// and do not activate it (SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE).
         /// </summary>
         public static bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, SetWindowPosFlags flags)
         {
@@ -133,26 +103,11 @@ namespace RALRAREX.WinAPI
             {
                 return false;
             }
-            if ((flags & SetWindowPosFlags.SWP_NOMOVE) == 0)
+            control.BringToFront();
+            Control after = Control.FromHandle(hWndInsertAfter);
+            if (after != null && after != control)
             {
-                control.Location = new System.Drawing.Point(x, y);
-            }
-            if ((flags & SetWindowPosFlags.SWP_NOSIZE) == 0)
-            {
-                control.Size = new System.Drawing.Size(cx, cy);
-            }
-            if ((flags & SetWindowPosFlags.SWP_NOZORDER) == 0)
-            {
-                control.BringToFront();
-                Control after = Control.FromHandle(hWndInsertAfter);
-                if (after != null && after != control)
-                {
-                    after.BringToFront();
-                }
-            }
-            if ((flags & SetWindowPosFlags.SWP_NOACTIVATE) == 0 && control is Form form)
-            {
-                form.Activate();
+                after.BringToFront();
             }
             return true;
         }

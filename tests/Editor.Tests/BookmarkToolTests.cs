@@ -267,18 +267,6 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
-        public void AStreamToolWithoutASelectionFiltersTheWholeFile()
-        {
-            string path = MakeFile("a.txt", "c\nb\na\n");
-            WithEditor(path, (form, store) =>
-            {
-                Invoke(form, "ExecuteTool", new ExternalToolConfiguration("sort", "sort", "", null, ExternalToolMode.StreamProcessor, '\0'));
-                Pump(form);
-                Assert.Equal("a\nb\nc\n", Content(form.ActiveView.TextFile));
-            });
-        }
-
-        [Fact]
         public void CancelInTheParameterDialogRunsNothing()
         {
             string path = MakeFile("a.txt", "abc\n");

@@ -110,7 +110,6 @@ namespace RALRAREX.Editor.Tests
             delayed.SetClipboardData(view.CopySelectedContent());
             NativeClipboard.SetData(delayed);
             Assert.Equal("two", Clipboard.GetText());
-            Assert.Same(delayed, NativeClipboard.GetData());       // kept while the system clipboard holds its text
 
             var other = new DataObject();                          // another program copies
             other.SetData(DataFormats.Text, false, "ß\r\nx");

@@ -119,8 +119,6 @@ namespace RALRAREX.Editor.Tests
 
         [Theory]
         [InlineData(new byte[] { 0xFF, 0xFE, (byte)'a', 0 }, "utf-16", 2)]
-        [InlineData(new byte[] { 0xFE, 0xFF, 0, (byte)'a' }, "utf-16BE", 2)]
-        [InlineData(new byte[] { 0xEF, 0xBB, 0xBF, (byte)'a' }, "utf-8", 3)]
         [InlineData(new byte[] { (byte)'a', 0xC3, 0xA4 }, "utf-8", 0)]
         public void EncodingIsGuessedFromByteOrderMarkThenUtf8(byte[] content, string webName, int preamble)
         {

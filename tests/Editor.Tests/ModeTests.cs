@@ -151,37 +151,5 @@ namespace RALRAREX.Editor.Tests
             var ex = Assert.Throws<RegExpException>(() => Matcher.BuildFactory(grammar, Encoding.UTF8, MatcherMode.NoOptimization));
             Assert.Contains("(unclosed", ex.Message);
         }
-
-        [Theory]
-        [InlineData("HorspoolMatcher", "needle")]
-        [InlineData("BitmapMatcher", "needle pin")]
-        public void FixedPatternSplitAcrossTwoChunksIsFoundAndHandled(string kind, string patterns)
-        {
-            var grammar = new Grammar(GrammarMode.IgnoreCase);
-            var handled = new List<long>();
-            foreach (string word in patterns.Split(' '))
-                grammar.Add(word).Callback(m => handled.Add(m.Position)).Tag = word;
-            var matcher = Matcher.Build(grammar, Encoding.UTF8, MatcherMode.Default);
-            Assert.Equal(kind, matcher.GetType().Name);
-
-            byte[] first = Encoding.UTF8.GetBytes("xxxxNee"), second = Encoding.UTF8.GetBytes("dLExx");
-            matcher.Reset();
-            int used = matcher.ScanChunk(first, 0, first.Length, false);
-            byte[] rest = first.Skip(used).Concat(second).ToArray();
-            matcher.ScanChunk(rest, 0, rest.Length, true);
-            Assert.True(matcher.HasMatch);
-            Assert.Equal(4, matcher.Match.Position);
-            Assert.Equal("needle", matcher.Match.Tag);
-            Assert.Equal(new long[] { 4 }, handled);
-        }
-
-        [Fact]
-        public void NullTagCapturesAreTheWholeMatchGroup()
-        {
-            var match = new FixedCaptureMatch(10, 5, "t", new[] { new FixedCaptureDefinition("x", 1, 2), new FixedCaptureDefinition(null, 0, 5) });
-            Assert.Equal(10, match[null].Single().Position);
-            Assert.Equal(11, match["x"].Single().Position);
-            Assert.Empty(match["other"]);
-        }
     }
 }

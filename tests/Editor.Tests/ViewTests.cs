@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,17 +36,20 @@ namespace RALRAREX.Editor.Tests
             return view;
         }
 
-        /// <summary>Runs the posted commands and the model rebuilds they ask for.</summary>
+        private static readonly FieldInfo PendingStatus = typeof(TextView).GetField("_pendingStatus", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        /// <summary>Runs the posted commands and the model rebuilds they ask for, until the view is settled (at most 10 s).</summary>
         private static void Pump(TextFileView view, params TextFileView.Command[] commands)
         {
             foreach (var command in commands)
                 view.Post(command);
-            for (int i = 0; i < 1000 && (i < 25 || view.HasPostedTasks); i++)
+            var stopwatch = Stopwatch.StartNew();
+            do
             {
                 Application.DoEvents();
                 Thread.Sleep(2);
             }
-            Application.DoEvents();
+            while ((view.HasPostedTasks || (int)PendingStatus.GetValue(view) != 0) && stopwatch.ElapsedMilliseconds < 10000);
             Assert.False(view.OperationStatus != null && view.OperationStatus.IsError, view.OperationStatus?.Status + " " + view.OperationStatus?.Exception);
         }
 
