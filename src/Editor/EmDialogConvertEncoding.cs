@@ -152,6 +152,7 @@ namespace RALRAREX.Editor
             try
             {
                 view.Post(TextFileView.CmdConvertEncoding(encSrc, encTgt, FallbackCharacter));
+                SourceEncoding = encTgt;
             }
             catch (Exception ex)
             {

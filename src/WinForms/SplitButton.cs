@@ -18,6 +18,7 @@ namespace RALRAREX.WinForms
         private ToolStripMenuItem _previewItem;
         private ToolStripMenuItem _deferredItem;
         private bool _followCheckedItem = true;
+        private bool _followClickedItem;
         private bool _skipClick;
         private readonly Timer _deferTimer = new Timer();
 
@@ -41,6 +42,7 @@ namespace RALRAREX.WinForms
                     foreach (ToolStripItem item in _dropDownMenu.Items)
                     {
                         item.Click -= OnMenuItemClick;
+                        if (item is ToolStripMenuItem menuItem) menuItem.CheckedChanged -= OnMenuItemCheckedChanged;
                     }
                 }
                 _dropDownMenu = value;
@@ -50,7 +52,7 @@ namespace RALRAREX.WinForms
                     value.ItemAdded += OnMenuItemAdded;
                     foreach (ToolStripItem item in value.Items)
                     {
-                        item.Click += OnMenuItemClick;
+                        OnMenuItemAdded(value, new ToolStripItemEventArgs(item));
                     }
                 }
                 UpdateFace();
@@ -74,7 +76,15 @@ namespace RALRAREX.WinForms
         /// <summary>
         /// A clicked menu item becomes the follow item and the only checked one.
         /// </summary>
-        public bool FollowDropDownClickedItem { get; set; }
+        public bool FollowDropDownClickedItem
+        {
+            get { return _followClickedItem; }
+            set
+            {
+                _followClickedItem = value;
+                DropDownMenu = _dropDownMenu;
+            }
+        }
 
         /// <summary>
         /// Show the follow item rather than a deferred preview; setting it drops the preview.
@@ -152,6 +162,18 @@ namespace RALRAREX.WinForms
         private void OnMenuItemAdded(object sender, ToolStripItemEventArgs e)
         {
             e.Item.Click += OnMenuItemClick;
+            if (e.Item is ToolStripMenuItem menuItem)
+            {
+                // a click checks the item before its own Click handlers run (on .NET and Mono alike),
+                // so they already see it as the follow item
+                menuItem.CheckOnClick = FollowDropDownClickedItem;
+                menuItem.CheckedChanged += OnMenuItemCheckedChanged;
+            }
+        }
+
+        private void OnMenuItemCheckedChanged(object sender, EventArgs e)
+        {
+            if (((ToolStripMenuItem)sender).Checked) OnMenuItemClick(sender, e);
         }
 
         private void OnMenuItemClick(object sender, EventArgs e)

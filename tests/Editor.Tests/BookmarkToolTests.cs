@@ -303,6 +303,24 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void TheConvertPanelConvertsBackFromTheEncodingItConvertedTo()
+        {
+            string path = MakeFile("a.txt", "Grüße\n");
+            WithEditor(path, (form, store) =>
+            {
+                Invoke(null, "CommandDialogConvertEncoding", form, new KeyEventArgs(Keys.None));
+                var panel = (EmDialogConvertEncoding)typeof(FormEditor).GetField("_dialogPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                foreach (string target in new[] { "utf-16", "utf-8" })
+                {
+                    panel.TargetEncoding = target;
+                    panel.Controls.OfType<RALRAREX.WinForms.SplitButton>().Single().PerformClick();
+                    Pump(form);
+                }
+                Assert.Equal("Grüße\n", Content(form.ActiveView.TextFile));
+            });
+        }
+
+        [Fact]
         public void TheToolDialogAddsEditsMovesAndRemovesTools()
         {
             var tools = new ExternalTools(Path.Combine(_dir, "tools.csv"), Path.Combine(_dir, "none.csv"));

@@ -270,6 +270,27 @@ namespace RALRAREX.Editor.Tests
             }
         }
 
+        [Fact]
+        public void SplitButtonFollowsAClickedItemBeforeItsOwnClickHandlersRun()
+        {
+            using (SplitButton button = new SplitButton())
+            using (ContextMenuStrip menu = new ContextMenuStrip())
+            {
+                var first = new ToolStripMenuItem("first");
+                var second = new ToolStripMenuItem("second");
+                menu.Items.AddRange(new ToolStripItem[] { first, second });
+                string seen = null;
+                second.Click += (s, e) => seen = button.FollowDropDownItem.Text;
+                button.DropDownMenu = menu;
+                button.FollowDropDownClickedItem = true;
+                button.FollowDropDownItem = first;
+
+                second.PerformClick();
+
+                Assert.Equal("second", seen);
+            }
+        }
+
         #endregion
 
         #region Input dialog
