@@ -259,6 +259,12 @@ namespace RALRAREX.Editor
                 case ScrollEventType.ThumbPosition:
                 case ScrollEventType.First:
                 case ScrollEventType.Last:
+                    if (value >= maximum)
+                    {
+                        // the thumb at the end shows the last page, as Ctrl+End does
+                        Post(() => WithLocks(() => { _viewTopFilePosition = _textFileEndPosition; return ScrollPageUp(); }));
+                        break;
+                    }
                     lock (_sentinel)
                     {
                         double f = maximum <= 0 ? 0 : Math.Max(0, Math.Min(1, (double)value / maximum));

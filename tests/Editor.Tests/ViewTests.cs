@@ -205,6 +205,22 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void TheThumbAtTheEndShowsTheLastPageAsCtrlEndDoes()
+        {
+            var text = new StringBuilder();
+            for (int i = 0; i < 200; i++)
+                text.Append("line ").Append(i).Append('\n');
+            TextFileView view = Open(text.ToString());
+            Pump(view, TextFileView.CmdMoveToEndOfFile);
+            long lastPage = view.ViewTopFilePosition;
+            Pump(view, TextFileView.CmdMoveToStartOfFile);
+            typeof(TextFileView).GetMethod("OnScrollRequest", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(view, new object[] { true, ScrollEventType.ThumbPosition, 10000, 10000 });
+            Pump(view);
+            Assert.Equal(lastPage, view.ViewTopFilePosition);
+        }
+
+        [Fact]
         public void EditsMoveTheCachedLinesAndTheCaretOfAnotherView()
         {
             TextFileView view = Open("abc\ndef\nghi\n");
