@@ -82,7 +82,7 @@ namespace RALRAREX.Editor
                 SetSelectionEnd();
             else if (_selectionMode == SelectionMode.None)
                 _selectionStartPos = _selectionEndPos = -1;
-            InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | STATUS_CARET_MOVED);
+            InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET);
         }
 
         private void SetSelectionEnd()

@@ -221,6 +221,17 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void UpAndDownKeepTheCaretColumnAcrossAShorterLineWithATab()
+        {
+            TextFileView view = Open("0123456789abcdef\n\t89\n0123456789abcdef\n");
+            Pump(view, TextFileView.CmdMoveToPosition(14, false));
+            Pump(view, TextFileView.CmdMoveLineDown);
+            Assert.Equal(20, view.CaretPosition.Position);
+            Pump(view, TextFileView.CmdMoveLineDown);
+            Assert.Equal(21 + 14, view.CaretPosition.Position);
+        }
+
+        [Fact]
         public void EditsMoveTheCachedLinesAndTheCaretOfAnotherView()
         {
             TextFileView view = Open("abc\ndef\nghi\n");
