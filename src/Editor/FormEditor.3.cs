@@ -122,6 +122,7 @@ namespace RALRAREX.Editor
 		[KeyboardCommand("AbortOperation")]
 		static void CommandAbortOperation(FormEditor form, KeyEventArgs e)
 		{
+			form._activeView?.SetNextKeyHandler(null); // Escape also ends a key prompt of the view
 			form.OnRequestAbortOperation(form, e);
 		}
 

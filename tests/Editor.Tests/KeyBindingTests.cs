@@ -119,6 +119,27 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void EscapeEndsAKeyPromptOfTheView()
+        {
+            FormEditor form = Program.Start(new string[0]);
+            try
+            {
+                TextFileView view = form.ActiveView;
+                view.IsReadOnly = true; // a captured key typed in must not leave the file changed
+                view.CaptureNextCharacter();
+                view.SetNextKeyHandler((v, e) => { });
+                Assert.True(ProcessDialogKey(form, Keys.Escape));
+                var key = new KeyEventArgs(Keys.Control | Keys.B);
+                typeof(TextFileView).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(view, new object[] { key });
+                Assert.False(key.Handled); // neither the prompt nor the character capture takes the next key
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        [Fact]
         public void KeystrokesFormatParseAndTranslate()
         {
             foreach (Keys keys in new[] { Keys.Control | Keys.Shift | Keys.PageUp, Keys.Control | Keys.D1, Keys.Back, Keys.Alt | Keys.Enter })
