@@ -77,6 +77,11 @@ namespace RALRAREX.Editor
                 _logSaved = _logEnd = LOG_HEADER_LENGTH;
             }
             _logCurrent = _logSaved;
+            if (Modified)
+            {
+                // the unsaved text is not the saved state
+                _logSaved = -1;
+            }
             _log.SetLength(_logEnd);
             WriteLogHeader();
             return true;

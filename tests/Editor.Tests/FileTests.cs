@@ -218,6 +218,20 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void EditMadeBeforeTheLogIsAttachedStaysUnsavedAfterUndo()
+        {
+            using (var file = new TextFile(MakeFile("m.txt", Encoding.ASCII.GetBytes("abc")), null, RawDataFile.OpenMode.ExistingFile))
+            {
+                file.Insert(0, Encoding.ASCII.GetBytes("A"));
+                file.AttachLogFile(true, true);
+                file.Insert(0, Encoding.ASCII.GetBytes("B"));
+                Assert.True(file.Undo());
+                Assert.True(file.Modified);
+                file.Close(true);
+            }
+        }
+
+        [Fact]
         public void KeptLogIsFoundAgainAndReplayedAfterARestart()
         {
             string path = MakeFile("k.txt", Encoding.ASCII.GetBytes("abc"));
