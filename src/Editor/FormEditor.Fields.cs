@@ -214,8 +214,11 @@ namespace RALRAREX.Editor
 
         private void ResetWarning()
         {
-            _warningShown = false;
-            ShowStatus(null);
+            if (_warningShown)
+            {
+                _warningShown = false;
+                ShowStatus(null);
+            }
         }
 
         private void ShowMessage(string message, Color color, bool warning)
