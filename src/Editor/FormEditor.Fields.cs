@@ -170,7 +170,13 @@ namespace RALRAREX.Editor
             }
             if (form._activeView == null)
             {
+                // the new file clears the message bar: the error of a path that did not open is shown again
+                Exception error = form._exception;
                 CommandNewFile(form, null);
+                if (error != null)
+                {
+                    form.ShowException("Open file failed.", error);
+                }
             }
             return form;
         }

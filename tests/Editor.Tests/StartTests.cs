@@ -48,6 +48,21 @@ namespace RALRAREX.Editor.Tests
             }
         }
 
+        [Fact]
+        public void StartWithOnlyAPathThatDoesNotOpenShowsItsErrorBesideTheNewFile()
+        {
+            FormEditor form = Program.Start(new[] { Path.Combine(Path.GetTempPath(), "no-such-folder", "no-such.txt") });
+            try
+            {
+                Assert.True(form.ActiveView.TextFile.IsTemporaryFile);
+                Assert.StartsWith("Open file failed.", form.Controls.OfType<StatusStrip>().Single().Items["_messageBar"].Text);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
         /// <summary>
         /// Runs the licence gate; a timer answers the dialog by clicking <paramref name="button"/>,
         /// or closes it when null. Returns the gate's answer and whether the dialog came up.
