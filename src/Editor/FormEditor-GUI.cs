@@ -724,7 +724,7 @@ namespace RALRAREX.Editor {
             this._progressBar.Style = ProgressBarStyle.Continuous;
             this._progressBar.ToolTipText = "Click to abort operation";
             this._progressBar.Visible = false;
-            this._progressBar.Click += new System.EventHandler(this.OnRequestAbortOperation);
+            this._progressBar.ProgressBar.Click += new System.EventHandler(this.OnRequestAbortOperation);
             this._positionBar.DisplayStyle = ToolStripItemDisplayStyle.Text;
             this._positionBar.Name = "_positionBar";
             this._positionBar.Size = new Size(22, 17);
