@@ -170,7 +170,13 @@ namespace RALRAREX.Editor
             }
             if (form._activeView == null)
             {
+                // the new file clears the message bar: the error of a path that did not open is shown again
+                Exception error = form._exception;
                 CommandNewFile(form, null);
+                if (error != null)
+                {
+                    form.ShowException("Open file failed.", error);
+                }
             }
             return form;
         }
@@ -214,8 +220,11 @@ namespace RALRAREX.Editor
 
         private void ResetWarning()
         {
-            _warningShown = false;
-            ShowStatus(null);
+            if (_warningShown)
+            {
+                _warningShown = false;
+                ShowStatus(null);
+            }
         }
 
         private void ShowMessage(string message, Color color, bool warning)

@@ -216,6 +216,20 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void EditMadeBeforeTheLogIsAttachedStaysUnsavedAfterUndo()
+        {
+            using (var file = new TextFile(MakeFile("m.txt", Encoding.ASCII.GetBytes("abc")), null, RawDataFile.OpenMode.ExistingFile))
+            {
+                file.Insert(0, Encoding.ASCII.GetBytes("A"));
+                file.AttachLogFile(true, true);
+                file.Insert(0, Encoding.ASCII.GetBytes("B"));
+                Assert.True(file.Undo());
+                Assert.True(file.Modified);
+                file.Close(true);
+            }
+        }
+
+        [Fact]
         public void KeptLogIsFoundAgainAndReplayedAfterARestart()
         {
             string path = MakeFile("k.txt", Encoding.ASCII.GetBytes("abc"));
@@ -303,6 +317,7 @@ namespace RALRAREX.Editor.Tests
                 Assert.True((bool)Invoke(form, "SaveTextFile", false));
                 Assert.False(file.Modified);
                 Assert.Equal("abcd", File.ReadAllText(path));
+                Assert.Equal("File saved.", ((ToolStripItem)typeof(FormEditor).GetField("_messageBar", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Text);
             });
         }
 
