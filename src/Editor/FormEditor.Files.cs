@@ -68,6 +68,7 @@ namespace RALRAREX.Editor
                 finally
                 {
                     Enabled = true;
+                    _activeView?.Focus();
                 }
             }
         }

@@ -396,16 +396,7 @@ namespace RALRAREX.WinForms
             bool close;
             try
             {
-                // the focus goes back to the owner, unless committing activates another window
-                if (index >= 0)
-                {
-                    _owner?.Activate();
-                    close = CommitSelection(index);
-                }
-                else if (close = Commit(_input.Text))
-                {
-                    _owner?.Activate();
-                }
+                close = index >= 0 ? CommitSelection(index) : Commit(_input.Text);
             }
             finally
             {
@@ -413,7 +404,15 @@ namespace RALRAREX.WinForms
             }
             if (close)
             {
+                // the focus goes back to the owner once the popup is gone, unless committing moved it to another window
+                bool focusBack = _form.ContainsFocus;
                 DestroyHandle();
+                if (focusBack)
+                {
+                    _owner?.Activate();
+                    // Mono moves the focus to the owner's control only through Focus
+                    _owner?.ActiveControl?.Focus();
+                }
             }
         }
 

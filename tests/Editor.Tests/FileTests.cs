@@ -319,6 +319,7 @@ namespace RALRAREX.Editor.Tests
                 Assert.True((bool)Invoke(form, "SaveTextFile", false));
                 Assert.False(file.Modified);
                 Assert.Equal("abcd", File.ReadAllText(path));
+                Assert.True(view.Focused);
                 Assert.Equal("File saved.", ((ToolStripItem)typeof(FormEditor).GetField("_messageBar", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Text);
             });
         }

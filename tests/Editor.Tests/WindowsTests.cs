@@ -108,6 +108,7 @@ namespace RALRAREX.Editor.Tests
                 typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(popup, new object[] { new KeyEventArgs(Keys.Enter) });
 
                 Assert.Equal(paths[1], form.ActiveView.TextFile.FilePath);
+                Assert.True(form.ActiveView.Focused);
                 Assert.False(((LookupWindow)seek).IsHandleCreated);
             }
             finally
