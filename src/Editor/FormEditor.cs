@@ -288,6 +288,7 @@ namespace RALRAREX.Editor
             SetDefaultViewMode(view);   // *** shouldn't be neccesary later, in principle the settings are already fine ***
             window.AttachTextFileView(view, true);
             view.Select();
+            view.Focus();   // Mono moves the focus only through Focus, even to the control that Select made active
             window.ResetWarning();
             return view;
         }

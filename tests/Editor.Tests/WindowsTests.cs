@@ -118,6 +118,23 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void ClosingTheLastViewOfAWindowFocusesItsNewUntitledView()
+        {
+            FormEditor form = Program.Start(MakeFiles("alpha.txt"));
+            try
+            {
+                form.ActiveView.Focus();
+                typeof(FormEditor).GetMethod("CommandCloseWindow", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { form, null });
+                Assert.True(form.ActiveView.TextFile.IsTemporaryFile);
+                Assert.True(form.ActiveView.Focused);
+            }
+            finally
+            {
+                CloseAll();
+            }
+        }
+
+        [Fact]
         public void WorkspaceIsStoredReopenedAndDeleted()
         {
             string[] paths = MakeFiles("c.txt", "d.txt");
