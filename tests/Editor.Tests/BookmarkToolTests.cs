@@ -127,7 +127,8 @@ namespace RALRAREX.Editor.Tests
 
         private static void Pump(FormEditor form)
         {
-            for (int i = 0; i < 400 && (i < 10 || (form.ActiveView != null && form.ActiveView.HasPostedTasks)); i++)
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            for (int i = 0; i < 10 || (form.ActiveView != null && !ViewTests.IsSettled(form.ActiveView) && stopwatch.ElapsedMilliseconds < 10000); i++)
             {
                 Application.DoEvents();
                 Thread.Sleep(2);

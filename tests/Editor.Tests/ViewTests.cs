@@ -38,6 +38,9 @@ namespace RALRAREX.Editor.Tests
 
         private static readonly FieldInfo PendingStatus = typeof(TextView).GetField("_pendingStatus", BindingFlags.NonPublic | BindingFlags.Instance);
 
+        /// <summary>No posted task and no pending model rebuild.</summary>
+        internal static bool IsSettled(TextFileView view) => !view.HasPostedTasks && (int)PendingStatus.GetValue(view) == 0;
+
         /// <summary>Runs the posted commands and the model rebuilds they ask for, until the view is settled (at most 10 s).</summary>
         private static void Pump(TextFileView view, params TextFileView.Command[] commands)
         {
@@ -49,7 +52,7 @@ namespace RALRAREX.Editor.Tests
                 Application.DoEvents();
                 Thread.Sleep(2);
             }
-            while ((view.HasPostedTasks || (int)PendingStatus.GetValue(view) != 0) && stopwatch.ElapsedMilliseconds < 10000);
+            while (!IsSettled(view) && stopwatch.ElapsedMilliseconds < 10000);
             Assert.False(view.OperationStatus != null && view.OperationStatus.IsError, view.OperationStatus?.Status + " " + view.OperationStatus?.Exception);
         }
 
