@@ -259,7 +259,7 @@ namespace RALRAREX.Editor
                     _textFileLineNumberBound = position;
                 _lineCache.Edit(position, stripLength, editLength);
             }
-            InvalidateViewModel(STATUS_REBUILD_MODEL);
+            InvalidateViewModel(STATUS_REBUILD_MODEL | STATUS_CARET_MOVED);
         }
 
         /// <summary>

@@ -422,17 +422,17 @@ namespace RALRAREX.WinForms
             {
                 return;
             }
-            if (activateOwner)
-            {
-                _closing = true;
-                _owner?.Activate();
-                _closing = false;
-            }
             if (CurrentItem >= 0)
             {
                 CancelSelection(CurrentItem);
             }
             DestroyHandle();
+            // as after a commit, the focus goes back to the owner once the popup is gone
+            if (activateOwner)
+            {
+                _owner?.Activate();
+                _owner?.ActiveControl?.Focus();
+            }
         }
 
         #endregion

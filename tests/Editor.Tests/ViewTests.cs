@@ -113,6 +113,15 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void DownAfterTypingKeepsTheColumnTheTypingLeft()
+        {
+            TextFileView view = Open("abc\ndefgh\n");
+            Pump(view, TextFileView.CmdMoveToNextLetter, TextFileView.CmdInsertText("XY"));
+            Pump(view, TextFileView.CmdMoveLineDown);
+            Assert.Equal(6 + 3, view.CaretPosition.Position);
+        }
+
+        [Fact]
         public void ShiftMovesSelectAndAPlainMoveDropsTheSelection()
         {
             TextFileView view = Open("abcdef\n");

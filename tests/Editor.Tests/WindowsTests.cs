@@ -93,6 +93,17 @@ namespace RALRAREX.Editor.Tests
             }
         }
 
+        /// <summary>Opens the seek popup (Ctrl+P), types the text into it and presses the key there.</summary>
+        private static LookupWindow Seek(FormEditor form, string text, Keys key)
+        {
+            typeof(FormEditor).GetMethod("CommandSeekWindow", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { form, null });
+            var seek = (LookupWindow)typeof(FormEditor).GetField("_lookupWindow", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Form popup = (Form)Control.FromHandle(seek.Handle);
+            popup.Controls.OfType<TextBox>().Single().Text = text;
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(popup, new object[] { new KeyEventArgs(key) });
+            return seek;
+        }
+
         [Fact]
         public void SeekActivatesTheViewWhosePathHoldsTheTypedCharacters()
         {
@@ -101,15 +112,27 @@ namespace RALRAREX.Editor.Tests
             try
             {
                 FormEditor.ActivateView(OpenViews().Single(v => v.TextFile.FilePath == paths[0]));
-                typeof(FormEditor).GetMethod("CommandSeekWindow", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { form, null });
-                object seek = typeof(FormEditor).GetField("_lookupWindow", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-                Form popup = (Form)Control.FromHandle(((LookupWindow)seek).Handle);
-                popup.Controls.OfType<TextBox>().Single().Text = "beta";
-                typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(popup, new object[] { new KeyEventArgs(Keys.Enter) });
+                LookupWindow seek = Seek(form, "beta", Keys.Enter);
 
                 Assert.Equal(paths[1], form.ActiveView.TextFile.FilePath);
                 Assert.True(form.ActiveView.Focused);
-                Assert.False(((LookupWindow)seek).IsHandleCreated);
+                Assert.False(seek.IsHandleCreated);
+            }
+            finally
+            {
+                CloseAll();
+            }
+        }
+
+        [Fact]
+        public void EscapeInTheSeekPopupGivesTheFocusBackToTheView()
+        {
+            FormEditor form = Program.Start(MakeFiles("alpha.txt", "beta.txt"));
+            try
+            {
+                LookupWindow seek = Seek(form, "", Keys.Escape);
+                Assert.False(seek.IsHandleCreated);
+                Assert.True(form.ActiveView.Focused);
             }
             finally
             {
