@@ -404,15 +404,20 @@ namespace RALRAREX.WinForms
             }
             if (close)
             {
-                // the focus goes back to the owner once the popup is gone, unless committing moved it to another window
-                bool focusBack = _form.ContainsFocus;
-                DestroyHandle();
-                if (focusBack)
-                {
-                    _owner?.Activate();
-                    // Mono moves the focus to the owner's control only through Focus
-                    _owner?.ActiveControl?.Focus();
-                }
+                // the owner takes the focus back, unless committing moved it to another window
+                Close(_form.ContainsFocus);
+            }
+        }
+
+        /// <summary>Close the window; the focus goes back to the owner once the popup is gone.</summary>
+        private void Close(bool focusOwner)
+        {
+            DestroyHandle();
+            if (focusOwner)
+            {
+                _owner?.Activate();
+                // Mono moves the focus to the owner's control only through Focus
+                _owner?.ActiveControl?.Focus();
             }
         }
 
@@ -426,13 +431,7 @@ namespace RALRAREX.WinForms
             {
                 CancelSelection(CurrentItem);
             }
-            DestroyHandle();
-            // as after a commit, the focus goes back to the owner once the popup is gone
-            if (activateOwner)
-            {
-                _owner?.Activate();
-                _owner?.ActiveControl?.Focus();
-            }
+            Close(activateOwner);
         }
 
         #endregion
