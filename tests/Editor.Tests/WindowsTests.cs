@@ -127,11 +127,14 @@ namespace RALRAREX.Editor.Tests
         [Fact]
         public void EscapeInTheSeekPopupGivesTheFocusBackToTheView()
         {
-            FormEditor form = Program.Start(MakeFiles("alpha.txt", "beta.txt"));
+            string[] paths = MakeFiles("alpha.txt", "beta.txt");
+            FormEditor form = Program.Start(paths);
             try
             {
-                LookupWindow seek = Seek(form, "", Keys.Escape);
+                // alpha.txt is previewed while typed, and Escape goes back to beta.txt
+                LookupWindow seek = Seek(form, "alpha", Keys.Escape);
                 Assert.False(seek.IsHandleCreated);
+                Assert.Equal(paths[1], form.ActiveView.TextFile.FilePath);
                 Assert.True(form.ActiveView.Focused);
             }
             finally
@@ -206,17 +209,18 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
-        public void SelectingATabRaisesChangingThenChangedUnlessCancelled()
+        public void PickingATabRaisesChangingThenChangedUnlessCancelledWhileSettingItByCodeRaisesOnlyChanged()
         {
             var log = new List<string>();
             using (TabBar bar = NewTabBar(log, "A", "B"))
             {
                 bar.SelectedIndex = 1;
-                Assert.Equal(new[] { "changing B", "changed B" }, log);
+                bar.SelectTab(0);
+                Assert.Equal(new[] { "changed B", "changing A", "changed A" }, log);
 
                 bar.OnSelectionChanging += (s, e) => e.Cancel = true;
-                bar.SelectTab(0);
-                Assert.Equal(1, bar.SelectedIndex);
+                bar.SelectTab(1);
+                Assert.Equal(0, bar.SelectedIndex);
             }
         }
 
