@@ -79,15 +79,15 @@ namespace RALRAREX.Common
             if (_usedEntries < _mru.Length)
             {
                 // Slots past the used count that still keep a nonzero slot number belonged to
-                // removed entries, and their registry values are deleted. A zero slot number marks
-                // the first never-used slot.
+                // removed entries, and their registry values are deleted; an entry removed before
+                // it was ever saved has no value. A zero slot number marks the first never-used slot.
                 for (int i = _usedEntries; i < _mru.Length; i++)
                 {
                     if (_mru[i].Item2 == 0)
                     {
                         break;
                     }
-                    mruRootKey.DeleteValue(MRU_KEY_PREFIX + _mru[i].Item2.ToString(CultureInfo.InvariantCulture));
+                    mruRootKey?.DeleteValue(MRU_KEY_PREFIX + _mru[i].Item2.ToString(CultureInfo.InvariantCulture), false);
                     // Leaves a nonzero Item2 in place whenever the registry value is also deleted,
                     // so the value is not deleted twice.
                     _mru[i] = STuple.New(0, 0, (string)null);
@@ -100,7 +100,7 @@ namespace RALRAREX.Common
                 int i = _usedEntries - _maxEntries;
                 while (--i >= 0)
                 {
-                    mruRootKey.DeleteValue(MRU_KEY_PREFIX + _mru[i].Item2.ToString(CultureInfo.InvariantCulture));
+                    mruRootKey?.DeleteValue(MRU_KEY_PREFIX + _mru[i].Item2.ToString(CultureInfo.InvariantCulture));
                 }
                 Array.Copy(_mru, _usedEntries - _maxEntries, _mru, 0, _maxEntries);
                 _usedEntries = _maxEntries;

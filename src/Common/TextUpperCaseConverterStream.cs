@@ -48,7 +48,7 @@ namespace RALRAREX.Common
 			_bufferPos = _bufferBound = 0;
 
 			cbread = _stream.Read(_buffer, 0, READ_STRIP_LENGTH);
-			if (cbread == 0)
+			if (cbread == 0 && _decoder == null)
 			{
 				_buffer = null;
 				_decoder = null;
@@ -65,9 +65,9 @@ namespace RALRAREX.Common
 			char* source = stackalloc char[_cbsize];
 			fixed (byte* destination1 = _buffer)
 			{
-				// Flush is requested only on a short read, so a multi-byte sequence split across
-				// strips stays in the decoder until the next call.
-				cbempty = _decoder.GetChars(destination1, cbread, source, _cbsize, cbread < READ_STRIP_LENGTH);
+				// Flush is requested only at the end of the stream, so a multi-byte sequence split
+				// across reads stays in the decoder until the next call.
+				cbempty = _decoder.GetChars(destination1, cbread, source, _cbsize, cbread == 0);
 
 				if (_column < 0)
 				{
@@ -97,8 +97,9 @@ namespace RALRAREX.Common
 					}
 				}
 
-				_bufferBound = _encoder.GetBytes(source, cbempty, destination1, _buffer.Length, cbread < READ_STRIP_LENGTH);
+				_bufferBound = _encoder.GetBytes(source, cbempty, destination1, _buffer.Length, cbread == 0);
 			}
+			_finish = cbread == 0;
 
 			return true;
 		}

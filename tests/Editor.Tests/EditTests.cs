@@ -201,6 +201,19 @@ namespace RALRAREX.Editor.Tests
             Select(view, 1, 7, true);                              // column 1 of both lines
             Assert.True(Run(view, TextFileView.CmdConvertSelectedTextUpperCase));
             Assert.Equal("aBcd\neFgh", Text(view));
+
+            var trickle = new Common.TextUpperCaseConverterStream(new OneByteStream(Encoding.UTF8.GetBytes("straße")), Encoding.UTF8);
+            Assert.Equal("STRAßE", new StreamReader(trickle).ReadToEnd());
+        }
+
+        /// <summary>A source that hands out one byte a read, as a pipe may.</summary>
+        private sealed class OneByteStream : MemoryStream
+        {
+            public OneByteStream(byte[] data) : base(data)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
         }
 
         [Fact]

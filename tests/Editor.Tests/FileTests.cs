@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 using Xunit;
 
@@ -335,6 +336,16 @@ namespace RALRAREX.Editor.Tests
                 Assert.DoesNotContain(missing, mruFiles);
                 Invoke(form, "OnEvent_FileMRU", new ToolStripMenuItem { Tag = path }, EventArgs.Empty);
                 Assert.Contains(path, mruFiles);
+
+                string keyPath = AppContext.GetRegistryKey("RecentFilesTest." + Guid.NewGuid().ToString("N"));
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(keyPath))
+                {
+                    mruFiles.Save(key);                                  // the dropped path has no value there
+                    var saved = new Common.MRUStringStore(16);
+                    saved.Reload(key);
+                    Assert.Equal(path, saved[0]);
+                }
+                Registry.CurrentUser.DeleteSubKeyTree(keyPath);
             });
         }
 
