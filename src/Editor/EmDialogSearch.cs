@@ -495,9 +495,9 @@ namespace RALRAREX.Editor
 
                                 int i = 0;
                                 // At most two hex digits are read, because the loop runs while --j
-                                // stays non-negative, starting from 3. For example "\x41" yields
+                                // stays non-negative, starting from 2. For example "\x41" yields
                                 // 'A', and "\x4g" yields character 4 followed by 'g'.
-                                int j = 3;
+                                int j = 2;
                                 while (--j >= 0 && start < pattern.Length)
                                 {
                                     c = pattern[start];

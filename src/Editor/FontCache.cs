@@ -83,7 +83,7 @@ namespace RALRAREX.Editor
                 return IntPtr.Zero;
             return (style != null)
                 ? GetHFont(style.FontName ?? baseFont.Name, style.FontSize + baseFont.SizeInPoints, style.FontStyle, (byte)1)
-                : GetHFont(baseFont.Name, baseFont.SizeInPoints, baseFont.Style, (byte)1);
+                : GetHFont(baseFont.Name, baseFont.SizeInPoints, baseFont.Style, baseFont.GdiCharSet);
         }
 
         // IDisposable support

@@ -38,6 +38,7 @@ namespace RALRAREX.Editor
 				{
 					this.components.Dispose();
 				}
+				this._labelIcon.Image?.Dispose();
 			}
 			base.Dispose(disposing);
 		}

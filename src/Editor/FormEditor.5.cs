@@ -644,8 +644,9 @@ namespace RALRAREX.Editor
       if (current && reader.NodeType == XmlNodeType.Element && name == reader.Name)
         return true;
 
-      var depth = reader.Depth;
-      // Search stays inside the element at the starting depth and stops when the reader leaves it.
+      // Search stays inside the element at the starting depth and stops when the reader leaves it;
+      // from an element of another name, such as a grammar, it stays inside that element.
+      var depth = reader.NodeType == XmlNodeType.Element && name != reader.Name ? reader.Depth + 1 : reader.Depth;
       while (reader.Read() && reader.Depth >= depth)
         if (reader.NodeType == XmlNodeType.Element && name == reader.Name)
           return true;

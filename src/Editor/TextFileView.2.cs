@@ -23,6 +23,7 @@ namespace RALRAREX.Editor
 					byte[] data = textFile.Encoding.GetBytes(_dataRegister[r].ToString());
 					_caretAtSearchMatch = false;
 					textFile.Insert(_caretLineFilePosition + _caretLineBytePosition, data);
+					InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET);
 				}
 			}
 			return true;

@@ -310,6 +310,32 @@ namespace RALRAREX.Editor.Tests
         }
 
         [Fact]
+        public void TheReplacePanelExpandsTwoHexDigitsAndUsesAReplaceTextPickedFromItsList()
+        {
+            string path = MakeFile("r.txt", "one two\n");
+            WithEditor(path, (form, store) =>
+            {
+                Invoke(null, "CommandFialogReplace", form, new KeyEventArgs(Keys.None));
+                var panel = (EmDialogReplace)typeof(FormEditor).GetField("_dialogPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                ToolStripItem replaceAll = panel.Controls.OfType<RALRAREX.WinForms.SplitButton>().Single().DropDownMenu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Replace all after");
+                panel.IsRegExp = true;
+                panel.SearchPattern = "two";
+                panel.ReplacePattern = @"\x414";
+                replaceAll.PerformClick();
+                Pump(form);
+                Assert.Equal("one A4\n", Content(form.ActiveView.TextFile));
+
+                var box = (ComboBox)typeof(EmDialogReplace).GetField("_textBoxReplacePattern", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(panel);
+                box.SelectedIndex = box.Items.Add("B");               // an earlier replace text, picked by the user
+                typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { EventArgs.Empty });
+                panel.SearchPattern = "A4";
+                replaceAll.PerformClick();
+                Pump(form);
+                Assert.Equal("one B\n", Content(form.ActiveView.TextFile));
+            });
+        }
+
+        [Fact]
         public void TheToolDialogAddsEditsMovesAndRemovesTools()
         {
             var tools = new ExternalTools(Path.Combine(_dir, "tools.csv"), Path.Combine(_dir, "none.csv"));

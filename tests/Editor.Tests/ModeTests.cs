@@ -135,11 +135,12 @@ namespace RALRAREX.Editor.Tests
             }
             Directory.CreateDirectory(loader.UserBasePath);
             File.WriteAllText(Path.Combine(loader.UserBasePath, "Source.CSharp.xml"),
-                "<mode tabWidth='2'><categories><category name='Keyword' color='Red'/></categories></mode>");
+                "<mode tabWidth='2'><categories><category name='Keyword' color='Red'/></categories>"
+                + "<grammar name='spare'/><grammar><match pattern='zz' category='Keyword'/></grammar></mode>");
             var mode = LoadMode(loader, "Source.CSharp");
             Assert.Equal(2, mode.TabWidth);
             object state = null;
-            Assert.Equal("int:FF0000", Styled(mode, mode.MatcherFactory.New(), "int", ref state));
+            Assert.Equal("int:FF0000| |zz:FF0000", Styled(mode, mode.MatcherFactory.New(), "int zz", ref state));
         }
 
         [Fact]

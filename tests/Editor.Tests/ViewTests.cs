@@ -228,6 +228,9 @@ namespace RALRAREX.Editor.Tests
             for (int i = 0; i < 200; i++)
                 text.Append("line ").Append(i).Append('\n');
             TextFileView view = Open(text.ToString());
+            // far from the shown lines the caret's line number is unknown (0), not counted on from them
+            Pump(view, TextFileView.CmdMoveToPosition(text.ToString().IndexOf("line 100\n"), false));
+            Assert.Contains(view.CaretPosition.Line, new long[] { 0, 101 });
             Pump(view, TextFileView.CmdMoveToEndOfFile);
             long lastPage = view.ViewTopFilePosition;
             Pump(view, TextFileView.CmdMoveToStartOfFile);
