@@ -8,7 +8,7 @@ namespace RALRAREX.Common.RE
 		readonly ulong[] _masks;
 		ulong _terminal;
 		ulong _status;
-		ulong _posponed;
+		ulong _postponed;
 		long _position;
 		STuple<object, Action<Match>, FixedCaptureDefinition[]>[] _matchesDef;
 		LinkedMatch _firstMatch;
@@ -117,7 +117,7 @@ namespace RALRAREX.Common.RE
 		{
 			get
 			{
-				return _firstMatch != null && _posponed == 0;
+				return _firstMatch != null && _postponed == 0;
 			}
 		}
 
@@ -125,7 +125,7 @@ namespace RALRAREX.Common.RE
 		{
 			get
 			{
-				if (_posponed != 0ul)
+				if (_postponed != 0ul)
 					return null;
 				// The handler is called once, when the match is first given out.
 				if (_firstMatch != null && _firstMatch.Handler != null)
@@ -168,7 +168,7 @@ namespace RALRAREX.Common.RE
 		//true is the best guess at this moment
 		public override bool NextMatch()
 		{
-			if (_firstMatch == null || _posponed != 0ul)
+			if (_firstMatch == null || _postponed != 0ul)
 				return false;
 			LinkedMatch first = _firstMatch;
 			_firstMatch = first.Next;
@@ -180,10 +180,10 @@ namespace RALRAREX.Common.RE
 			first.Next = null;
 			// A later match found while an earlier one was pending can only be released once no
 			// active state could still produce an overlapping earlier match.
-			_posponed = _masks[255 + (int)(_position - _firstMatch.Position)];
-			if ((_posponed & _status) != 0ul)
+			_postponed = _masks[255 + (int)(_position - _firstMatch.Position)];
+			if ((_postponed & _status) != 0ul)
 				return false;
-			_posponed = 0ul;
+			_postponed = 0ul;
 			return true;
 		}
 
@@ -191,7 +191,7 @@ namespace RALRAREX.Common.RE
 		{
 			_position = 0;
 			_status = 0ul;
-			_posponed = 0ul;
+			_postponed = 0ul;
 			_firstMatch = null;
 			_recentMatch = null;
 		}
@@ -242,7 +242,7 @@ namespace RALRAREX.Common.RE
 						else
 						{
 							_firstMatch = match;
-							_posponed = matches;
+							_postponed = matches;
 						}
 						_recentMatch = match;
 					}
@@ -250,13 +250,13 @@ namespace RALRAREX.Common.RE
 					{
 						if (_firstMatch == null)//if there is no match in the buffer
 							continue;
-						_posponed &= (~_terminal & _posponed) << 1;
+						_postponed &= (~_terminal & _postponed) << 1;
 					}
-					if ((_status & _posponed) == 0ul)
+					if ((_status & _postponed) == 0ul)
 					{
-						//end symbols in the posponed mask are always ahead of the current input symbol (bottom of the input stream)
+						//end symbols in the postponed mask are always ahead of the current input symbol (bottom of the input stream)
 						//so no match would ever be allowed to come in place while processing with longer bit mask
-						_posponed = 0ul;
+						_postponed = 0ul;
 						break;
 					}
 				}
@@ -264,7 +264,7 @@ namespace RALRAREX.Common.RE
 			{
 				// At end of input no further match can start earlier, so pending matches are
 				// released and partial states dropped.
-				_posponed = 0ul;
+				_postponed = 0ul;
 				_status = 0ul;
 			}
 			i -= start;
