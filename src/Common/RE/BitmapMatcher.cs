@@ -223,11 +223,11 @@ namespace RALRAREX.Common.RE
 						end |= end >> 32;
 						// Bits between the previous pattern's end and this terminal give the match
 						// length; terminal bits below give its ordinal.
-						int matchStart = MathM.NumBitsSet(matches ^ end);
+						int matchLength = MathM.NumBitsSet(matches ^ end);
 						int ordMatch = MathM.NumBitsSet(end & _terminal);
-						LinkedMatch match = new LinkedMatch(_position + i - start - matchStart, matchStart, _matchesDef[ordMatch].Item1, _matchesDef[ordMatch].Item3);
+						LinkedMatch match = new LinkedMatch(_position + i - start - matchLength, matchLength, _matchesDef[ordMatch].Item1, _matchesDef[ordMatch].Item3);
 						match.Handler = _matchesDef[ordMatch].Item2;
-						matches = _masks[255 + matchStart];
+						matches = _masks[255 + matchLength];
 						// Clears states that started inside the match, so overlapping matches
 						// starting within it are not reported.
 						matches &= (~_terminal & matches) << 1 | end;
