@@ -100,16 +100,16 @@ namespace RALRAREX.Common.RE
 				if (terminal == 0ul)
 					return 0;
 				ulong
-					prevTerm = 0ul,
+					widestGap = 0ul,
 					postTerm = MathM.FloorPower2(terminal);
 
 				for (ulong currTerm; postTerm < terminal; postTerm = currTerm)
 				{
 					terminal -= postTerm;
 					currTerm = MathM.FloorPower2(terminal);
-					prevTerm = Math.Max(prevTerm, postTerm/currTerm);
+					widestGap = Math.Max(widestGap, postTerm/currTerm);
 				}
-				return MathM.NumBitsSet(Math.Max(prevTerm, postTerm << 1) - 1);
+				return MathM.NumBitsSet(Math.Max(widestGap, postTerm << 1) - 1);
 			}
 		}
 
