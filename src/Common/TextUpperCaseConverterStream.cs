@@ -5,7 +5,7 @@ namespace RALRAREX.Common
 {
 	public class TextUpperCaseConverterStream: TextConverterStream
 	{
-		int _cbsize;
+		int _cchsize;
 		int _startColumn;
 		int _endColumn;
 		ushort _tabWidth;
@@ -39,11 +39,11 @@ namespace RALRAREX.Common
 			{
 				// Sized for the largest char count one strip can decode to, and the byte buffer
 				// for re-encoding those chars, so conversion never overflows.
-				_cbsize = _encoding.GetMaxCharCount(READ_STRIP_LENGTH);
-				_buffer = new byte[_encoding.GetMaxByteCount(_cbsize)];
+				_cchsize = _encoding.GetMaxCharCount(READ_STRIP_LENGTH);
+				_buffer = new byte[_encoding.GetMaxByteCount(_cchsize)];
 			}
 
-			int cbempty;
+			int cch;
 			int cbread;
 			_bufferPos = _bufferBound = 0;
 
@@ -62,21 +62,21 @@ namespace RALRAREX.Common
 				_encoder = _encoding.GetEncoder();
 			}
 
-			char* source = stackalloc char[_cbsize];
-			fixed (byte* destination1 = _buffer)
+			char* source = stackalloc char[_cchsize];
+			fixed (byte* buffer = _buffer)
 			{
 				// Flush is requested only at the end of the stream, so a multi-byte sequence split
 				// across reads stays in the decoder until the next call.
-				cbempty = _decoder.GetChars(destination1, cbread, source, _cbsize, cbread == 0);
+				cch = _decoder.GetChars(buffer, cbread, source, _cchsize, cbread == 0);
 
 				if (_column < 0)
 				{
-					for (int i = 0; i < cbempty; i++)
+					for (int i = 0; i < cch; i++)
 						source[i] = char.ToUpperInvariant(source[i]);
 				}
 				else
 				{
-					for (int i = 0; i < cbempty; i++)
+					for (int i = 0; i < cch; i++)
 					{
 						char ch = source[i];
 						if (ch == '\r' || ch == '\n')
@@ -97,7 +97,7 @@ namespace RALRAREX.Common
 					}
 				}
 
-				_bufferBound = _encoder.GetBytes(source, cbempty, destination1, _buffer.Length, cbread == 0);
+				_bufferBound = _encoder.GetBytes(source, cch, buffer, _buffer.Length, cbread == 0);
 			}
 			_finish = cbread == 0;
 
