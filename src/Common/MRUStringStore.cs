@@ -242,12 +242,12 @@ namespace RALRAREX.Common
             {
                 _updateEntries++;
             }
-            var itemNo2 = _mru[itemPos].Item2;
+            var keyNo = _mru[itemPos].Item2;
             if (itemPos < _usedEntries - 1)
             {
                 Array.Copy(_mru, itemPos + 1, _mru, itemPos, _usedEntries - 1 - itemPos);
             }
-            _mru[_usedEntries - 1] = STuple.New(++_lastUpdateNo, itemNo2, item);
+            _mru[_usedEntries - 1] = STuple.New(++_lastUpdateNo, keyNo, item);
         }
 
         int IList.Add(object value)
@@ -278,11 +278,11 @@ namespace RALRAREX.Common
                 _mru[_usedEntries].Item3 = null;
                 return true;
             }
-            var item2 = _mru[pos];
+            var removed = _mru[pos];
             Array.Copy(_mru, pos + 1, _mru, pos, _usedEntries - pos);
             // The removed entry's slot number is parked just past the used range, so Save deletes
             // its registry value.
-            _mru[_usedEntries] = STuple.New(item2.Item1, item2.Item2, (string)null);
+            _mru[_usedEntries] = STuple.New(removed.Item1, removed.Item2, (string)null);
             return true;
         }
 
