@@ -200,7 +200,7 @@ namespace RALRAREX.Common
                     _top = -1;
                 }
             }
-            // Unlinking a ring of one only rewrites the slot's own links, which line 180 then
+            // Unlinking a ring of one only rewrites the slot's own links, which the free-list link below then
             // overwrites.
             _nodes[_nodes[index].lru].mru = _nodes[index].mru;
             _nodes[_nodes[index].mru].lru = _nodes[index].lru;
