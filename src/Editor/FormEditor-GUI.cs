@@ -781,7 +781,7 @@ namespace RALRAREX.Editor {
             this._dialogFileSave.Filter = "All files|*.*";
             this._dialogFileSave.SupportMultiDottedExtensions = true;
             this._dialogFileSave.Title = "Save file as";
-            this._tabBar.AllowMenuTumb = true;
+            this._tabBar.AllowMenuThumb = true;
             this._tabBar.Dock = DockStyle.Top;
             this._tabBar.Location = new Point(0, 24);
             this._tabBar.Name = "_tabBar";
