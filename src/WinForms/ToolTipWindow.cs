@@ -101,13 +101,13 @@ namespace RALRAREX.WinForms
          /// PinToolTipText call frees the previous string, which means only the most recently
          /// pinned text stays valid until UnpinToolTipText.
          /// </summary>
-         private static IntPtr _pinedText;
+         private static IntPtr _pinnedText;
          public static void UnpinToolTipText()
          {
-            if (_pinedText != IntPtr.Zero)
+            if (_pinnedText != IntPtr.Zero)
             {
-               Marshal.FreeHGlobal(_pinedText);
-               _pinedText = IntPtr.Zero;
+               Marshal.FreeHGlobal(_pinnedText);
+               _pinnedText = IntPtr.Zero;
             }
          }
          /// <summary>
@@ -116,10 +116,10 @@ namespace RALRAREX.WinForms
          /// </summary>
          public void PinToolTipText (string text)
          {
-            if (_pinedText != IntPtr.Zero)
-               Marshal.FreeHGlobal(_pinedText);
-            _pinedText = Marshal.StringToHGlobalAuto(text);
-            this.lpszText = _pinedText;
+            if (_pinnedText != IntPtr.Zero)
+               Marshal.FreeHGlobal(_pinnedText);
+            _pinnedText = Marshal.StringToHGlobalAuto(text);
+            this.lpszText = _pinnedText;
          }
       }
 
