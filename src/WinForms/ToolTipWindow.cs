@@ -200,17 +200,17 @@ namespace RALRAREX.WinForms
 
       /// <summary>
       /// The rectangle is in the client coordinates of ctl. For example, x=10, y=20, width=50,
-      /// heigh=15 gives a rectangle from 10,20 to 60,35. The same uid must later be passed to the
+      /// height=15 gives a rectangle from 10,20 to 60,35. The same uid must later be passed to the
       /// uid overloads of DeleteTool and UpdateText.
       /// </summary>
-      public void AddTool(IWin32Window ctl, System.IntPtr uid, int x, int y, int width, int heigh, string tip)
+      public void AddTool(IWin32Window ctl, System.IntPtr uid, int x, int y, int width, int height, string tip)
       {
          CreateHandle();
 
          TOOLINFO_TOOLTIP ti = new TOOLINFO_TOOLTIP();
          ti.hwnd = ctl.Handle;
          ti.uId = uid;
-         ti.rect = new RECT { Left = x, Top = y, Right = x + width, Bottom = y + heigh };
+         ti.rect = new RECT { Left = x, Top = y, Right = x + width, Bottom = y + height };
          ti.uFlags = TTF_SUBCLASS | TTF_TRANSPARENT;
          ti.lpszText = string.IsNullOrEmpty(tip) ? new System.IntPtr(LPSTR_TEXTCALLBACK) : Marshal.StringToHGlobalAuto(tip);
 
