@@ -14,7 +14,7 @@ namespace RALRAREX.WinForms
     {
         private Form _form;
         private Form _owner;
-        private Label _title;
+        private Label _prompt;
         private TextBox _input;
         private ListBox _list;
         private ToolTip _toolTip;
@@ -189,13 +189,13 @@ namespace RALRAREX.WinForms
                 Icon = GetIcon(),
                 ShowIcon = GetIcon() != null,
             };
-            _title = new Label { Dock = DockStyle.Top, AutoSize = false, Height = 18, Text = prompt, TextAlign = ContentAlignment.MiddleLeft };
+            _prompt = new Label { Dock = DockStyle.Top, AutoSize = false, Height = 18, Text = prompt, TextAlign = ContentAlignment.MiddleLeft };
             _input = new TextBox { Dock = DockStyle.Top };
             _list = new ListBox { Dock = DockStyle.Fill, DrawMode = DrawMode.OwnerDrawFixed, IntegralHeight = false, TabStop = false };
             _toolTip = new ToolTip();
             _form.Controls.Add(_list);
             _form.Controls.Add(_input);
-            _form.Controls.Add(_title);
+            _form.Controls.Add(_prompt);
 
             _input.TextChanged += (s, e) => Refill();
             _list.DrawItem += OnDrawItem;
@@ -281,7 +281,7 @@ namespace RALRAREX.WinForms
             }
             int lines = Math.Max(ListViewMinLines, Math.Min(_list.Items.Count, 30));
             _list.ItemHeight = cell.Height + 2;
-            Size client = new Size(width, _title.Height + _input.Height + lines * _list.ItemHeight + 4);
+            Size client = new Size(width, _prompt.Height + _input.Height + lines * _list.ItemHeight + 4);
             _form.ClientSize = client;
             Size size = _form.Size;
             if (MaxSize.Width > 0)
