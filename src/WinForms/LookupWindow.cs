@@ -281,8 +281,7 @@ namespace RALRAREX.WinForms
             }
             int lines = Math.Max(ListViewMinLines, Math.Min(_list.Items.Count, 30));
             _list.ItemHeight = cell.Height + 2;
-            Size client = new Size(width, _prompt.Height + _input.Height + lines * _list.ItemHeight + 4);
-            _form.ClientSize = client;
+            _form.ClientSize = new Size(width, _prompt.Height + _input.Height + lines * _list.ItemHeight + 4);
             Size size = _form.Size;
             if (MaxSize.Width > 0)
             {
