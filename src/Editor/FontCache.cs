@@ -73,7 +73,7 @@ namespace RALRAREX.Editor
             // font is owned by the cache.
             if (style == null || baseFont == null) return baseFont;
             return (style != null)
-                ? GetFont(style.FontName ?? baseFont.Name, style.FontSize + baseFont.SizeInPoints, style.FontStyle, (byte)1)
+                ? GetFont(style.FontName ?? baseFont.Name, style.FontSize + baseFont.SizeInPoints, style.FontStyle, 1)
                 : GetFont(baseFont.Name, baseFont.SizeInPoints, baseFont.Style, baseFont.GdiCharSet);
         }
 
@@ -82,7 +82,7 @@ namespace RALRAREX.Editor
             if (baseFont == null)
                 return IntPtr.Zero;
             return (style != null)
-                ? GetHFont(style.FontName ?? baseFont.Name, style.FontSize + baseFont.SizeInPoints, style.FontStyle, (byte)1)
+                ? GetHFont(style.FontName ?? baseFont.Name, style.FontSize + baseFont.SizeInPoints, style.FontStyle, 1)
                 : GetHFont(baseFont.Name, baseFont.SizeInPoints, baseFont.Style, baseFont.GdiCharSet);
         }
 
