@@ -212,7 +212,7 @@ namespace RALRAREX.Editor
 		/// </summary>
 		public int Count
 		{
-			get { return ((IList<ExternalToolConfiguration>)_tools).Count; }
+			get { return _tools.Count; }
 		}
 
 		public bool IsReadOnly
@@ -222,56 +222,56 @@ namespace RALRAREX.Editor
 
 		public ExternalToolConfiguration this[int index]
 		{
-			get { return ((IList<ExternalToolConfiguration>)_tools)[index]; }
+			get { return _tools[index]; }
 			set
 			{
-				((IList<ExternalToolConfiguration>)_tools)[index] = value;
+				_tools[index] = value;
 				IsModified = true;
 			}
 		}
 
 		public int IndexOf(ExternalToolConfiguration item)
 		{
-			return ((IList<ExternalToolConfiguration>)_tools).IndexOf(item);
+			return _tools.IndexOf(item);
 		}
 
 		public void Insert(int index, ExternalToolConfiguration item)
 		{
-			((IList<ExternalToolConfiguration>)_tools).Insert(index, item);
+			_tools.Insert(index, item);
 			IsModified = true;
 		}
 
 		public void RemoveAt(int index)
 		{
-			((IList<ExternalToolConfiguration>)_tools).RemoveAt(index);
+			_tools.RemoveAt(index);
 			IsModified = true;
 		}
 
 		public void Add(ExternalToolConfiguration item)
 		{
-			((IList<ExternalToolConfiguration>)_tools).Add(item);
+			_tools.Add(item);
 			IsModified = true;
 		}
 
 		public void Clear()
 		{
-			((IList<ExternalToolConfiguration>)_tools).Clear();
+			_tools.Clear();
 			IsModified = true;
 		}
 
 		public bool Contains(ExternalToolConfiguration item)
 		{
-			return ((IList<ExternalToolConfiguration>)_tools).Contains(item);
+			return _tools.Contains(item);
 		}
 
 		public void CopyTo(ExternalToolConfiguration[] array, int arrayIndex)
 		{
-			((IList<ExternalToolConfiguration>)_tools).CopyTo(array, arrayIndex);
+			_tools.CopyTo(array, arrayIndex);
 		}
 
 		public bool Remove(ExternalToolConfiguration item)
 		{
-			if (((IList<ExternalToolConfiguration>)_tools).Remove(item))
+			if (_tools.Remove(item))
 			{
 				IsModified = true;
 				return true;
@@ -281,12 +281,12 @@ namespace RALRAREX.Editor
 
 		public IEnumerator<ExternalToolConfiguration> GetEnumerator()
 		{
-			return ((IList<ExternalToolConfiguration>)_tools).GetEnumerator();
+			return _tools.GetEnumerator();
 		}
 
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
-			return ((IList<ExternalToolConfiguration>)_tools).GetEnumerator();
+			return _tools.GetEnumerator();
 		}
 
 		#endregion IList<ExternalToolConfiguration> members
