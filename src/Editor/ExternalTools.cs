@@ -165,18 +165,18 @@ namespace RALRAREX.Editor
 
 			using (var reader = new StreamReader(filePath, System.Text.Encoding.UTF8))
 			{
-				foreach (var i in CSVFormat.Parse(reader, ';'))
+				foreach (var record in CSVFormat.Parse(reader, ';'))
 				{
 					// Records with fewer than four fields are skipped. A missing or unparseable
 					// mode becomes StartAndForget. The shortcut is the first character of field 6
 					// when it is a letter or digit, and '\0' otherwise.
-					if (i != null && i.Length >= 4)
+					if (record != null && record.Length >= 4)
 					{
 						ExternalToolMode mode;
-						if (i.Length < 5 || !Enum.TryParse(i[4], out mode))
+						if (record.Length < 5 || !Enum.TryParse(record[4], out mode))
 							mode = ExternalToolMode.StartAndForget;
-						char shortcut = i.Length > 5 && ExternalToolConfiguration.IsValidShortcut(i[5]) ? i[5][0] : '\0';
-						var tool = new ExternalToolConfiguration(i[0], i[1], i[2], i[3], mode, shortcut);
+						char shortcut = record.Length > 5 && ExternalToolConfiguration.IsValidShortcut(record[5]) ? record[5][0] : '\0';
+						var tool = new ExternalToolConfiguration(record[0], record[1], record[2], record[3], mode, shortcut);
 						_tools.Add(tool);
 					}
 				}
