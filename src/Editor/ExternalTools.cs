@@ -165,18 +165,18 @@ namespace RALRAREX.Editor
 
 			using (var reader = new StreamReader(filePath, System.Text.Encoding.UTF8))
 			{
-				foreach (var i in CSVFormat.Parse(reader, ';'))
+				foreach (var record in CSVFormat.Parse(reader, ';'))
 				{
 					// Records with fewer than four fields are skipped. A missing or unparseable
 					// mode becomes StartAndForget. The shortcut is the first character of field 6
 					// when it is a letter or digit, and '\0' otherwise.
-					if (i != null && i.Length >= 4)
+					if (record != null && record.Length >= 4)
 					{
 						ExternalToolMode mode;
-						if (i.Length < 5 || !Enum.TryParse(i[4], out mode))
+						if (record.Length < 5 || !Enum.TryParse(record[4], out mode))
 							mode = ExternalToolMode.StartAndForget;
-						char shortcut = i.Length > 5 && ExternalToolConfiguration.IsValidShortcut(i[5]) ? i[5][0] : '\0';
-						var tool = new ExternalToolConfiguration(i[0], i[1], i[2], i[3], mode, shortcut);
+						char shortcut = record.Length > 5 && ExternalToolConfiguration.IsValidShortcut(record[5]) ? record[5][0] : '\0';
+						var tool = new ExternalToolConfiguration(record[0], record[1], record[2], record[3], mode, shortcut);
 						_tools.Add(tool);
 					}
 				}
@@ -212,7 +212,7 @@ namespace RALRAREX.Editor
 		/// </summary>
 		public int Count
 		{
-			get { return ((IList<ExternalToolConfiguration>)_tools).Count; }
+			get { return _tools.Count; }
 		}
 
 		public bool IsReadOnly
@@ -222,56 +222,56 @@ namespace RALRAREX.Editor
 
 		public ExternalToolConfiguration this[int index]
 		{
-			get { return ((IList<ExternalToolConfiguration>)_tools)[index]; }
+			get { return _tools[index]; }
 			set
 			{
-				((IList<ExternalToolConfiguration>)_tools)[index] = value;
+				_tools[index] = value;
 				IsModified = true;
 			}
 		}
 
 		public int IndexOf(ExternalToolConfiguration item)
 		{
-			return ((IList<ExternalToolConfiguration>)_tools).IndexOf(item);
+			return _tools.IndexOf(item);
 		}
 
 		public void Insert(int index, ExternalToolConfiguration item)
 		{
-			((IList<ExternalToolConfiguration>)_tools).Insert(index, item);
+			_tools.Insert(index, item);
 			IsModified = true;
 		}
 
 		public void RemoveAt(int index)
 		{
-			((IList<ExternalToolConfiguration>)_tools).RemoveAt(index);
+			_tools.RemoveAt(index);
 			IsModified = true;
 		}
 
 		public void Add(ExternalToolConfiguration item)
 		{
-			((IList<ExternalToolConfiguration>)_tools).Add(item);
+			_tools.Add(item);
 			IsModified = true;
 		}
 
 		public void Clear()
 		{
-			((IList<ExternalToolConfiguration>)_tools).Clear();
+			_tools.Clear();
 			IsModified = true;
 		}
 
 		public bool Contains(ExternalToolConfiguration item)
 		{
-			return ((IList<ExternalToolConfiguration>)_tools).Contains(item);
+			return _tools.Contains(item);
 		}
 
 		public void CopyTo(ExternalToolConfiguration[] array, int arrayIndex)
 		{
-			((IList<ExternalToolConfiguration>)_tools).CopyTo(array, arrayIndex);
+			_tools.CopyTo(array, arrayIndex);
 		}
 
 		public bool Remove(ExternalToolConfiguration item)
 		{
-			if (((IList<ExternalToolConfiguration>)_tools).Remove(item))
+			if (_tools.Remove(item))
 			{
 				IsModified = true;
 				return true;
@@ -281,12 +281,12 @@ namespace RALRAREX.Editor
 
 		public IEnumerator<ExternalToolConfiguration> GetEnumerator()
 		{
-			return ((IList<ExternalToolConfiguration>)_tools).GetEnumerator();
+			return _tools.GetEnumerator();
 		}
 
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
-			return ((IList<ExternalToolConfiguration>)_tools).GetEnumerator();
+			return _tools.GetEnumerator();
 		}
 
 		#endregion IList<ExternalToolConfiguration> members
