@@ -233,28 +233,28 @@ namespace RALRAREX.Editor
         {
             this.components = new System.ComponentModel.Container();
             this.toolTip = new System.Windows.Forms.ToolTip(this.components);
-            var c1 = new RALRAREX.WinForms.ControlCloseButton();
+            var buttonClose = new RALRAREX.WinForms.ControlCloseButton();
             this.SuspendLayout();
             // 
             // buttonClose
             // 
-            c1.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
-            c1.CausesValidation = false;
-            c1.Location = new System.Drawing.Point(577, 3);
-            c1.Margin = new System.Windows.Forms.Padding(1);
-            c1.Name = "buttonClose";
-            c1.Padding = new System.Windows.Forms.Padding(1);
-            c1.Size = new System.Drawing.Size(19, 19);
-            c1.TabIndex = 100;
-            toolTip.SetToolTip(c1, "Close panel");
-            c1.Click += new System.EventHandler(OnDialogClose);
+            buttonClose.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
+            buttonClose.CausesValidation = false;
+            buttonClose.Location = new System.Drawing.Point(577, 3);
+            buttonClose.Margin = new System.Windows.Forms.Padding(1);
+            buttonClose.Name = "buttonClose";
+            buttonClose.Padding = new System.Windows.Forms.Padding(1);
+            buttonClose.Size = new System.Drawing.Size(19, 19);
+            buttonClose.TabIndex = 100;
+            toolTip.SetToolTip(buttonClose, "Close panel");
+            buttonClose.Click += new System.EventHandler(OnDialogClose);
             // 
             // EmDialog
             // 
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.AutoSize = true;
             this.AutoValidate = System.Windows.Forms.AutoValidate.Disable;
-            this.Controls.Add(c1);
+            this.Controls.Add(buttonClose);
             this.Margin = new System.Windows.Forms.Padding(0);
             this.Name = "EmDialog";
             this.Padding = new System.Windows.Forms.Padding(3);
