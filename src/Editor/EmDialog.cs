@@ -109,10 +109,10 @@ namespace RALRAREX.Editor
         {
             base.OnEnter(e);
             if (_defaultButton != null && !DesignMode) {
-                var b1 = (_defaultButton as RALRAREX.WinForms.SplitButton);
+                var button = (_defaultButton as RALRAREX.WinForms.SplitButton);
                 // Restores the checked-item display to the clicked item, so that a modifier
                 // preview from the last visit does not stick.
-                if (b1 != null) b1.FollowDropDownCheckedItem = b1.FollowDropDownClickedItem;
+                if (button != null) button.FollowDropDownCheckedItem = button.FollowDropDownClickedItem;
                 _defaultButton.NotifyDefault(true);
             }
         }
@@ -121,8 +121,8 @@ namespace RALRAREX.Editor
         {
             base.OnLeave(e);
             if (_defaultButton != null && !DesignMode) {
-                var b1 = (_defaultButton as RALRAREX.WinForms.SplitButton);
-                if (b1 != null) b1.FollowDropDownCheckedItem = b1.FollowDropDownClickedItem;
+                var button = (_defaultButton as RALRAREX.WinForms.SplitButton);
+                if (button != null) button.FollowDropDownCheckedItem = button.FollowDropDownClickedItem;
                 _defaultButton.NotifyDefault(false);
             }
         }
@@ -160,8 +160,8 @@ namespace RALRAREX.Editor
                 if ((keyData | Keys.Alt | Keys.Control | Keys.Shift) == (Keys.Alt | Keys.Control | Keys.Shift | Keys.Enter))
                 {
                     // alternative default button
-                    var b1 = (_defaultButton as RALRAREX.WinForms.SplitButton);
-                    if (b1 != null && b1.DropDownMenu != null) { _defaultButton.PerformClick(); return true; }
+                    var button = (_defaultButton as RALRAREX.WinForms.SplitButton);
+                    if (button != null && button.DropDownMenu != null) { _defaultButton.PerformClick(); return true; }
                 }
                 return base.ProcessDialogKey(keyData);
             }
