@@ -180,7 +180,7 @@ namespace RALRAREX.Editor
                 if (button != null && button.DropDownMenu != null)
                 {
                     // state of modifier keys is required
-                    if (m.WParam != new IntPtr(0x11) && m.WParam != new IntPtr(0x10) && m.WParam != new IntPtr(0x12))
+                    if (m.WParam != new IntPtr((int)Keys.ControlKey) && m.WParam != new IntPtr((int)Keys.ShiftKey) && m.WParam != new IntPtr((int)Keys.Menu))
                     {
                         button.DeferFollowDropDownItem(RESPONSE_DELAY);
                     }
