@@ -1,7 +1,7 @@
 /*
  * Inserts the contents of one file into the active text view, using a path typed into an
  * autocompleting box or picked in a file dialog. The split button runs its current drop-down item,
- * which is either the insert action or the select action. Both routes end in InserFile, which
+ * which is either the insert action or the select action. Both routes end in InsertFile, which
  * posts a single insert command to the view.
  */
 using System;
@@ -43,7 +43,7 @@ namespace RALRAREX.Editor
             }
             else
             {
-                InserFile(path);
+                InsertFile(path);
             }
         }
 
@@ -64,7 +64,7 @@ namespace RALRAREX.Editor
                 if (dialog.ShowDialog(FindForm()) == DialogResult.OK)
                 {
                     _textBoxPath.Text = dialog.FileName;
-                    InserFile(dialog.FileName);
+                    InsertFile(dialog.FileName);
                 }
             }
         }
@@ -75,7 +75,7 @@ namespace RALRAREX.Editor
         /// Does nothing for a missing or read-only view; the path is wrapped in a one-element
         /// array, and errors are shown rather than thrown.
         /// </summary>
-        private void InserFile(string filePath)
+        private void InsertFile(string filePath)
         {
             var view = AffectedView;
             if (view == null || view.IsReadOnly)
