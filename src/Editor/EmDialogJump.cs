@@ -253,57 +253,57 @@ namespace RALRAREX.Editor
             this._rbBytes = new System.Windows.Forms.RadioButton();
             this._rbLine = new System.Windows.Forms.RadioButton();
             this._rbPercent = new System.Windows.Forms.RadioButton();
-            System.Windows.Forms.Label c1 = new System.Windows.Forms.Label();
-            var c2 = new RALRAREX.WinForms.SplitButton();
-            System.Windows.Forms.ContextMenuStrip c3 = new System.Windows.Forms.ContextMenuStrip(this.components);
-            System.Windows.Forms.ToolStripMenuItem c4 = new System.Windows.Forms.ToolStripMenuItem();
-            System.Windows.Forms.ToolStripMenuItem c5 = new System.Windows.Forms.ToolStripMenuItem();
-            c3.SuspendLayout();
+            System.Windows.Forms.Label labelJumpTo = new System.Windows.Forms.Label();
+            var buttonApply = new RALRAREX.WinForms.SplitButton();
+            System.Windows.Forms.ContextMenuStrip actionMenuStrip = new System.Windows.Forms.ContextMenuStrip(this.components);
+            System.Windows.Forms.ToolStripMenuItem itemJump = new System.Windows.Forms.ToolStripMenuItem();
+            System.Windows.Forms.ToolStripMenuItem itemJumpAndClose = new System.Windows.Forms.ToolStripMenuItem();
+            actionMenuStrip.SuspendLayout();
             this.SuspendLayout();
             // 
             // labelJumpTo
             // 
-            c1.Location = new System.Drawing.Point(3, 3);
-            c1.Margin = new System.Windows.Forms.Padding(0);
-            c1.Name = "labelJumpTo";
-            c1.Size = new System.Drawing.Size(55, 20);
-            c1.TabIndex = 0;
-            c1.Text = "Jump to";
-            c1.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            labelJumpTo.Location = new System.Drawing.Point(3, 3);
+            labelJumpTo.Margin = new System.Windows.Forms.Padding(0);
+            labelJumpTo.Name = "labelJumpTo";
+            labelJumpTo.Size = new System.Drawing.Size(55, 20);
+            labelJumpTo.TabIndex = 0;
+            labelJumpTo.Text = "Jump to";
+            labelJumpTo.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             // 
             // buttonApply
             // 
-            c2.DropDownMenu = c3;
-            c2.FollowDropDownItem = c4;
-            c2.Location = new System.Drawing.Point(368, 4);
-            c2.Name = "buttonApply";
-            c2.Size = new System.Drawing.Size(137, 23);
-            c2.TabIndex = 101;
-            c2.Text = "Jump";
-            c2.UseVisualStyleBackColor = true;
-            c2.Click += new System.EventHandler(OnButtonApplyClicked);
+            buttonApply.DropDownMenu = actionMenuStrip;
+            buttonApply.FollowDropDownItem = itemJump;
+            buttonApply.Location = new System.Drawing.Point(368, 4);
+            buttonApply.Name = "buttonApply";
+            buttonApply.Size = new System.Drawing.Size(137, 23);
+            buttonApply.TabIndex = 101;
+            buttonApply.Text = "Jump";
+            buttonApply.UseVisualStyleBackColor = true;
+            buttonApply.Click += new System.EventHandler(OnButtonApplyClicked);
             // 
-            // _actionMenuStrip
+            // actionMenuStrip
             // 
-            c3.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { c4, c5 });
-            c3.Name = "actionMenuStrip";
-            c3.Size = new System.Drawing.Size(181, 70);
+            actionMenuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { itemJump, itemJumpAndClose });
+            actionMenuStrip.Name = "actionMenuStrip";
+            actionMenuStrip.Size = new System.Drawing.Size(181, 70);
             // 
-            // _buttonJump
+            // itemJump
             // 
-            c4.Checked = true;
-            c4.CheckState = System.Windows.Forms.CheckState.Checked;
-            c4.Name = "jumpToolStripMenuItem";
-            c4.Size = new System.Drawing.Size(180, 22);
-            c4.Text = "Jump";
-            c4.Click += new System.EventHandler(OnButtonJump);
+            itemJump.Checked = true;
+            itemJump.CheckState = System.Windows.Forms.CheckState.Checked;
+            itemJump.Name = "jumpToolStripMenuItem";
+            itemJump.Size = new System.Drawing.Size(180, 22);
+            itemJump.Text = "Jump";
+            itemJump.Click += new System.EventHandler(OnButtonJump);
             // 
-            // _buttonJumpAndClose
+            // itemJumpAndClose
             // 
-            c5.Name = "jumpAndLeaveToolStripMenuItem";
-            c5.Size = new System.Drawing.Size(180, 22);
-            c5.Text = "Jump and close";
-            c5.Click += new System.EventHandler(OnButtonJumpAndClose);
+            itemJumpAndClose.Name = "jumpAndLeaveToolStripMenuItem";
+            itemJumpAndClose.Size = new System.Drawing.Size(180, 22);
+            itemJumpAndClose.Text = "Jump and close";
+            itemJumpAndClose.Click += new System.EventHandler(OnButtonJumpAndClose);
             // 
             // _textBox
             // 
@@ -351,16 +351,16 @@ namespace RALRAREX.Editor
             // 
             // EmDialogJump
             // 
-            this.Controls.Add(c2);
+            this.Controls.Add(buttonApply);
             this.Controls.Add(this._rbBytes);
             this.Controls.Add(this._rbLine);
             this.Controls.Add(this._rbPercent);
-            this.Controls.Add(c1);
+            this.Controls.Add(labelJumpTo);
             this.Controls.Add(this._textBox);
-            this.DefaultButton = c2;
+            this.DefaultButton = buttonApply;
             this.Name = "EmDialogJump";
             this.Size = new System.Drawing.Size(600, 33);
-            c3.ResumeLayout(false);
+            actionMenuStrip.ResumeLayout(false);
             this.ResumeLayout(false);
             this.PerformLayout();
 
