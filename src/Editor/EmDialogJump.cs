@@ -166,17 +166,17 @@ namespace RALRAREX.Editor
             var units = JumpUnits;
             if (units == TextLengthUnit.Percent)
             {
-                float valueS;
-                bool valueM;
-                if (TryParseOffsetPercent(offset, out valueS, out valueM))
-                    viewCommand = TextFileView.CmdMoveToPosition(Convert.ToInt64(valueS * view.TextFile.Size), valueM);
+                float value;
+                bool isRelative;
+                if (TryParseOffsetPercent(offset, out value, out isRelative))
+                    viewCommand = TextFileView.CmdMoveToPosition(Convert.ToInt64(value * view.TextFile.Size), isRelative);
             }
             else
             {
-                long valueS;
-                bool valueM;
-                if (TryParseOffset(offset, out valueS, out valueM))
-                    viewCommand = (units == TextLengthUnit.Bytes) ? TextFileView.CmdMoveToPosition(valueS, valueM) : TextFileView.CmdMoveCaretToLine(valueS, valueM);
+                long value;
+                bool isRelative;
+                if (TryParseOffset(offset, out value, out isRelative))
+                    viewCommand = (units == TextLengthUnit.Bytes) ? TextFileView.CmdMoveToPosition(value, isRelative) : TextFileView.CmdMoveCaretToLine(value, isRelative);
             }
             // Unparsable input posts nothing and leaves the panel open.
             if (viewCommand != null)
