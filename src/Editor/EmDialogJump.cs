@@ -105,33 +105,33 @@ namespace RALRAREX.Editor
             text = text.Trim();
             isRelative = (text[0] == '-' || text[0] == '+');
 
-            long radix = 1;
+            long multiplier = 1;
             switch (text[text.Length - 1])
             {
-                case 'k': radix = 1000;
+                case 'k': multiplier = 1000;
                     break;
-                case 'K': radix = 1024;
+                case 'K': multiplier = 1024;
                     break;
-                case 'm': radix = 1000000;
+                case 'm': multiplier = 1000000;
                     break;
-                case 'M': radix = 1048576;
+                case 'M': multiplier = 1048576;
                     break;
-                case 'g': radix = 1000000000;
+                case 'g': multiplier = 1000000000;
                     break;
-                case 'G': radix = 1048576 * 1024;
+                case 'G': multiplier = 1048576 * 1024;
                     break;
-                case 't': radix = 1000000000000;
+                case 't': multiplier = 1000000000000;
                     break;
-                case 'T': radix = 1048576L * 1048576;
+                case 'T': multiplier = 1048576L * 1048576;
                     break;
             }
-            if (radix != 1)
+            if (multiplier != 1)
                 text = text.Substring(0, text.Length - 1);
             if (!Int64.TryParse(text, out offset))
                 return false;
             // Unchecked multiplication, so a large count with a large suffix can wrap instead of
             // failing.
-            offset = offset * radix;
+            offset = offset * multiplier;
             return true;
         }
 
