@@ -118,58 +118,58 @@ namespace RALRAREX.Editor
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            System.Windows.Forms.ContextMenuStrip c1 = new System.Windows.Forms.ContextMenuStrip(this.components);
-            System.Windows.Forms.ToolStripMenuItem c2 = new System.Windows.Forms.ToolStripMenuItem();
-            System.Windows.Forms.ToolStripMenuItem c3 = new System.Windows.Forms.ToolStripMenuItem();
-            System.Windows.Forms.ToolStripMenuItem c4 = new System.Windows.Forms.ToolStripMenuItem();
-            System.Windows.Forms.ToolStripMenuItem c5 = new System.Windows.Forms.ToolStripMenuItem();
-            c1.SuspendLayout();
+            System.Windows.Forms.ContextMenuStrip actionMenuStrip = new System.Windows.Forms.ContextMenuStrip(this.components);
+            System.Windows.Forms.ToolStripMenuItem itemSearchForward = new System.Windows.Forms.ToolStripMenuItem();
+            System.Windows.Forms.ToolStripMenuItem itemSearchBackward = new System.Windows.Forms.ToolStripMenuItem();
+            System.Windows.Forms.ToolStripMenuItem itemCountForward = new System.Windows.Forms.ToolStripMenuItem();
+            System.Windows.Forms.ToolStripMenuItem itemCountBackward = new System.Windows.Forms.ToolStripMenuItem();
+            actionMenuStrip.SuspendLayout();
             this.SuspendLayout();
             // 
             // _buttonApply
             // 
-            _buttonApply.DropDownMenu = c1;
+            _buttonApply.DropDownMenu = actionMenuStrip;
             _buttonApply.Click += new System.EventHandler(OnButtonApplyClicked);
             // 
-            // _actionMenuStrip
+            // actionMenuStrip
             // 
-            c1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { c2, c3, c4, c5 });
-            c1.Name = "actionMenuStrip";
-            c1.Size = new System.Drawing.Size(181, 114);
+            actionMenuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { itemSearchForward, itemSearchBackward, itemCountForward, itemCountBackward });
+            actionMenuStrip.Name = "actionMenuStrip";
+            actionMenuStrip.Size = new System.Drawing.Size(181, 114);
             // 
-            // _buttonSearchForward
+            // itemSearchForward
             // 
-            c2.Checked = true;
-            c2.CheckState = System.Windows.Forms.CheckState.Checked;
-            c2.Image = global::RALRAREX.Editor.Properties.Resources.Image16Search_4;
-            c2.Name = "searchForwardsToolStripMenuItem";
-            c2.Size = new System.Drawing.Size(180, 22);
-            c2.Text = "Search forwards";
-            c2.Click += new System.EventHandler(OnButtonSearchForward);
+            itemSearchForward.Checked = true;
+            itemSearchForward.CheckState = System.Windows.Forms.CheckState.Checked;
+            itemSearchForward.Image = global::RALRAREX.Editor.Properties.Resources.Image16Search_4;
+            itemSearchForward.Name = "searchForwardsToolStripMenuItem";
+            itemSearchForward.Size = new System.Drawing.Size(180, 22);
+            itemSearchForward.Text = "Search forwards";
+            itemSearchForward.Click += new System.EventHandler(OnButtonSearchForward);
             // 
-            // _buttonSearchBackward
+            // itemSearchBackward
             // 
-            c3.Image = global::RALRAREX.Editor.Properties.Resources.Image16Search_6;
-            c3.Name = "searchBackwardsToolStripMenuItem";
-            c3.Size = new System.Drawing.Size(180, 22);
-            c3.Text = "Search backwards";
-            c3.Click += new System.EventHandler(OnButtonSearchBackward);
+            itemSearchBackward.Image = global::RALRAREX.Editor.Properties.Resources.Image16Search_6;
+            itemSearchBackward.Name = "searchBackwardsToolStripMenuItem";
+            itemSearchBackward.Size = new System.Drawing.Size(180, 22);
+            itemSearchBackward.Text = "Search backwards";
+            itemSearchBackward.Click += new System.EventHandler(OnButtonSearchBackward);
             // 
-            // _buttonCountForward
+            // itemCountForward
             // 
-            c4.Image = global::RALRAREX.Editor.Properties.Resources.Image16Count_4;
-            c4.Name = "countForwardsToolStripMenuItem";
-            c4.Size = new System.Drawing.Size(180, 22);
-            c4.Text = "Count forwards";
-            c4.Click += new System.EventHandler(OnButtonCountForward);
+            itemCountForward.Image = global::RALRAREX.Editor.Properties.Resources.Image16Count_4;
+            itemCountForward.Name = "countForwardsToolStripMenuItem";
+            itemCountForward.Size = new System.Drawing.Size(180, 22);
+            itemCountForward.Text = "Count forwards";
+            itemCountForward.Click += new System.EventHandler(OnButtonCountForward);
             // 
-            // _buttonCountBackward
+            // itemCountBackward
             // 
-            c5.Image = global::RALRAREX.Editor.Properties.Resources.Image16Count_6;
-            c5.Name = "countBackwardsToolStripMenuItem";
-            c5.Size = new System.Drawing.Size(180, 22);
-            c5.Text = "Count backwards";
-            c5.Click += new System.EventHandler(OnButtonCountBackward);
+            itemCountBackward.Image = global::RALRAREX.Editor.Properties.Resources.Image16Count_6;
+            itemCountBackward.Name = "countBackwardsToolStripMenuItem";
+            itemCountBackward.Size = new System.Drawing.Size(180, 22);
+            itemCountBackward.Text = "Count backwards";
+            itemCountBackward.Click += new System.EventHandler(OnButtonCountBackward);
             // 
             // EmDialogSearch
             // 
@@ -178,7 +178,7 @@ namespace RALRAREX.Editor
             this.Controls.SetChildIndex(this._textBoxSearchPattern, 0);
             this.Controls.SetChildIndex(this._labelLookupFor, 0);
             this.Controls.SetChildIndex(this._buttonApply, 0);
-            c1.ResumeLayout(false);
+            actionMenuStrip.ResumeLayout(false);
             this.ResumeLayout(false);
             this.PerformLayout();
 
