@@ -30,7 +30,7 @@ namespace RALRAREX.Editor
 		/// </summary>
 		private MRUStringStore _recentKeyDefinition;
 
-		private const string REGKEY_REMOVE_DUPLICTE = "RemoveDuplicate";
+		private const string REGKEY_REMOVE_DUPLICATE = "RemoveDuplicate";
 		private const string REGKEY_VALUE_DELIMITER = "delimiter";
 		private const string REGKEY_VALUE_CASE_SENSITIVE = "key_sensitive";
 
@@ -51,7 +51,7 @@ namespace RALRAREX.Editor
 			base.LoadState();
 
 			_recentKeyDefinition = new MRUStringStore(30);
-			using (var registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AppContext.GetRegistryKey(REGKEY_REMOVE_DUPLICTE), Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree, System.Security.AccessControl.RegistryRights.ExecuteKey))
+			using (var registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AppContext.GetRegistryKey(REGKEY_REMOVE_DUPLICATE), Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree, System.Security.AccessControl.RegistryRights.ExecuteKey))
 			{
 				// When the key is absent, the controls keep their designer values and the recent
 				// list stays empty.
@@ -76,7 +76,7 @@ namespace RALRAREX.Editor
 			base.SaveState();
 
 			// CreateSubKey opens the key for writing, or creates it if it does not exist.
-			using (var registryKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(AppContext.GetRegistryKey(REGKEY_REMOVE_DUPLICTE), Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
+			using (var registryKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(AppContext.GetRegistryKey(REGKEY_REMOVE_DUPLICATE), Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
 			{
 				_recentKeyDefinition.Save(registryKey);
 				registryKey.SetValue(REGKEY_VALUE_DELIMITER, FieldDelimiters);
