@@ -239,7 +239,7 @@ namespace RALRAREX.Editor
 			}
 		}
 
-		private void OnEvent_AfterBookmarkLabellEdit(object sender, LabelEditEventArgs e)
+		private void OnEvent_AfterBookmarkLabelEdit(object sender, LabelEditEventArgs e)
 		{
 			var bookmark = _listView.Items[e.Item].Tag as Bookmark;
 			// Label is null when the edit was cancelled, so the name stays as it was.
@@ -412,7 +412,7 @@ namespace RALRAREX.Editor
                 this._listView.TabIndex = 0;
                 this._listView.UseCompatibleStateImageBehavior = false;
                 this._listView.View = System.Windows.Forms.View.Details;
-                this._listView.AfterLabelEdit += new System.Windows.Forms.LabelEditEventHandler(this.OnEvent_AfterBookmarkLabellEdit);
+                this._listView.AfterLabelEdit += new System.Windows.Forms.LabelEditEventHandler(this.OnEvent_AfterBookmarkLabelEdit);
                 this._listView.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this.OnEvent_ListViewColumnClicked);
                 this._listView.DoubleClick += new System.EventHandler(this.OnEvent_GoToBookmark);
                 this._listView.KeyDown += new System.Windows.Forms.KeyEventHandler(this.OnEvent_ListViewKeyDown);
