@@ -12,7 +12,7 @@ namespace RALRAREX.Editor
 {
 	public class FormConfigParameters : Form
 	{
-		Dictionary<string, string> _paramters;
+		Dictionary<string, string> _parameters;
 
 		public FormConfigParameters()
 			: base()
@@ -44,13 +44,13 @@ namespace RALRAREX.Editor
 		/// Must be called before the form is shown. Turning off AutoGenerateColumns keeps only the
 		/// two designed columns. ToArray finishes enumerating the keys before any value is written.
 		/// </summary>
-		public void Initialize(Dictionary<string, string> paramters)
+		public void Initialize(Dictionary<string, string> parameters)
 		{
-			_paramters = paramters;
+			_parameters = parameters;
 			_dataGridParameters.AutoGenerateColumns = false;
 			_colName.DataPropertyName = "Parameter";
 			_colValue.DataPropertyName = "Value";
-			_dataGridParameters.DataSource = (from t in paramters select new ParameterValue(paramters, t.Key)).ToArray();
+			_dataGridParameters.DataSource = (from t in parameters select new ParameterValue(parameters, t.Key)).ToArray();
 		}
 
 		#region Windows Form Designer generated code
