@@ -545,7 +545,7 @@ namespace RALRAREX.Editor
                                         ret.Append(char.ConvertFromUtf32(j));
                                         start += numHexDigits;
                                         // continue is used because the converted text is already
-                                        // appended, and line 512 must not append c again.
+                                        // appended, and the Append(c) after the switch must not append c again.
                                         continue;
                                     }
                                 }
