@@ -261,9 +261,9 @@ namespace RALRAREX.Editor
 						var movedToForm = FormEditor.UngroupView(view);
 						if (oldForm != movedToForm)
 						{
-							var oldGrp = new ListViewGroup(string.Format("Window # {0}", 1 + this._listViews.Groups.Count));
-							this._listViews.Groups.Add(oldGrp);
-							item.Group = oldGrp;
+							var newGrp = new ListViewGroup(string.Format("Window # {0}", 1 + this._listViews.Groups.Count));
+							this._listViews.Groups.Add(newGrp);
+							item.Group = newGrp;
 						}
 					}
 					// Takes focus back from the window FormEditor may have activated while the
