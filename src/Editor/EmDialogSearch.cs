@@ -33,18 +33,18 @@ namespace RALRAREX.Editor
             // never stack old entries on top of each other.
             _recentSearchPatterns = new MRUStringStore(30);
 
-            using (RegistryKey key1 = Registry.CurrentUser.OpenSubKey(
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(
                 AppContext.GetRegistryKey(REGKEY_SEARCH_KEY),
                 RegistryKeyPermissionCheck.ReadSubTree))
             {
                 // When the key is missing, as on first use, the toggles keep their designer state.
                 // Inside the key, the fallback value 1 turns on any option that is not stored.
-                if (key1 != null)
+                if (key != null)
                 {
-                    _recentSearchPatterns.Reload(key1);
-                    IsCaseSensitive = Convert.ToInt32(key1.GetValue(REGKEY_VALUE_CASE_SENSITIVE, 1)) > 0;
-                    IsWholeWord = Convert.ToInt32(key1.GetValue(REGKEY_VALUE_WHOLE_WORDS, 1)) > 0;
-                    IsRegExp = Convert.ToInt32(key1.GetValue(REGKEY_VALUE_REGEXP, 1)) > 0;
+                    _recentSearchPatterns.Reload(key);
+                    IsCaseSensitive = Convert.ToInt32(key.GetValue(REGKEY_VALUE_CASE_SENSITIVE, 1)) > 0;
+                    IsWholeWord = Convert.ToInt32(key.GetValue(REGKEY_VALUE_WHOLE_WORDS, 1)) > 0;
+                    IsRegExp = Convert.ToInt32(key.GetValue(REGKEY_VALUE_REGEXP, 1)) > 0;
                 }
             }
 
@@ -63,17 +63,17 @@ namespace RALRAREX.Editor
 
         public override void SaveState()
         {
-            // CreateSubKey opens the key if it exists and creates it otherwise, so key1 is not
+            // CreateSubKey opens the key if it exists and creates it otherwise, so key is not
             // expected to be null here.
-            using (RegistryKey key1 = Registry.CurrentUser.CreateSubKey(
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
                 AppContext.GetRegistryKey(REGKEY_SEARCH_KEY),
                 RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
-                _recentSearchPatterns.Save(key1);
+                _recentSearchPatterns.Save(key);
                 // Flags are stored as 1 or 0, matching the "> 0" test used when loading.
-                key1.SetValue(REGKEY_VALUE_CASE_SENSITIVE, IsCaseSensitive ? 1 : 0);
-                key1.SetValue(REGKEY_VALUE_WHOLE_WORDS, IsWholeWord ? 1 : 0);
-                key1.SetValue(REGKEY_VALUE_REGEXP, IsRegExp ? 1 : 0);
+                key.SetValue(REGKEY_VALUE_CASE_SENSITIVE, IsCaseSensitive ? 1 : 0);
+                key.SetValue(REGKEY_VALUE_WHOLE_WORDS, IsWholeWord ? 1 : 0);
+                key.SetValue(REGKEY_VALUE_REGEXP, IsRegExp ? 1 : 0);
             }
         }
 
@@ -301,13 +301,13 @@ namespace RALRAREX.Editor
             base.LoadState();
             _recentReplacePatterns = new MRUStringStore(30);
 
-            using (RegistryKey key1 = Registry.CurrentUser.OpenSubKey(
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(
                 AppContext.GetRegistryKey(REGKEY_REPLACE_KEY),
                 RegistryKeyPermissionCheck.ReadSubTree))
             {
-                if (key1 != null)
+                if (key != null)
                 {
-                    _recentReplacePatterns.Reload(key1);
+                    _recentReplacePatterns.Reload(key);
                 }
             }
 
@@ -327,11 +327,11 @@ namespace RALRAREX.Editor
         {
             base.SaveState();
 
-            using (RegistryKey key1 = Registry.CurrentUser.CreateSubKey(
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
                 AppContext.GetRegistryKey(REGKEY_REPLACE_KEY),
                 RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
-                _recentReplacePatterns.Save(key1);
+                _recentReplacePatterns.Save(key);
             }
         }
 
@@ -818,15 +818,15 @@ namespace RALRAREX.Editor
         public override void LoadState()
         {
             base.LoadState();
-            using (RegistryKey key1 = Registry.CurrentUser.OpenSubKey(
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(
                 AppContext.GetRegistryKey(REGKEY_LINE_REMOVE_KEY),
                 RegistryKeyPermissionCheck.ReadSubTree))
             {
-                if (key1 != null)
+                if (key != null)
                 {
                     // As in the base class, a missing value defaults to inverse matching on, but
                     // only when the key exists.
-                    IsInverseMatch = Convert.ToInt32(key1.GetValue(REGKEY_VALUE_INVERSE_MATCH, 1)) > 0;
+                    IsInverseMatch = Convert.ToInt32(key.GetValue(REGKEY_VALUE_INVERSE_MATCH, 1)) > 0;
                 }
             }
         }
@@ -834,11 +834,11 @@ namespace RALRAREX.Editor
         public override void SaveState()
         {
             base.SaveState();
-            using (RegistryKey key1 = Registry.CurrentUser.CreateSubKey(
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
                 AppContext.GetRegistryKey(REGKEY_LINE_REMOVE_KEY),
                 RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
-                key1.SetValue(REGKEY_VALUE_INVERSE_MATCH, IsInverseMatch ? 1 : 0);
+                key.SetValue(REGKEY_VALUE_INVERSE_MATCH, IsInverseMatch ? 1 : 0);
             }
         }
 
