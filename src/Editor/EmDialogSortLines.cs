@@ -224,11 +224,11 @@ namespace RALRAREX.Editor
         {
             components = new System.ComponentModel.Container();
             _textBoxKeyColumns = new System.Windows.Forms.ComboBox();
-            System.Windows.Forms.Label labelPrompt2 = new System.Windows.Forms.Label();
+            System.Windows.Forms.Label labelKeyColumns = new System.Windows.Forms.Label();
             _cbCaseSensitive = new System.Windows.Forms.CheckBox();
             _cbUnique = new System.Windows.Forms.CheckBox();
             _textBoxDelimiter = new System.Windows.Forms.TextBox();
-            System.Windows.Forms.Label labelPrompt1 = new System.Windows.Forms.Label();
+            System.Windows.Forms.Label labelDelimiter = new System.Windows.Forms.Label();
             System.Windows.Forms.ContextMenuStrip actionMenuStrip = new System.Windows.Forms.ContextMenuStrip(components);
             System.Windows.Forms.ToolStripMenuItem itemSortLinesBelow = new System.Windows.Forms.ToolStripMenuItem();
             System.Windows.Forms.ToolStripMenuItem itemSortLinesAbove = new System.Windows.Forms.ToolStripMenuItem();
@@ -239,13 +239,13 @@ namespace RALRAREX.Editor
             // 
             // lbKeyColumns
             // 
-            labelPrompt2.Location = new System.Drawing.Point(3, 3);
-            labelPrompt2.Margin = new System.Windows.Forms.Padding(0);
-            labelPrompt2.Name = "lbKeyColumns";
-            labelPrompt2.Size = new System.Drawing.Size(98, 20);
-            labelPrompt2.TabIndex = 1;
-            labelPrompt2.Text = "&Order by keys";
-            labelPrompt2.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            labelKeyColumns.Location = new System.Drawing.Point(3, 3);
+            labelKeyColumns.Margin = new System.Windows.Forms.Padding(0);
+            labelKeyColumns.Name = "lbKeyColumns";
+            labelKeyColumns.Size = new System.Drawing.Size(98, 20);
+            labelKeyColumns.TabIndex = 1;
+            labelKeyColumns.Text = "&Order by keys";
+            labelKeyColumns.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             // 
             // actionMenuStrip
             // 
@@ -301,14 +301,14 @@ namespace RALRAREX.Editor
             // 
             // lbDelim
             // 
-            labelPrompt1.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
-            labelPrompt1.Location = new System.Drawing.Point(251, 3);
-            labelPrompt1.Margin = new System.Windows.Forms.Padding(0);
-            labelPrompt1.Name = "lbDelim";
-            labelPrompt1.Size = new System.Drawing.Size(61, 20);
-            labelPrompt1.TabIndex = 3;
-            labelPrompt1.Text = "Delimiter";
-            labelPrompt1.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            labelDelimiter.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            labelDelimiter.Location = new System.Drawing.Point(251, 3);
+            labelDelimiter.Margin = new System.Windows.Forms.Padding(0);
+            labelDelimiter.Name = "lbDelim";
+            labelDelimiter.Size = new System.Drawing.Size(61, 20);
+            labelDelimiter.TabIndex = 3;
+            labelDelimiter.Text = "Delimiter";
+            labelDelimiter.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             // 
             // _textBoxKeyColumns
             // 
@@ -361,12 +361,12 @@ namespace RALRAREX.Editor
             // 
             // EmDialogSortLines
             // 
-            Controls.Add(labelPrompt1);
+            Controls.Add(labelDelimiter);
             Controls.Add(_textBoxDelimiter);
             Controls.Add(buttonApply);
             Controls.Add(_cbCaseSensitive);
             Controls.Add(_cbUnique);
-            Controls.Add(labelPrompt2);
+            Controls.Add(labelKeyColumns);
             Controls.Add(_textBoxKeyColumns);
             DefaultButton = buttonApply;
             DefaultShiftModifier = true;
