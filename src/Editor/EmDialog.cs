@@ -109,10 +109,10 @@ namespace RALRAREX.Editor
         {
             base.OnEnter(e);
             if (_defaultButton != null && !DesignMode) {
-                var b1 = (_defaultButton as RALRAREX.WinForms.SplitButton);
+                var button = (_defaultButton as RALRAREX.WinForms.SplitButton);
                 // Restores the checked-item display to the clicked item, so that a modifier
                 // preview from the last visit does not stick.
-                if (b1 != null) b1.FollowDropDownCheckedItem = b1.FollowDropDownClickedItem;
+                if (button != null) button.FollowDropDownCheckedItem = button.FollowDropDownClickedItem;
                 _defaultButton.NotifyDefault(true);
             }
         }
@@ -121,8 +121,8 @@ namespace RALRAREX.Editor
         {
             base.OnLeave(e);
             if (_defaultButton != null && !DesignMode) {
-                var b1 = (_defaultButton as RALRAREX.WinForms.SplitButton);
-                if (b1 != null) b1.FollowDropDownCheckedItem = b1.FollowDropDownClickedItem;
+                var button = (_defaultButton as RALRAREX.WinForms.SplitButton);
+                if (button != null) button.FollowDropDownCheckedItem = button.FollowDropDownClickedItem;
                 _defaultButton.NotifyDefault(false);
             }
         }
@@ -160,8 +160,8 @@ namespace RALRAREX.Editor
                 if ((keyData | Keys.Alt | Keys.Control | Keys.Shift) == (Keys.Alt | Keys.Control | Keys.Shift | Keys.Enter))
                 {
                     // alternative default button
-                    var b1 = (_defaultButton as RALRAREX.WinForms.SplitButton);
-                    if (b1 != null && b1.DropDownMenu != null) { _defaultButton.PerformClick(); return true; }
+                    var button = (_defaultButton as RALRAREX.WinForms.SplitButton);
+                    if (button != null && button.DropDownMenu != null) { _defaultButton.PerformClick(); return true; }
                 }
                 return base.ProcessDialogKey(keyData);
             }
@@ -180,7 +180,7 @@ namespace RALRAREX.Editor
                 if (button != null && button.DropDownMenu != null)
                 {
                     // state of modifier keys is required
-                    if (m.WParam != new IntPtr(0x11) && m.WParam != new IntPtr(0x10) && m.WParam != new IntPtr(0x12))
+                    if (m.WParam != new IntPtr((int)Keys.ControlKey) && m.WParam != new IntPtr((int)Keys.ShiftKey) && m.WParam != new IntPtr((int)Keys.Menu))
                     {
                         button.DeferFollowDropDownItem(RESPONSE_DELAY);
                     }
@@ -233,28 +233,28 @@ namespace RALRAREX.Editor
         {
             this.components = new System.ComponentModel.Container();
             this.toolTip = new System.Windows.Forms.ToolTip(this.components);
-            var c1 = new RALRAREX.WinForms.ControlCloseButton();
+            var buttonClose = new RALRAREX.WinForms.ControlCloseButton();
             this.SuspendLayout();
             // 
             // buttonClose
             // 
-            c1.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
-            c1.CausesValidation = false;
-            c1.Location = new System.Drawing.Point(577, 3);
-            c1.Margin = new System.Windows.Forms.Padding(1);
-            c1.Name = "buttonClose";
-            c1.Padding = new System.Windows.Forms.Padding(1);
-            c1.Size = new System.Drawing.Size(19, 19);
-            c1.TabIndex = 100;
-            toolTip.SetToolTip(c1, "Close panel");
-            c1.Click += new System.EventHandler(OnDialogClose);
+            buttonClose.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
+            buttonClose.CausesValidation = false;
+            buttonClose.Location = new System.Drawing.Point(577, 3);
+            buttonClose.Margin = new System.Windows.Forms.Padding(1);
+            buttonClose.Name = "buttonClose";
+            buttonClose.Padding = new System.Windows.Forms.Padding(1);
+            buttonClose.Size = new System.Drawing.Size(19, 19);
+            buttonClose.TabIndex = 100;
+            toolTip.SetToolTip(buttonClose, "Close panel");
+            buttonClose.Click += new System.EventHandler(OnDialogClose);
             // 
             // EmDialog
             // 
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.AutoSize = true;
             this.AutoValidate = System.Windows.Forms.AutoValidate.Disable;
-            this.Controls.Add(c1);
+            this.Controls.Add(buttonClose);
             this.Margin = new System.Windows.Forms.Padding(0);
             this.Name = "EmDialog";
             this.Padding = new System.Windows.Forms.Padding(3);
