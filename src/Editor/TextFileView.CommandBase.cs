@@ -47,7 +47,7 @@ namespace RALRAREX.Editor
                 recorder.RecentCommand = this;
             }
 
-            internal virtual void RestoreClipboradContext(ref System.Runtime.InteropServices.ComTypes.IDataObject clipboardData)
+            internal virtual void RestoreClipboardContext(ref System.Runtime.InteropServices.ComTypes.IDataObject clipboardData)
             {
             }
         }
@@ -141,10 +141,10 @@ namespace RALRAREX.Editor
                 return true;
             }
 
-            internal override void RestoreClipboradContext(ref System.Runtime.InteropServices.ComTypes.IDataObject clipboardData)
+            internal override void RestoreClipboardContext(ref System.Runtime.InteropServices.ComTypes.IDataObject clipboardData)
             {
                 foreach (Command command in _commands)
-                    command.RestoreClipboradContext(ref clipboardData);
+                    command.RestoreClipboardContext(ref clipboardData);
             }
 
             internal override void Write(TextWriter writer)

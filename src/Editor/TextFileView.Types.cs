@@ -403,7 +403,7 @@ namespace RALRAREX.Editor
 			/// Each replay installs a fresh delayed clipboard object, which becomes the clipboard
 			/// context for later commands and is filled once Execute runs.
 			/// </summary>
-			internal override void RestoreClipboradContext(ref System.Runtime.InteropServices.ComTypes.IDataObject clipboardData)
+			internal override void RestoreClipboardContext(ref System.Runtime.InteropServices.ComTypes.IDataObject clipboardData)
 			{
 				clipboardData = _dataObject = new DelayedClipboardData(EnumProvidedFormats());
 			}
@@ -485,7 +485,7 @@ namespace RALRAREX.Editor
 			/// The clipboard data comes from the replay context rather than the recording, so a
 			/// replayed paste uses whatever a preceding clipboard-providing command set.
 			/// </summary>
-			internal override void RestoreClipboradContext(ref System.Runtime.InteropServices.ComTypes.IDataObject clipboardData)
+			internal override void RestoreClipboardContext(ref System.Runtime.InteropServices.ComTypes.IDataObject clipboardData)
 			{
 				_clipboardData = clipboardData;
 			}

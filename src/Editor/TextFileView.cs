@@ -705,7 +705,7 @@ namespace RALRAREX.Editor
             IDataObject sourceClipboard = NativeClipboard.GetData();
 
             IDataObject destClipboard = sourceClipboard;
-            command.RestoreClipboradContext(ref destClipboard); // 可能性として、別の IDataObject に置き換えられる
+            command.RestoreClipboardContext(ref destClipboard); // 可能性として、別の IDataObject に置き換えられる
 
             TaskItem item = !IsMacroCapture
                     ? (TaskItem)new CommandTaskItem(command)
