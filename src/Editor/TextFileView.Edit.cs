@@ -54,7 +54,7 @@ namespace RALRAREX.Editor
 				_caretLineColumnDesiredPosition = 0;
 				_caretAtSearchMatch = false;
 				ResetCaretLineModel();
-				InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | 0x0040);
+				InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | STATUS_CARET_MOVED);
 				return _caretLineFilePosition == _positionRegister[r];
 			}
 		}
@@ -243,9 +243,9 @@ namespace RALRAREX.Editor
 						var formatEtc = new FORMATETC[1];
 						var fetchObj = new int[1];
 						SetOperationStatusMessage("Insert clipborad ...");
-						while (!b && enumFormats.Next(1, formatEtc, fetchObj) == /*S_OK*/0 && fetchObj[0] > 0)
+						while (!b && enumFormats.Next(1, formatEtc, fetchObj) == WinAPI.DelayedClipboardData.S_OK && fetchObj[0] > 0)
 						{
-							if ((formatEtc[0].cfFormat == /*CF_TEXT*/1 || formatEtc[0].cfFormat == /*CF_UNICODETEXT*/13) && (formatEtc[0].tymed & (TYMED.TYMED_HGLOBAL | TYMED.TYMED_ISTREAM)) != 0)
+							if ((formatEtc[0].cfFormat == /*CF_TEXT*/1 || formatEtc[0].cfFormat == WinAPI.DelayedClipboardData.CF_UNICODETEXT) && (formatEtc[0].tymed & (TYMED.TYMED_HGLOBAL | TYMED.TYMED_ISTREAM)) != 0)
 							{
 								STGMEDIUM stgMedium;
 								Stream readStream = null;
@@ -266,7 +266,7 @@ namespace RALRAREX.Editor
 									else readStream = new Common.GlobalMemoryStream(stgMedium.unionmember, true);
 									// CF_UNICODETEXT is UTF-16; CF_TEXT is read with the system
 									// ANSI code page, then converted into the file's encoding.
-									Encoding encoding = formatEtc[0].cfFormat == /*CF_UNICODETEXT*/13 ? Encoding.Unicode : Encoding.Default;
+									Encoding encoding = formatEtc[0].cfFormat == WinAPI.DelayedClipboardData.CF_UNICODETEXT ? Encoding.Unicode : Encoding.Default;
 									// TruncateOnZero stops at the terminating NUL that clipboard
 									// text carries, so it is not inserted into the file.
 									if (!ColumnSelectionMode) textFile.InsertStream(_caretLineFilePosition + _caretLineBytePosition, new Common.EncodingConverterStream(readStream, encoding, textFile.Encoding, false) { TruncateOnZero = true }, null);
@@ -604,7 +604,7 @@ namespace RALRAREX.Editor
 					// negative here; the view relies on Remove handling a range given from its far
 					// end.
 					textFile.Remove(removePosition, _caretLineFilePosition + _caretLineBytePosition - removePosition);
-					InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | 0x0040);
+					InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | STATUS_CARET_MOVED);
 					// False when the file start or end was reached before all requested letters
 					// were consumed; the partial range has still been removed.
 					return remaining == 0;
@@ -666,7 +666,7 @@ namespace RALRAREX.Editor
 					// failure.
 					if (removePosition >= caretLinePosition) return false;
 					textFile.Remove(removePosition, caretLinePosition - removePosition);
-					InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | 0x0040);
+					InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | STATUS_CARET_MOVED);
 				}
 			}
 			return true;
@@ -709,7 +709,7 @@ namespace RALRAREX.Editor
 					if (removePosition < removeLimited)
 					{
 						textFile.Remove(removePosition, removeLimited - removePosition);
-						InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | 0x0040);
+						InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | STATUS_CARET_MOVED);
 					}
 				}
 			}

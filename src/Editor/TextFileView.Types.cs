@@ -54,7 +54,7 @@ namespace RALRAREX.Editor
 					// Consecutive insert-text commands merge into one recorded command while the
 					// combined text stays within 65535 characters; e.g. 65000 + 535 merges, 65000
 					// + 536 would not.
-					if (recorder.RecentCommand.Name == Name && _text.Length + ((CommandInsertText)recorder.RecentCommand)._text.Length <= 65535)
+					if (recorder.RecentCommand.Name == Name && _text.Length + ((CommandInsertText)recorder.RecentCommand)._text.Length <= ushort.MaxValue)
 					{
 						// The merged command stays pending and is not written yet, so further
 						// typing can keep extending it.
