@@ -63,7 +63,7 @@ namespace RALRAREX.Editor
 		{
 			if (pattern == null) return null;
 			StringBuilder builder = null;
-			int buf = 0;
+			int copied = 0;
 			int j = 0;
 			// Each "#d" with a digit 0–9 is replaced by that register's text, or by nothing when
 			// it is empty; a trailing lone "#" is left as is. For example "a#1b" with register 1
@@ -74,15 +74,15 @@ namespace RALRAREX.Editor
 				if (0 <= r && r < 10)
 				{
 					if (builder == null) builder = new StringBuilder();
-					if (buf < j) builder.Append(pattern, buf, j - buf);
+					if (copied < j) builder.Append(pattern, copied, j - copied);
 					if (_dataRegister[r] != null) builder.Append(_dataRegister[r]);
-					buf = j + 2;
+					copied = j + 2;
 				}
 				j += 2;
 			}
 			// Without a substitution the original string object is returned unchanged.
 			if (builder == null) return pattern;
-			if (buf < pattern.Length) builder.Append(pattern, buf, pattern.Length - buf);
+			if (copied < pattern.Length) builder.Append(pattern, copied, pattern.Length - copied);
 			return builder.ToString();
 		}
 
@@ -239,11 +239,11 @@ namespace RALRAREX.Editor
 					if (enumFormats == null) return false;
 					try
 					{
-						bool b = false;
+						bool inserted = false;
 						var formatEtc = new FORMATETC[1];
 						var fetchObj = new int[1];
 						SetOperationStatusMessage("Insert clipborad ...");
-						while (!b && enumFormats.Next(1, formatEtc, fetchObj) == WinAPI.DelayedClipboardData.S_OK && fetchObj[0] > 0)
+						while (!inserted && enumFormats.Next(1, formatEtc, fetchObj) == WinAPI.DelayedClipboardData.S_OK && fetchObj[0] > 0)
 						{
 							if ((formatEtc[0].cfFormat == /*CF_TEXT*/1 || formatEtc[0].cfFormat == WinAPI.DelayedClipboardData.CF_UNICODETEXT) && (formatEtc[0].tymed & (TYMED.TYMED_HGLOBAL | TYMED.TYMED_ISTREAM)) != 0)
 							{
@@ -276,7 +276,7 @@ namespace RALRAREX.Editor
 										long linePos = _caretLineModel.StartColumn == 0 ? _caretLineFilePosition : textFile.SearchLineStartPosition(_caretLineFilePosition, _maxLineLength, true);
 										textFile.InsertColumn(linePos, _caretLineModel.StartColumn + _caretLineColumnPosition, _tabWidth, readStream, encoding, true, null);
 									}
-									b = true; break;
+									inserted = true; break;
 								}
 								catch (Exception ex) { if (ex.HResult == 0) throw; }
 								finally { if (readStream != null) readStream.Dispose(); }
@@ -303,7 +303,7 @@ namespace RALRAREX.Editor
 										long linePos = _caretLineModel.StartColumn == 0 ? _caretLineFilePosition : textFile.SearchLineStartPosition(_caretLineFilePosition, _maxLineLength, true);
 										textFile.InsertColumn(linePos, _caretLineModel.StartColumn + _caretLineColumnPosition, _tabWidth, readStream, null, false, null);
 									}
-									b = true; break;
+									inserted = true; break;
 								}
 								catch (Exception ex) { if (ex.HResult == 0) throw; }
 								finally { if (readStream != null) readStream.Dispose(); }
@@ -318,14 +318,14 @@ namespace RALRAREX.Editor
 									_caretAtSearchMatch = false;
 									if (allowFileDrop) InsertHDROP(textFile, stgMedium.unionmember);
 									else InsertHDROPAsText(textFile, stgMedium.unionmember);
-									b = true; break;
+									inserted = true; break;
 								}
 								catch (Exception ex) { if (ex.HResult == 0) throw; }
 							}
 						}
-						SetOperationStatusMessage(b ? "Insert clipborad completed." : "Insert clipborad failed.");
+						SetOperationStatusMessage(inserted ? "Insert clipborad completed." : "Insert clipborad failed.");
 						InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET);
-						return b;
+						return inserted;
 					}
 					finally
 					{
@@ -449,7 +449,7 @@ namespace RALRAREX.Editor
 					}
 					if (whitespaceL < whitespaceH)
 					{
-						int positionL, length1;
+						int positionL, length;
 						unsafe
 						{
 							fixed (char* pc = _caretLineModel.Text)
@@ -457,10 +457,10 @@ namespace RALRAREX.Editor
 								// Character offsets are turned into byte offsets in the file
 								// encoding, because Remove works on bytes.
 								positionL = _textFileEncoding.GetByteCount(pc, whitespaceL);
-								length1 = _textFileEncoding.GetByteCount(pc + whitespaceL, whitespaceH - whitespaceL);
+								length = _textFileEncoding.GetByteCount(pc + whitespaceL, whitespaceH - whitespaceL);
 							}
 						}
-						textFile.Remove(_caretLineFilePosition + positionL, length1);
+						textFile.Remove(_caretLineFilePosition + positionL, length);
 						InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET);
 					}
 				}
@@ -646,11 +646,11 @@ namespace RALRAREX.Editor
 					// When the cache does not reach a line break, the file itself is searched
 					// backwards from the earliest cached position, bounded by the file start.
 					if (!lineStartFound) removePosition = textFile.SearchLineStartPosition(fileBuffer, removePosition, removePosition - _textFileStartPosition, true);
-					long caretLinePosition = _caretLineFilePosition;
+					long removeEnd = _caretLineFilePosition;
 					bool lineEndFound = false;
-					foreach (var pair in ListCachedLinesForwards(caretLinePosition))
+					foreach (var pair in ListCachedLinesForwards(removeEnd))
 					{
-						caretLinePosition = pair.Item1 + pair.Item2.TextLength;
+						removeEnd = pair.Item1 + pair.Item2.TextLength;
 						// Each closed line counts one toward the requested number; wrapped
 						// segments of the same line do not.
 						if (TextUtils.IsClosedLine(pair.Item2.Text) && --lines == 0) { lineEndFound = true; break; }
@@ -659,13 +659,13 @@ namespace RALRAREX.Editor
 					{
 						// The loop stops early at the end of file, so asking for more lines than
 						// exist deletes to the end.
-						while (caretLinePosition < _textFileEndPosition && --lines >= 0)
-							caretLinePosition = textFile.SearchLineEndPosition(fileBuffer, caretLinePosition, _textFileEndPosition - caretLinePosition, false);
+						while (removeEnd < _textFileEndPosition && --lines >= 0)
+							removeEnd = textFile.SearchLineEndPosition(fileBuffer, removeEnd, _textFileEndPosition - removeEnd, false);
 					}
 					// An empty or inverted range means nothing to delete and is reported as
 					// failure.
-					if (removePosition >= caretLinePosition) return false;
-					textFile.Remove(removePosition, caretLinePosition - removePosition);
+					if (removePosition >= removeEnd) return false;
+					textFile.Remove(removePosition, removeEnd - removePosition);
 					InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | STATUS_CARET_MOVED);
 				}
 			}
@@ -695,13 +695,13 @@ namespace RALRAREX.Editor
 						// the end of the file.
 						fileBuffer.Bound = (int)Math.Min(4096L, _textFileEndPosition - fileBuffer.Position); // prevent exceeding the buffer
 						textFile.Read(fileBuffer.Position, fileBuffer.Bound, fileBuffer.Data, 0);
-						int documentIndex = lineBreakScanner.Scan(fileBuffer.Data, 0, fileBuffer.Bound);
+						int bufferIndex = lineBreakScanner.Scan(fileBuffer.Data, 0, fileBuffer.Bound);
 						if (lineBreakScanner.HasMatch)
 						{
 							// The scanner reports the index just past the match, so subtracting
 							// MatchOffset puts the limit at the start of the line break, keeping
 							// the break itself in the file.
-							removeLimited = fileBuffer.Position + documentIndex - lineBreakScanner.MatchOffset;
+							removeLimited = fileBuffer.Position + bufferIndex - lineBreakScanner.MatchOffset;
 							break;
 						}
 						fileBuffer.Position += fileBuffer.Bound;
