@@ -849,12 +849,12 @@ namespace RALRAREX.Editor
             {
                 base.Record(recorder);
                 if (recorder.LastReplacePattern != null
-                            && IsDependOnRegister(recorder.LastReplacePattern, _register))
+                            && DependsOnRegister(recorder.LastReplacePattern, _register))
                 {
                     recorder.LastReplacePattern = null;
                 }
                 if (recorder.LastSearchPattern != null
-                            && IsDependOnRegister(recorder.LastSearchPattern.Pattern, _register))
+                            && DependsOnRegister(recorder.LastSearchPattern.Pattern, _register))
                 {
                     recorder.LastSearchPattern = null;
                 }

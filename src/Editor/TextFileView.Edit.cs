@@ -86,7 +86,7 @@ namespace RALRAREX.Editor
 			return builder.ToString();
 		}
 
-		static bool IsDependOnRegister(string pattern, int r)
+		static bool DependsOnRegister(string pattern, int r)
 		{
 			int j = 0;
 			while ((j = pattern.IndexOf('#', j)) >= 0 && j + 1 < pattern.Length)
