@@ -91,20 +91,20 @@ namespace RALRAREX.Editor
             {
                 // The selection end marker is updated in finally so the selection follows the
                 // caret even if the move throws. A failed start skips the move altogether.
-                bool bret = view.StartCaretSelectionMode();
-                if (bret)
+                bool result = view.StartCaretSelectionMode();
+                if (result)
                 {
                     try
                     {
-                        bret = MoveCaret(view);
+                        result = MoveCaret(view);
                     }
                     finally
                     {
                         // The result is true only if both the move and the marker update succeed.
-                        bret &= view.SetSelectionEndMarker();
+                        result &= view.SetSelectionEndMarker();
                     }
                 }
-                return bret;
+                return result;
             }
         }
 
@@ -125,19 +125,19 @@ namespace RALRAREX.Editor
 
             public override bool Execute(TextFileView view)
             {
-                bool bret = view.StartCaretSelectionMode();
-                if (bret)
+                bool result = view.StartCaretSelectionMode();
+                if (result)
                 {
                     try
                     {
-                        bret = MoveCaret(view);
+                        result = MoveCaret(view);
                     }
                     finally
                     {
-                        bret &= view.SetSelectionEndMarker();
+                        result &= view.SetSelectionEndMarker();
                     }
                 }
-                return bret;
+                return result;
             }
         }
 
@@ -166,19 +166,19 @@ namespace RALRAREX.Editor
 
             public override bool Execute(TextFileView view)
             {
-                bool bret = view.StartCaretSelectionMode();
-                if (bret)
+                bool result = view.StartCaretSelectionMode();
+                if (result)
                 {
                     try
                     {
-                        bret = MoveCaret(view, _repeat);
+                        result = MoveCaret(view, _repeat);
                     }
                     finally
                     {
-                        bret &= view.SetSelectionEndMarker();
+                        result &= view.SetSelectionEndMarker();
                     }
                 }
-                return bret;
+                return result;
             }
         }
 
