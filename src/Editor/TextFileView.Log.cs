@@ -80,7 +80,7 @@ namespace RALRAREX.Editor
                     _caretLineColumnDesiredPosition = 0;
                     _caretAtSearchMatch = false;
                     ResetCaretLineModel();
-                    InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | 0x0040);
+                    InvalidateViewModel(STATUS_SCROLL_VIEW_ON_CARET | STATUS_CARET_MOVED);
                 }
             }
             return true;
