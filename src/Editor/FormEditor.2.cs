@@ -161,7 +161,7 @@ namespace RALRAREX.Editor
             else
             {
                 // The Widen item is enabled only while the view is narrowed.
-                _miViewWiden.Enabled = _activeView.IsNorrowed;
+                _miViewWiden.Enabled = _activeView.IsNarrowed;
                 _miViewReadOnly.Checked = _activeView.IsReadOnly;
                 _miViewLineNumber.Checked = _activeView.ShowLineNumber;
                 _miViewControlCharacters.Checked = _activeView.ShowControlCharacters;

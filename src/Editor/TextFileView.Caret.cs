@@ -649,7 +649,7 @@ namespace RALRAREX.Editor
         public bool WidenView()
         {
             TextFile textFile = _textFile;
-            if (textFile == null || !IsNorrowed)
+            if (textFile == null || !IsNarrowed)
                 return false;
             NarrowView(textFile.PreambleLength, textFile.Size);
             return true;

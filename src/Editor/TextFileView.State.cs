@@ -194,7 +194,7 @@ namespace RALRAREX.Editor
         }
 
         /// <summary>True when the view shows only a part of the file.</summary>
-        public bool IsNorrowed
+        public bool IsNarrowed
         {
             get
             {

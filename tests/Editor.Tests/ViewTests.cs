@@ -198,12 +198,12 @@ namespace RALRAREX.Editor.Tests
             TextFileView view = Open("abc\ndef\nghi\n");
             view.NarrowView(4, 8);
             Pump(view, TextFileView.CmdMoveToStartOfFile);
-            Assert.True(view.IsNorrowed);
+            Assert.True(view.IsNarrowed);
             Assert.StartsWith("def", view.ShownModel.Rows[0].Text);
             Assert.Equal(4, view.CaretPosition.Position);
 
             Pump(view, TextFileView.CmdWidenView, TextFileView.CmdMoveToStartOfFile);
-            Assert.False(view.IsNorrowed);
+            Assert.False(view.IsNarrowed);
             Assert.Equal(0, view.CaretPosition.Position);
         }
 
