@@ -116,7 +116,7 @@ namespace RALRAREX.Editor
         /// Runs the program with [position, position + length) as its standard input and puts its
         /// standard output in place of that range; false (and no change) when it exits with an error.
         /// </summary>
-        public bool ExecuteExternaFilter(long position, long length, string fileName, string arguments, string workingDirectory, IProgressMonitor monitor)
+        public bool ExecuteExternalFilter(long position, long length, string fileName, string arguments, string workingDirectory, IProgressMonitor monitor)
         {
             var startInfo = new ProcessStartInfo(fileName, arguments ?? string.Empty) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true };
             if (!string.IsNullOrEmpty(workingDirectory))

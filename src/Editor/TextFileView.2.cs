@@ -752,7 +752,7 @@ namespace RALRAREX.Editor
 					long p0 = Math.Min(_selectionEndPos, _selectionStartPos);
 					long p1 = Math.Max(_selectionEndPos, _selectionStartPos);
 					TaskProgressMonitor progressMonitor = new TaskProgressMonitor(this, "External filter");
-					if (!textFile.ExecuteExternaFilter(p0, p1 - p0, fileName, arguments, workingDirectory, progressMonitor)) { SetOperationErrorMessage("External filter failed."); return false; }
+					if (!textFile.ExecuteExternalFilter(p0, p1 - p0, fileName, arguments, workingDirectory, progressMonitor)) { SetOperationErrorMessage("External filter failed."); return false; }
 					SetOperationStatusMessage("External filter finished.");
 				}
 			}
