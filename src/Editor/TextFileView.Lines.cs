@@ -103,8 +103,7 @@ namespace RALRAREX.Editor
                 }
                 if (p == position)
                     yield break;
-                var lm = new LineModel(text.ToString(), (int)(p - position), number, startColumn);
-                yield return STuple.New(position, lm);
+                yield return STuple.New(position, new LineModel(text.ToString(), (int)(p - position), number, startColumn));
 
                 if (closed)
                 {

@@ -238,8 +238,7 @@ namespace RALRAREX.Editor
         {
             lock (_sentinel)
             {
-                long caret = ShiftPosition(_caretLineFilePosition + _caretLineBytePosition, position, stripLength, editLength, true);
-                _caretLineFilePosition = caret;
+                _caretLineFilePosition = ShiftPosition(_caretLineFilePosition + _caretLineBytePosition, position, stripLength, editLength, true);
                 _caretLineBytePosition = 0;
                 ResetCaretLineModel();
                 _caretAtSearchMatch = false;
