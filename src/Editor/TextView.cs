@@ -536,7 +536,6 @@ namespace RALRAREX.Editor
         {
             try
             {
-                bool wasProgress = false;
                 for (TaskItem item = head; item != null && epoch == Volatile.Read(ref _abortEpoch) && !IsDisposed; item = item.Next)
                 {
                     bool ok;
@@ -549,7 +548,6 @@ namespace RALRAREX.Editor
                         SetOperationErrorMessage(ex.Message, ex);
                         break;
                     }
-                    wasProgress |= _operationStatus != null && _operationStatus.IsProgress;
                     if (!ok || item == tail)
                         break;
                 }
