@@ -344,7 +344,7 @@ namespace RALRAREX.Editor
             SetNextKeyHandler(null, handler);
         }
 
-        /// <summary>The next key goes to handler alone; captured is the chord typed so far, shown in the status. No handler ends a character capture too.</summary>
+        /// <summary>The next key goes to handler alone; capturedKeys is the chord typed so far, shown in the status. No handler ends a character capture too.</summary>
         public void SetNextKeyHandler(string capturedKeys, KeyEventHandler handler)
         {
             _nextKeyHandler = handler;
