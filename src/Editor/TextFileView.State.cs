@@ -194,7 +194,7 @@ namespace RALRAREX.Editor
         }
 
         /// <summary>True when the view shows only a part of the file.</summary>
-        public bool IsNorrowed
+        public bool IsNarrowed
         {
             get
             {
@@ -238,8 +238,7 @@ namespace RALRAREX.Editor
         {
             lock (_sentinel)
             {
-                long caret = ShiftPosition(_caretLineFilePosition + _caretLineBytePosition, position, stripLength, editLength, true);
-                _caretLineFilePosition = caret;
+                _caretLineFilePosition = ShiftPosition(_caretLineFilePosition + _caretLineBytePosition, position, stripLength, editLength, true);
                 _caretLineBytePosition = 0;
                 ResetCaretLineModel();
                 _caretAtSearchMatch = false;
@@ -345,7 +344,7 @@ namespace RALRAREX.Editor
             SetNextKeyHandler(null, handler);
         }
 
-        /// <summary>The next key goes to handler alone; captured is the chord typed so far, shown in the status. No handler ends a character capture too.</summary>
+        /// <summary>The next key goes to handler alone; capturedKeys is the chord typed so far, shown in the status. No handler ends a character capture too.</summary>
         public void SetNextKeyHandler(string capturedKeys, KeyEventHandler handler)
         {
             _nextKeyHandler = handler;
