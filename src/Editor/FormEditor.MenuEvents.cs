@@ -593,7 +593,7 @@ namespace RALRAREX.Editor
             }
         }
 
-        private void SetEmeddedDialog(EmDialog dialog)
+        private void SetEmbeddedDialog(EmDialog dialog)
         {
             // 現状の埋め込みのダイアログは Ｄｉｓｐｏｓｅ
             if (_dialogPanel != null)
@@ -640,7 +640,7 @@ namespace RALRAREX.Editor
             // different type replaces it.
             if (!(_dialogPanel is EmDialogJump))
             {
-                this.SetEmeddedDialog(new EmDialogJump());
+                this.SetEmbeddedDialog(new EmDialogJump());
             }
             // Clearing ActiveControl first means focus goes to the panel itself, not to whichever
             // child had focus last time.
@@ -652,7 +652,7 @@ namespace RALRAREX.Editor
         {
             if (!(_dialogPanel is EmDialogSearch))
             {
-                this.SetEmeddedDialog(new EmDialogSearch());
+                this.SetEmbeddedDialog(new EmDialogSearch());
             }
             _dialogPanel.ActiveControl = null;
             _dialogPanel.Focus();
@@ -662,7 +662,7 @@ namespace RALRAREX.Editor
         {
             if (!(_dialogPanel is EmDialogReplace))
             {
-                this.SetEmeddedDialog(new EmDialogReplace());
+                this.SetEmbeddedDialog(new EmDialogReplace());
             }
             _dialogPanel.ActiveControl = null;
             _dialogPanel.Focus();
@@ -672,7 +672,7 @@ namespace RALRAREX.Editor
         {
             if (!(_dialogPanel is EmDialogRemoveMatchingLines))
             {
-                this.SetEmeddedDialog(new EmDialogRemoveMatchingLines());
+                this.SetEmbeddedDialog(new EmDialogRemoveMatchingLines());
             }
             _dialogPanel.ActiveControl = null;
             _dialogPanel.Focus();
@@ -682,7 +682,7 @@ namespace RALRAREX.Editor
         {
             if (!(_dialogPanel is EmDialogRemoveDuplicateLines))
             {
-                this.SetEmeddedDialog(new EmDialogRemoveDuplicateLines());
+                this.SetEmbeddedDialog(new EmDialogRemoveDuplicateLines());
             }
             _dialogPanel.ActiveControl = null;
             _dialogPanel.Focus();
@@ -705,7 +705,7 @@ namespace RALRAREX.Editor
                     dialog.KeyColumns = string.Format("{0}-{1}",
                         1 + viewModel.SelectionStartColumn, viewModel.SelectionEndColumn);
                 }
-                this.SetEmeddedDialog(dialog);
+                this.SetEmbeddedDialog(dialog);
             }
             _dialogPanel.ActiveControl = null;
             _dialogPanel.Focus();
@@ -716,7 +716,7 @@ namespace RALRAREX.Editor
             if (!(_dialogPanel is EmDialogConvertEncoding))
             {
                 EmDialogConvertEncoding dialog = new EmDialogConvertEncoding();
-                this.SetEmeddedDialog(dialog);
+                this.SetEmbeddedDialog(dialog);
             }
             if (_activeView != null && _activeView.TextFile != null)
             {
@@ -731,7 +731,7 @@ namespace RALRAREX.Editor
         {
             if (!(_dialogPanel is EmDialogRepeat))
             {
-                this.SetEmeddedDialog(new EmDialogRepeat());
+                this.SetEmbeddedDialog(new EmDialogRepeat());
             }
             _dialogPanel.ActiveControl = null;
             _dialogPanel.Focus();
@@ -741,7 +741,7 @@ namespace RALRAREX.Editor
         {
             if (!(_dialogPanel is EmDialogFilePath))
             {
-                this.SetEmeddedDialog(new EmDialogFilePath());
+                this.SetEmbeddedDialog(new EmDialogFilePath());
             }
             _dialogPanel.ActiveControl = null;
             _dialogPanel.Focus();
