@@ -177,7 +177,7 @@ namespace RALRAREX.Editor
 		[KeyboardCommand("Dialog.InsertFile")]
 		static void CommandDialogInsertFile(FormEditor form, KeyEventArgs e)
 		{
-			form.OnEvent_InserFile_Open(form, e);
+			form.OnEvent_InsertFile_Open(form, e);
 		}
 
 		[KeyboardCommand("File.New")]

@@ -737,7 +737,7 @@ namespace RALRAREX.Editor
             _dialogPanel.Focus();
         }
 
-        private void OnEvent_InserFile_Open(object sender, EventArgs e)
+        private void OnEvent_InsertFile_Open(object sender, EventArgs e)
         {
             if (!(_dialogPanel is EmDialogFilePath))
             {
