@@ -133,7 +133,7 @@ namespace RALRAREX.Editor {
             _miFileCopyPath.Name = "_miFileCopyPath";
             _miFileCopyPath.Size = new Size(148, 22);
             _miFileCopyPath.Text = "Copy file path";
-            _miFileCopyPath.Click += new System.EventHandler(this.OnEvent_FilePutPathInClipborad);
+            _miFileCopyPath.Click += new System.EventHandler(this.OnEvent_FilePutPathInClipboard);
             _miViewSeparator2.Name = "_miViewSeparator2";
             _miViewSeparator2.Size = new Size(168, 6);
             _miEditSeparator2.Name = "_miEditSeparator2";

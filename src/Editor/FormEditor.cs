@@ -1212,7 +1212,7 @@ namespace RALRAREX.Editor
             }
         }
 
-        private void OnEvent_FilePutPathInClipborad(object sender, EventArgs e)
+        private void OnEvent_FilePutPathInClipboard(object sender, EventArgs e)
         {
             if (_activeView != null && _activeView.TextFile != null && !_activeView.TextFile.IsNewFile)
             {
