@@ -390,12 +390,12 @@ namespace RALRAREX.Editor {
             _miEditInsertCharacter.Size = new Size(137, 22);
             _miEditInsertCharacter.Tag = "Edit.InsertSpecialCharacter";
             _miEditInsertCharacter.Text = "&Character ...";
-            _miEditInsertCharacter.Click += new System.EventHandler(this.OnEvent_EditCaptureAndInserNonPrintable);
+            _miEditInsertCharacter.Click += new System.EventHandler(this.OnEvent_EditCaptureAndInsertNonPrintable);
             _miEditInsertRegister.Name = "_miEditInsertRegister";
             _miEditInsertRegister.Size = new Size(137, 22);
             _miEditInsertRegister.Tag = "Edit.PromptInsertRegister";
             _miEditInsertRegister.Text = "&Register ...";
-            _miEditInsertRegister.Click += new System.EventHandler(this.OnEvent_AdEdit_RegisterPromptInser);
+            _miEditInsertRegister.Click += new System.EventHandler(this.OnEvent_AdEdit_RegisterPromptInsert);
             _miEditInsertFile.Name = "_miEditInsertFile";
             _miEditInsertFile.Size = new Size(137, 22);
             _miEditInsertFile.Tag = "Dialog.InsertFile";

@@ -1381,7 +1381,7 @@ namespace RALRAREX.Editor
             }
         }
 
-        private void OnEvent_EditCaptureAndInserNonPrintable(object sender, EventArgs e)
+        private void OnEvent_EditCaptureAndInsertNonPrintable(object sender, EventArgs e)
         {
             if (_activeView != null)
             {
@@ -1461,7 +1461,7 @@ namespace RALRAREX.Editor
             _miAdEditMacroCapture.Checked = _activeView != null && _activeView.IsMacroCapture;
         }
 
-        private void OnEvent_AdEdit_RegisterPromptInser(object sender, EventArgs e)
+        private void OnEvent_AdEdit_RegisterPromptInsert(object sender, EventArgs e)
         {
             if (_activeView != null)
             {
