@@ -17,7 +17,7 @@ namespace RALRAREX.Editor {
             this._miFileLogChanges = new ToolStripMenuItem();
             this._miEditUndo = new ToolStripMenuItem();
             this._miEditRedo = new ToolStripMenuItem();
-            this._miEditColumSelection = new ToolStripMenuItem();
+            this._miEditColumnSelection = new ToolStripMenuItem();
             this._miEditAutoIndent = new ToolStripMenuItem();
             this._miAdEditMacroCapture = new ToolStripMenuItem();
             this._miViewModes = new ToolStripMenuItem();
@@ -313,7 +313,7 @@ namespace RALRAREX.Editor {
             this._miEditUndo,
             this._miEditRedo,
             _miEditSeparator1,
-            this._miEditColumSelection,
+            this._miEditColumnSelection,
             _miEditMarkSelection,
             _miEditSelectAll,
             _miEditSelection,
@@ -339,11 +339,11 @@ namespace RALRAREX.Editor {
             this._miEditRedo.Tag = "Edit.Redo";
             this._miEditRedo.Text = "Redo";
             this._miEditRedo.Click += new System.EventHandler(this.OnEvent_Edit_Redo);
-            this._miEditColumSelection.Name = "_miEditColumSelection";
-            this._miEditColumSelection.Size = new Size(163, 22);
-            this._miEditColumSelection.Tag = "Edit.ToggleSelectionMode";
-            this._miEditColumSelection.Text = "Column mode";
-            this._miEditColumSelection.Click += new System.EventHandler(this.OnEvent_EditToggleSelectionMode);
+            this._miEditColumnSelection.Name = "_miEditColumSelection";
+            this._miEditColumnSelection.Size = new Size(163, 22);
+            this._miEditColumnSelection.Tag = "Edit.ToggleSelectionMode";
+            this._miEditColumnSelection.Text = "Column mode";
+            this._miEditColumnSelection.Click += new System.EventHandler(this.OnEvent_EditToggleSelectionMode);
             _miEditSelection.DropDownItems.AddRange(new ToolStripItem[] {
             _miEditSelectionCopy,
             _miEditSelectionCut,

@@ -28,7 +28,7 @@ namespace RALRAREX.Editor
         private ToolStripMenuItem _miFileLogChanges;
         private ToolStripMenuItem _miEditUndo;
         private ToolStripMenuItem _miEditRedo;
-        private ToolStripMenuItem _miEditColumSelection;
+        private ToolStripMenuItem _miEditColumnSelection;
         private ToolStripMenuItem _miEditAutoIndent;
         private ToolStripMenuItem _miAdEditMacroCapture;
         private ToolStripMenuItem _miViewModes;

@@ -1275,14 +1275,14 @@ namespace RALRAREX.Editor
         {
             if (_activeView == null)
             {
-                _miEditColumSelection.Checked = false;
+                _miEditColumnSelection.Checked = false;
                 _miEditAutoIndent.Checked = false;
                 _miEditUndo.Enabled = false;
                 _miEditRedo.Enabled = false;
             }
             else
             {
-                _miEditColumSelection.Checked = _activeView.ColumnSelectionMode;
+                _miEditColumnSelection.Checked = _activeView.ColumnSelectionMode;
                 _miEditAutoIndent.Checked = _activeView.AutoIndentMode;
                 // Undo and redo stay disabled while tasks run or a macro is being captured.
                 _miEditUndo.Enabled = !_activeView.HasPostedTasks && _activeView.CanUndo () && !_activeView.IsMacroCapture;
