@@ -105,7 +105,7 @@ namespace RALRAREX.Editor
 
       // Selector rules are loaded through _modeLoader with a 10-second span and kept in
       // _modeSelector.
-      var sectors = _modeLoader.Load<Matcher>(TimeSpan.FromSeconds(10), MODESECTOR_FILE_NAME, null, CreateModeSectors);
+      var sectors = _modeLoader.Load<Matcher>(TimeSpan.FromSeconds(10), MODESELECTOR_FILE_NAME, null, CreateModeSectors);
 
       _modeSelector = sectors;
 

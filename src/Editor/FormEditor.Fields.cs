@@ -72,7 +72,7 @@ namespace RALRAREX.Editor
         private const string WORKSPACE_DIRECTORY = "Workspaces";
         private const string MACRO_DIRECTORY = "Macros";
         private const string MACRO_FILE_EXTENSION = ".macro";
-        private const string MODESECTOR_FILE_NAME = "_selectors.xml";
+        private const string MODESELECTOR_FILE_NAME = "_selectors.xml";
         private const string DEFAULT_MODE_NAME = "Text";
 
         #endregion
