@@ -582,7 +582,7 @@ namespace RALRAREX.Editor
             // activate next view ...
             if (_activeView == view)
             {
-                TextFileView viewToRelock = null;
+                TextFileView nextView = null;
                 foreach (TextFileView openView in _openViews)
                 {
                     if (openView == view)
@@ -591,12 +591,12 @@ namespace RALRAREX.Editor
                     }
                     if (this == openView.FindForm())
                     {
-                        viewToRelock = openView;
-                        _tabBar.SelectedIndex = _tabBar.Items.IndexOfTag(viewToRelock);
+                        nextView = openView;
+                        _tabBar.SelectedIndex = _tabBar.Items.IndexOfTag(nextView);
                         break;
                     }
                 }
-                ChangeActiveView(viewToRelock);
+                ChangeActiveView(nextView);
             }
 
             // delete tab ...
