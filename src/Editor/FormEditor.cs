@@ -979,13 +979,13 @@ namespace RALRAREX.Editor
             {
                 try
                 {
-                    string[] filePathes = e.Data.GetData(DataFormats.FileDrop) as string[];
+                    string[] filePaths = e.Data.GetData(DataFormats.FileDrop) as string[];
 
                     // open all dropped files ...
 
-                    if (filePathes != null && (filePathes.Length != 0))
+                    if (filePaths != null && (filePaths.Length != 0))
                     {
-                        foreach (string filePath in filePathes)
+                        foreach (string filePath in filePaths)
                         {
                             OpenTextView(filePath, null, RawDataFile.OpenMode.ExistingFile, _upUseWindows, false);
                         }
