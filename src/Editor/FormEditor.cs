@@ -1146,18 +1146,18 @@ namespace RALRAREX.Editor
             {
                 if (_activeView != null && EnsureNoOperationInProgress() && _activeView.TextFile != null)
                 {
-                    string codePageWWW = ((ToolStripMenuItem)sender).Tag as string;
+                    string webName = ((ToolStripMenuItem)sender).Tag as string;
                     // Picking the encoding that is already set does nothing.
-                    if (_activeView.TextFile.Encoding != null && string.Equals(_activeView.TextFile.Encoding.WebName, codePageWWW))
+                    if (_activeView.TextFile.Encoding != null && string.Equals(_activeView.TextFile.Encoding.WebName, webName))
                     {
                         return;
                     }
-                    MarkSelectedEncoding(codePageWWW);
+                    MarkSelectedEncoding(webName);
                     lock (_activeView.TextFile)
                     {
                         // An unknown encoding name throws inside GetEncoding and is reported
                         // below; the check mark has already moved at that point.
-                        _activeView.TextFile.Encoding = Encoding.GetEncoding(codePageWWW);
+                        _activeView.TextFile.Encoding = Encoding.GetEncoding(webName);
                     }
                 }
             }
