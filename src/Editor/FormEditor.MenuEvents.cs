@@ -715,8 +715,7 @@ namespace RALRAREX.Editor
         {
             if (!(_dialogPanel is EmDialogConvertEncoding))
             {
-                EmDialogConvertEncoding dialog = new EmDialogConvertEncoding();
-                this.SetEmbeddedDialog(dialog);
+                this.SetEmbeddedDialog(new EmDialogConvertEncoding());
             }
             if (_activeView != null && _activeView.TextFile != null)
             {
