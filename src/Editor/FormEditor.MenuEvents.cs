@@ -791,8 +791,7 @@ namespace RALRAREX.Editor
                 // Progress is a fraction scaled to the bar maximum and capped at it. For example,
                 // with Maximum 100 and Progress 0.375, Convert.ToInt32 rounds 37.5 to even and
                 // gives 38. A Progress of 1.2 is capped at 100.
-                int index = Math.Min(max, Convert.ToInt32(max * eventArgs.Progress));
-                _progressBar.ProgressBar.Value = index;
+                _progressBar.ProgressBar.Value = Math.Min(max, Convert.ToInt32(max * eventArgs.Progress));
                 // A progress update without text keeps the status message already shown.
                 if (eventArgs.Status != null)
                 {
