@@ -29,7 +29,7 @@ namespace RALRAREX.Editor
                 return true;
             }
             // A new file has no path on disk, so it is not put into the recent files list.
-            if (!textFile.IsNewFile)   // *** new file not yet covered ***
+            if (!textFile.IsNewFile)
             {
                 _mruFiles.Add(textFile.FilePath);
             }
