@@ -29,7 +29,7 @@ namespace RALRAREX.Editor
                 return true;
             }
             // A new file has no path on disk, so it is not put into the recent files list.
-            if (!textFile.IsNewFile)   // *** new file not yet covered ***
+            if (!textFile.IsNewFile)
             {
                 _mruFiles.Add(textFile.FilePath);
             }
@@ -582,7 +582,7 @@ namespace RALRAREX.Editor
             // activate next view ...
             if (_activeView == view)
             {
-                TextFileView viewToRelock = null;
+                TextFileView nextView = null;
                 foreach (TextFileView openView in _openViews)
                 {
                     if (openView == view)
@@ -591,12 +591,12 @@ namespace RALRAREX.Editor
                     }
                     if (this == openView.FindForm())
                     {
-                        viewToRelock = openView;
-                        _tabBar.SelectedIndex = _tabBar.Items.IndexOfTag(viewToRelock);
+                        nextView = openView;
+                        _tabBar.SelectedIndex = _tabBar.Items.IndexOfTag(nextView);
                         break;
                     }
                 }
-                ChangeActiveView(viewToRelock);
+                ChangeActiveView(nextView);
             }
 
             // delete tab ...
@@ -979,13 +979,13 @@ namespace RALRAREX.Editor
             {
                 try
                 {
-                    string[] filePathes = e.Data.GetData(DataFormats.FileDrop) as string[];
+                    string[] filePaths = e.Data.GetData(DataFormats.FileDrop) as string[];
 
                     // open all dropped files ...
 
-                    if (filePathes != null && (filePathes.Length != 0))
+                    if (filePaths != null && (filePaths.Length != 0))
                     {
-                        foreach (string filePath in filePathes)
+                        foreach (string filePath in filePaths)
                         {
                             OpenTextView(filePath, null, RawDataFile.OpenMode.ExistingFile, _upUseWindows, false);
                         }
@@ -1146,18 +1146,18 @@ namespace RALRAREX.Editor
             {
                 if (_activeView != null && EnsureNoOperationInProgress() && _activeView.TextFile != null)
                 {
-                    string codePageWWW = ((ToolStripMenuItem)sender).Tag as string;
+                    string webName = ((ToolStripMenuItem)sender).Tag as string;
                     // Picking the encoding that is already set does nothing.
-                    if (_activeView.TextFile.Encoding != null && string.Equals(_activeView.TextFile.Encoding.WebName, codePageWWW))
+                    if (_activeView.TextFile.Encoding != null && string.Equals(_activeView.TextFile.Encoding.WebName, webName))
                     {
                         return;
                     }
-                    MarkSelectedEncoding(codePageWWW);
+                    MarkSelectedEncoding(webName);
                     lock (_activeView.TextFile)
                     {
                         // An unknown encoding name throws inside GetEncoding and is reported
                         // below; the check mark has already moved at that point.
-                        _activeView.TextFile.Encoding = Encoding.GetEncoding(codePageWWW);
+                        _activeView.TextFile.Encoding = Encoding.GetEncoding(webName);
                     }
                 }
             }
@@ -1212,7 +1212,7 @@ namespace RALRAREX.Editor
             }
         }
 
-        private void OnEvent_FilePutPathInClipborad(object sender, EventArgs e)
+        private void OnEvent_FilePutPathInClipboard(object sender, EventArgs e)
         {
             if (_activeView != null && _activeView.TextFile != null && !_activeView.TextFile.IsNewFile)
             {
@@ -1275,14 +1275,14 @@ namespace RALRAREX.Editor
         {
             if (_activeView == null)
             {
-                _miEditColumSelection.Checked = false;
+                _miEditColumnSelection.Checked = false;
                 _miEditAutoIndent.Checked = false;
                 _miEditUndo.Enabled = false;
                 _miEditRedo.Enabled = false;
             }
             else
             {
-                _miEditColumSelection.Checked = _activeView.ColumnSelectionMode;
+                _miEditColumnSelection.Checked = _activeView.ColumnSelectionMode;
                 _miEditAutoIndent.Checked = _activeView.AutoIndentMode;
                 // Undo and redo stay disabled while tasks run or a macro is being captured.
                 _miEditUndo.Enabled = !_activeView.HasPostedTasks && _activeView.CanUndo () && !_activeView.IsMacroCapture;
@@ -1381,7 +1381,7 @@ namespace RALRAREX.Editor
             }
         }
 
-        private void OnEvent_EditCaptureAndInserNonPrintable(object sender, EventArgs e)
+        private void OnEvent_EditCaptureAndInsertNonPrintable(object sender, EventArgs e)
         {
             if (_activeView != null)
             {
@@ -1461,7 +1461,7 @@ namespace RALRAREX.Editor
             _miAdEditMacroCapture.Checked = _activeView != null && _activeView.IsMacroCapture;
         }
 
-        private void OnEvent_AdEdit_RegisterPromptInser(object sender, EventArgs e)
+        private void OnEvent_AdEdit_RegisterPromptInsert(object sender, EventArgs e)
         {
             if (_activeView != null)
             {
