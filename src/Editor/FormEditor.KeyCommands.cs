@@ -127,19 +127,19 @@ namespace RALRAREX.Editor
 		}
 
 		[KeyboardCommand("Dialog.Jump")]
-		static void CommandFialogJump(FormEditor form, KeyEventArgs e)
+		static void CommandDialogJump(FormEditor form, KeyEventArgs e)
 		{
 			form.OnEvent_DialogJump_Open(form, e);
 		}
 
 		[KeyboardCommand("Dialog.Search")]
-		static void CommandFialogSearch(FormEditor form, KeyEventArgs e)
+		static void CommandDialogSearch(FormEditor form, KeyEventArgs e)
 		{
 			form.OnEvent_DialogSearch_Open(form, e);
 		}
 
 		[KeyboardCommand("Dialog.Replace")]
-		static void CommandFialogReplace(FormEditor form, KeyEventArgs e)
+		static void CommandDialogReplace(FormEditor form, KeyEventArgs e)
 		{
 			form.OnEvent_Replace_Open(form, e);
 		}
@@ -308,20 +308,20 @@ namespace RALRAREX.Editor
 		#region TextFileView Commands
 
 		[KeyboardCommand("Edit.InsertSpecialCharacter")]
-		static void CommandCaptureAndInserNonPrintable(TextFileView view, KeyEventArgs e)
+		static void CommandCaptureAndInsertNonPrintable(TextFileView view, KeyEventArgs e)
 		{
 			view.CaptureNextCharacter();
 		}
 
 		[KeyboardCommand("Edit.PromptInsertRegister")]
-		static void CommandPromptInserRegister(TextFileView view, KeyEventArgs e)
+		static void CommandPromptInsertRegister(TextFileView view, KeyEventArgs e)
 		{
-			view.SetNextKeyHandler(new TextFileView.KeyEventHandler(CommandInserRegister));
+			view.SetNextKeyHandler(new TextFileView.KeyEventHandler(CommandInsertRegister));
 			view.PostStatus("Insert register: Press a registrer corresponding key.");
 		}
 
 		[KeyboardCommand("Edit.InsertRegister")]
-		static void CommandInserRegister(TextFileView view, KeyEventArgs e)
+		static void CommandInsertRegister(TextFileView view, KeyEventArgs e)
 		{
 			int registerKey = HandleRegisterEvent(view, e);
 			if (registerKey >= 0)
@@ -547,7 +547,7 @@ namespace RALRAREX.Editor
 		}
 
 		[KeyboardCommand("Tool.PromptExecute")]
-		static void CommandExecuteExTools(FormEditor form, KeyEventArgs e)
+		static void CommandPromptExecuteTool(FormEditor form, KeyEventArgs e)
 		{
 			form.ShowStatus("Press a shortcut to execute external tool");
 			// The next key press goes straight to CommandExecuteTool via ProcessDialogKey,

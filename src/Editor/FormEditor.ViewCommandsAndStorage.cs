@@ -259,7 +259,7 @@ namespace RALRAREX.Editor
         }
 
         [KeyboardCommand("Edit.InserIndent")]
-        static void CommandInserIndent(TextFileView view, KeyEventArgs e)
+        static void CommandInsertIndent(TextFileView view, KeyEventArgs e)
         {
             view.Post(TextFileView.CmdInsertIndent);
         }

@@ -1385,7 +1385,7 @@ namespace RALRAREX.Editor
         {
             if (_activeView != null)
             {
-                CommandCaptureAndInserNonPrintable(_activeView, null);
+                CommandCaptureAndInsertNonPrintable(_activeView, null);
             }
         }
 
@@ -1465,7 +1465,7 @@ namespace RALRAREX.Editor
         {
             if (_activeView != null)
             {
-                CommandPromptInserRegister(_activeView, null);
+                CommandPromptInsertRegister(_activeView, null);
             }
         }
 

@@ -315,7 +315,7 @@ namespace RALRAREX.Editor.Tests
             string path = MakeFile("r.txt", "one two\n");
             WithEditor(path, (form, store) =>
             {
-                Invoke(null, "CommandFialogReplace", form, new KeyEventArgs(Keys.None));
+                Invoke(null, "CommandDialogReplace", form, new KeyEventArgs(Keys.None));
                 var panel = (EmDialogReplace)typeof(FormEditor).GetField("_dialogPanel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
                 ToolStripItem replaceAll = panel.Controls.OfType<RALRAREX.WinForms.SplitButton>().Single().DropDownMenu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Replace all after");
                 panel.IsRegExp = true;
