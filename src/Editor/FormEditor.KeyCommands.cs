@@ -19,7 +19,7 @@ namespace RALRAREX.Editor
 		/// </summary>
 		static bool IsSelectingMovement(KeyEventArgs e)
 		{
-			return e != null && (e.KeyData & Keys.Shift) == Keys.Shift ? true : false;
+			return e != null && (e.KeyData & Keys.Shift) == Keys.Shift;
 		}
 		/// <summary>
 		/// Dispatches keyboard commands as a small state machine. _keystrokeHandler holds either a
@@ -826,7 +826,7 @@ namespace RALRAREX.Editor
 			{
 				if (form._activeView != null && _openWindowCounter > 1)
 				{
-					FormEditor newForm = form, ourForm = null;
+					FormEditor newForm = form, fallbackForm = null;
 					// Walks the open forms to find the first editor after this one, which becomes
 					// the target. Failing that, the first editor before it is used. With no other
 					// editor the command does nothing.
@@ -842,16 +842,16 @@ namespace RALRAREX.Editor
 								newForm = curForm;          // this is the 1st window
 								break;
 							}
-							else if (ourForm == null)
-								ourForm = curForm;          // this is an alternative
+							else if (fallbackForm == null)
+								fallbackForm = curForm;     // this is an alternative
 						}
 					}
 					if (newForm == null || newForm == form)
 					{
 						// Last editor has no other one to be grouped in ...
-						if (ourForm == null)
+						if (fallbackForm == null)
 							return;
-						newForm = ourForm;
+						newForm = fallbackForm;
 					}
 
 					TextFileView view = form._activeView;
