@@ -344,12 +344,12 @@ namespace RALRAREX.Editor
             {
                 if (!view.TextFile.IsNewFile)
                 {
-                    int viewIndex;
+                    int fileIndex;
 
                     // Each distinct TextFile gets an index in the order it is first met; the
                     // "view" elements later refer to files by this index, so two views on the same
                     // file share one "file" entry.
-                    if (!textFileList.TryGetValue(view.TextFile, out viewIndex))
+                    if (!textFileList.TryGetValue(view.TextFile, out fileIndex))
                         textFileList.Add(view.TextFile, textFileList.Count);
 
                     List<TextFileView> viewList;
@@ -513,16 +513,16 @@ namespace RALRAREX.Editor
                             return null;
 
                         fileList = new List<STuple<TextFile, string, string, bool>>();
-                        string filePath1;
+                        string storedPath;
 
                         // Every "file" entry with a path takes a slot, so list positions match the
                         // indices written by StoreWorkspace. The TextFile is opened lazily, only
                         // when some view refers to it.
                         while (ReadToElement(xmlReader, "file", 1 + expectedDepth, false))
                         {
-                            filePath1 = xmlReader["path"];
-                            if (!String.IsNullOrEmpty(filePath1))
-                                fileList.Add(new STuple<TextFile, string, string, bool>(null, filePath1, xmlReader["encoding"], xmlReader["new"] == "true"));
+                            storedPath = xmlReader["path"];
+                            if (!String.IsNullOrEmpty(storedPath))
+                                fileList.Add(new STuple<TextFile, string, string, bool>(null, storedPath, xmlReader["encoding"], xmlReader["new"] == "true"));
                         }
 
                         if (!ReadToElement(xmlReader, "windows", expectedDepth, false))
@@ -739,7 +739,7 @@ namespace RALRAREX.Editor
         {
             if (_macros == null)
             {
-                HashSet<string> sortedMacroSet = new HashSet<string>();
+                HashSet<string> macroNames = new HashSet<string>();
                 DirectoryInfo dirInfo = new DirectoryInfo(Path.Combine(AppContext.LocalUserDataPath, MACRO_DIRECTORY));
                 String macroBasePath;
 
@@ -750,7 +750,7 @@ namespace RALRAREX.Editor
                     foreach (FileInfo fileInfo in dirInfo.EnumerateFiles("*" + MACRO_FILE_EXTENSION, SearchOption.AllDirectories))
                     {
                         string rel = PathUtil.MakeRelativePath(macroBasePath, fileInfo.FullName);
-                        sortedMacroSet.Add(rel.Substring(0, rel.Length - MACRO_FILE_EXTENSION.Length));
+                        macroNames.Add(rel.Substring(0, rel.Length - MACRO_FILE_EXTENSION.Length));
                     }
                 }
 
@@ -763,11 +763,11 @@ namespace RALRAREX.Editor
                     foreach (FileInfo fileInfo in dirInfo.EnumerateFiles("*" + MACRO_FILE_EXTENSION, SearchOption.AllDirectories))
                     {
                         string rel = PathUtil.MakeRelativePath(macroBasePath, fileInfo.FullName);
-                        sortedMacroSet.Add(rel.Substring(0, rel.Length - MACRO_FILE_EXTENSION.Length));
+                        macroNames.Add(rel.Substring(0, rel.Length - MACRO_FILE_EXTENSION.Length));
                     }
                 }
 
-                _macros = sortedMacroSet.ToArray();
+                _macros = macroNames.ToArray();
                 Array.Sort(_macros);
             }
         }
@@ -798,17 +798,17 @@ namespace RALRAREX.Editor
         /// </summary>
         static bool PlaybackMacro(TextFileView view, string macroName)
         {
-            string basePath = AppContext.LocalUserDataPath + Path.DirectorySeparatorChar + MACRO_DIRECTORY + Path.DirectorySeparatorChar + macroName + MACRO_FILE_EXTENSION;
+            string macroPath = AppContext.LocalUserDataPath + Path.DirectorySeparatorChar + MACRO_DIRECTORY + Path.DirectorySeparatorChar + macroName + MACRO_FILE_EXTENSION;
 
-            if (!File.Exists(basePath))
+            if (!File.Exists(macroPath))
             {
-                basePath = Application.StartupPath + Path.DirectorySeparatorChar + MACRO_DIRECTORY + Path.DirectorySeparatorChar + macroName + MACRO_FILE_EXTENSION;
+                macroPath = Application.StartupPath + Path.DirectorySeparatorChar + MACRO_DIRECTORY + Path.DirectorySeparatorChar + macroName + MACRO_FILE_EXTENSION;
 
-                if (!File.Exists(basePath))
+                if (!File.Exists(macroPath))
                     return false;
             }
 
-            view.PostPlaybackMacro(new StreamReader(basePath, Encoding.UTF8));
+            view.PostPlaybackMacro(new StreamReader(macroPath, Encoding.UTF8));
 
             return true;
         }
@@ -819,20 +819,20 @@ namespace RALRAREX.Editor
         /// </summary>
         static bool EditMacro(TextFileView view, string macroName)
         {
-            string basePath = AppContext.LocalUserDataPath + Path.DirectorySeparatorChar + MACRO_DIRECTORY + Path.DirectorySeparatorChar + macroName + MACRO_FILE_EXTENSION;
+            string macroPath = AppContext.LocalUserDataPath + Path.DirectorySeparatorChar + MACRO_DIRECTORY + Path.DirectorySeparatorChar + macroName + MACRO_FILE_EXTENSION;
 
-            if (!File.Exists(basePath))
+            if (!File.Exists(macroPath))
             {
-                basePath = Application.StartupPath + Path.DirectorySeparatorChar + MACRO_DIRECTORY + Path.DirectorySeparatorChar + macroName + MACRO_FILE_EXTENSION;
+                macroPath = Application.StartupPath + Path.DirectorySeparatorChar + MACRO_DIRECTORY + Path.DirectorySeparatorChar + macroName + MACRO_FILE_EXTENSION;
 
-                if (!File.Exists(basePath))
+                if (!File.Exists(macroPath))
                     return false;
             }
 
             if (!(view.FindForm() is FormEditor form))
                 return false;
 
-            form.OpenTextView(basePath, Encoding.UTF8, RawDataFile.OpenMode.ExistingFile, true, false);
+            form.OpenTextView(macroPath, Encoding.UTF8, RawDataFile.OpenMode.ExistingFile, true, false);
 
             return true;
         }
