@@ -91,9 +91,9 @@ namespace RALRAREX.Editor
           index = delim + 1;
         }
 
-        var mShell = new ToolStripMenuItem(pair.Key.Substring(index));
-        mShell.Tag = pair.Value;                      // store mode file name tag
-        menu.DropDownItems.Add(mShell);
+        var menuItem = new ToolStripMenuItem(pair.Key.Substring(index));
+        menuItem.Tag = pair.Value;                    // store mode file name tag
+        menu.DropDownItems.Add(menuItem);
       }
     }
 
@@ -105,20 +105,20 @@ namespace RALRAREX.Editor
 
       // Selector rules are loaded through _modeLoader with a 10-second span and kept in
       // _modeSelector.
-      var sectors = _modeLoader.Load<Matcher>(TimeSpan.FromSeconds(10), MODESECTOR_FILE_NAME, null, CreateModeSectors);
+      var selector = _modeLoader.Load<Matcher>(TimeSpan.FromSeconds(10), MODESECTOR_FILE_NAME, null, CreateModeSelector);
 
-      _modeSelector = sectors;
+      _modeSelector = selector;
 
-      if (sectors != null)
+      if (selector != null)
       {
         var buf = Encoding.UTF8.GetBytes(path);
 
         // Scans on the same matcher are serialised with a lock on it, since the instance is
         // shared.
-        lock (sectors)
+        lock (selector)
         {
           // The first match that carries a mode tag wins; without one the fallback is returned.
-          foreach (var m in sectors.Scan(buf, 0, buf.Length))
+          foreach (var m in selector.Scan(buf, 0, buf.Length))
           {
             var mode = m.Tag as String;
             if (mode != null)
@@ -135,7 +135,7 @@ namespace RALRAREX.Editor
 
     //----------------------------------------------------
 
-    private static Matcher CreateModeSectors(string name, object userKey, Stream res, Stream app, Stream usr)
+    private static Matcher CreateModeSelector(string name, object userKey, Stream res, Stream app, Stream usr)
     {
       var grammar = new Grammar(GrammarMode.IgnoreCase | GrammarMode.Backslash | GrammarMode.Slash);     // Create master grammar
 
@@ -145,9 +145,7 @@ namespace RALRAREX.Editor
       if (app != null) ParseModeSelector(app, grammar);
       if (res != null) ParseModeSelector(res, grammar);
 
-      var matcher = Matcher.Build(grammar, Encoding.UTF8, MatcherMode.Default);
-
-      return matcher;
+      return Matcher.Build(grammar, Encoding.UTF8, MatcherMode.Default);
     }
 
     //----------------------------------------------------
@@ -489,7 +487,7 @@ namespace RALRAREX.Editor
 
           // Boolean.Parse throws on any value other than "true" or "false".
           if ((str = reader.GetAttribute("caseSensitive")) != null)
-            gCur.Mode = (GrammarMode)(Boolean.Parse(str) ? gCur.Mode & ~GrammarMode.IgnoreCase : gCur.Mode | GrammarMode.IgnoreCase);
+            gCur.Mode = Boolean.Parse(str) ? gCur.Mode & ~GrammarMode.IgnoreCase : gCur.Mode | GrammarMode.IgnoreCase;
           
           var mdepth = edepth + 1;
   
@@ -1049,7 +1047,7 @@ namespace RALRAREX.Editor
         // Show a minimized owner form without activating it
 
         if (form.WindowState == FormWindowState.Minimized)
-          USER32.ShowWindow(form.Handle, 4);
+          USER32.ShowWindow(form.Handle, USER32.WindowShowStyle.ShowNoActivate);
 
         USER32.SetWindowPos(form.Handle, Handle, 0, 0, 0, 0,
           USER32.SetWindowPosFlags.SWP_NOSIZE | USER32.SetWindowPosFlags.SWP_NOMOVE | USER32.SetWindowPosFlags.SWP_NOACTIVATE
