@@ -34,7 +34,7 @@ namespace RALRAREX.Editor
           var modeFileName = Path.GetFileNameWithoutExtension(filePath);
           if (!modeFileName.StartsWith("_"))
           {
-            var modeName = GetModeName(modeFileName);    // Example: "Sql_Light" -> "Sql.Light"
+            var modeName = GetModeName(modeFileName);    // Example: "Sql_Light" -> "Sql Light"
 
             _viewModes[modeName] = modeFileName;        // Can replace already existing objects
           }
@@ -50,7 +50,7 @@ namespace RALRAREX.Editor
           var modeFileName = Path.GetFileNameWithoutExtension(filePath);
           if (!modeFileName.StartsWith("_"))
           {
-            var modeName = GetModeName(modeFileName);    // Example: "Sql_Light" -> "Sql.Light"
+            var modeName = GetModeName(modeFileName);    // Example: "Sql_Light" -> "Sql Light"
 
             _viewModes[modeName] = modeFileName;        // Can replace already existing objects
           }
